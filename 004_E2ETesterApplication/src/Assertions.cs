@@ -15,35 +15,35 @@ public static class Assertions
         // With no status code, every kind is Inconclusive, including checks that would not read
         // the body.
         if (r.StatusCode is null) return Result(Verdict.Inconclusive, "No response", "No HTTP response was available.");
-        var bodyRequired = a.Kind is CheckKind.BodyContains or CheckKind.JsonPath or CheckKind.JsonExists or CheckKind.JsonGreaterThan or CheckKind.JsonLessThan or CheckKind.JsonArrayCount or CheckKind.BodyNotEmpty or CheckKind.JsonSchema;
+        var bodyRequired = a.Kind is CheckKind.BodyContains or CheckKind.JsonEquals or CheckKind.JsonExists or CheckKind.JsonGreaterThan or CheckKind.JsonLessThan or CheckKind.JsonArrayCount or CheckKind.BodyNotEmpty or CheckKind.JsonSchema;
         // Binary is tested before truncation, so a body that is both binary and truncated reports
         // "Binary body".
         if (r.BodyEncoding != "text" && bodyRequired) return Result(Verdict.Inconclusive, "Binary body", "Text checks cannot evaluate a binary response.");
         if (bodyRequired && (r.Truncated || r.ErrorCode is not null)) return Result(Verdict.Inconclusive, "Incomplete body", "The full response body was not captured.");
         try
         {
-            if (a.Kind == CheckKind.JsonSchema) { var (schemaOk, schemaMessage) = SchemaChecks.Evaluate(a.Expected, r.Body); return Result(schemaOk ? Verdict.Passed : Verdict.Failed, schemaMessage, "JSON Schema response validation"); }
+            if (a.Kind == CheckKind.JsonSchema) { var (schemaOk, schemaMessage) = SchemaChecks.Evaluate(a.Expected, r.Body); return Result(schemaOk ? Verdict.Pass : Verdict.Fail, schemaMessage, "JSON Schema response validation"); }
             (string actual, bool ok)? outcome = a.Kind switch
             {
-                CheckKind.StatusEquals => (r.StatusCode.ToString()!, r.StatusCode.ToString() == a.Expected),
+                CheckKind.Status => (r.StatusCode.ToString()!, r.StatusCode.ToString() == a.Expected),
                 CheckKind.StatusIn => (r.StatusCode.ToString()!, JsonDocument.Parse(a.Expected).RootElement.EnumerateArray().Any(s => s.GetInt32() == r.StatusCode)),
-                CheckKind.LatencyUnder => (r.DurationMs.ToString(CultureInfo.InvariantCulture), r.DurationMs < long.Parse(a.Expected, CultureInfo.InvariantCulture)),
+                CheckKind.DurationLessThan => (r.DurationMs.ToString(CultureInfo.InvariantCulture), r.DurationMs < long.Parse(a.Expected, CultureInfo.InvariantCulture)),
                 CheckKind.HeaderExists => (r.Headers.Keys.Any(h => h.Equals(a.Selector, StringComparison.OrdinalIgnoreCase)) ? "present" : "<missing>", r.Headers.Keys.Any(h => h.Equals(a.Selector, StringComparison.OrdinalIgnoreCase))),
                 CheckKind.BodyNotEmpty => (r.Body, !string.IsNullOrWhiteSpace(r.Body)),
                 CheckKind.BodyContains => (r.Body, r.Body.Contains(a.Expected, StringComparison.Ordinal)),
                 CheckKind.HeaderEquals => (Header(r, a.Selector), Header(r, a.Selector) == a.Expected),
-                CheckKind.JsonPath or CheckKind.JsonExists or CheckKind.JsonArrayCount or CheckKind.JsonGreaterThan or CheckKind.JsonLessThan => ValueOf(r.Body, a),
+                CheckKind.JsonEquals or CheckKind.JsonExists or CheckKind.JsonArrayCount or CheckKind.JsonGreaterThan or CheckKind.JsonLessThan => ValueOf(r.Body, a),
                 _ => null
             };
             // A null outcome from a JSON kind means the path was not found, so it fails. For any
             // other kind it means no case handles it.
-            if (outcome is null) return a.Kind is CheckKind.JsonPath or CheckKind.JsonExists or CheckKind.JsonArrayCount or CheckKind.JsonGreaterThan or CheckKind.JsonLessThan
-                ? Result(Verdict.Failed, "<missing>", $"JSON path {a.Selector} was not found.")
+            if (outcome is null) return a.Kind is CheckKind.JsonEquals or CheckKind.JsonExists or CheckKind.JsonArrayCount or CheckKind.JsonGreaterThan or CheckKind.JsonLessThan
+                ? Result(Verdict.Fail, "<missing>", $"JSON path {a.Selector} was not found.")
                 : Result(Verdict.Inconclusive, "Unsupported", "Unsupported assertion.");
             var (actual, ok) = outcome.Value;
-            return Result(ok ? Verdict.Passed : Verdict.Failed, actual, $"{a.Kind}{(a.Selector.Length > 0 ? " " + a.Selector : "")}: {(ok ? "matched" : "did not match")}");
+            return Result(ok ? Verdict.Pass : Verdict.Fail, actual, $"{a.Kind}{(a.Selector.Length > 0 ? " " + a.Selector : "")}: {(ok ? "matched" : "did not match")}");
         }
-        catch (JsonException) { return Result(Verdict.Failed, "Invalid JSON", "The response was not valid JSON."); }
+        catch (JsonException) { return Result(Verdict.Fail, "Invalid JSON", "The response was not valid JSON."); }
     }
 
     /// <summary>

@@ -56,27 +56,27 @@ public sealed class DatabaseQueries
         var r = evidence.Result;
         if (r.ErrorCode is not null || r.Truncated) return Result(Verdict.Inconclusive, r.ErrorCode ?? "truncated", "Database evidence is incomplete.");
         // Zero rows fails RowExists and passes RowAbsent. Any positive count does the opposite.
-        if (check.Kind is DatabaseCheckKind.RowExists or DatabaseCheckKind.RowAbsent) return Result(r.Rows.Count > 0 == (check.Kind == DatabaseCheckKind.RowExists) ? Verdict.Passed : Verdict.Failed, r.Rows.Count.ToString(CultureInfo.InvariantCulture), "Row existence check.");
+        if (check.Kind is DatabaseCheckKind.RowExists or DatabaseCheckKind.RowAbsent) return Result(r.Rows.Count > 0 == (check.Kind == DatabaseCheckKind.RowExists) ? Verdict.Pass : Verdict.Fail, r.Rows.Count.ToString(CultureInfo.InvariantCulture), "Row existence check.");
         JsonElement value;
-        if (check.Kind == DatabaseCheckKind.Count) value = JsonSerializer.SerializeToElement(r.Rows.Count);
+        if (check.Kind == DatabaseCheckKind.RowCount) value = JsonSerializer.SerializeToElement(r.Rows.Count);
         else
         {
             // Scalar kinds need exactly one row. Zero or several rows fail and report the count.
-            if (r.Rows.Count != 1) return Result(Verdict.Failed, r.Rows.Count.ToString(CultureInfo.InvariantCulture), "Scalar check requires exactly one row.");
+            if (r.Rows.Count != 1) return Result(Verdict.Fail, r.Rows.Count.ToString(CultureInfo.InvariantCulture), "Scalar check requires exactly one row.");
             if (!r.Rows[0].TryGetValue(check.Column, out value!)) return Result(Verdict.Inconclusive, "Missing column", $"Query did not return '{check.Column}'.");
         }
         // Parsing first makes invalid ExpectedJson throw before any verdict is produced.
         using var expected = JsonDocument.Parse(check.ExpectedJson);
         var equal = JsonNode.DeepEquals(JsonNode.Parse(value.GetRawText()), JsonNode.Parse(check.ExpectedJson));
-        if (check.Kind == DatabaseCheckKind.NotEquals) equal = !equal;
+        if (check.Kind == DatabaseCheckKind.ScalarNotEquals) equal = !equal;
         // Ordered kinds replace the equality result computed above. Only decimal-representable
         // numbers on both sides can be compared.
-        if (check.Kind is DatabaseCheckKind.GreaterThan or DatabaseCheckKind.LessThan)
+        if (check.Kind is DatabaseCheckKind.ScalarGreaterThan or DatabaseCheckKind.ScalarLessThan)
         {
             if (value.ValueKind != JsonValueKind.Number || !value.TryGetDecimal(out var actual) || !expected.RootElement.TryGetDecimal(out var wanted)) return Result(Verdict.Inconclusive, value.GetRawText(), "Ordered comparison requires decimal numbers.");
-            equal = check.Kind == DatabaseCheckKind.GreaterThan ? actual > wanted : actual < wanted;
+            equal = check.Kind == DatabaseCheckKind.ScalarGreaterThan ? actual > wanted : actual < wanted;
         }
-        return Result(equal ? Verdict.Passed : Verdict.Failed, value.GetRawText(), equal ? "Database expectation matched." : "Database expectation did not match.");
+        return Result(equal ? Verdict.Pass : Verdict.Fail, value.GetRawText(), equal ? "Database expectation matched." : "Database expectation did not match.");
     }
     public static FixtureSelection SelectFixture(QueryEvidence evidence, int rowIndex)
     {

@@ -19,7 +19,7 @@ public static class GuidedActionBindings
     /// </summary>
     public static Dictionary<string, string> Defaults(RequestDefinition request, TestRun run) => ValueBindings.Dependencies(request)
         .Distinct()
-        .Select(id => (id, attempt: Candidates(run, id, request).FirstOrDefault(a => a.Response.StatusCode is >= 200 and < 300) ?? Candidates(run, id, request).FirstOrDefault()))
+        .Select(id => (id, attempt: Candidates(run, id, request).FirstOrDefault(a => a.Response!.StatusCode is >= 200 and < 300) ?? Candidates(run, id, request).FirstOrDefault()))
         .Where(x => x.attempt is not null)
         .ToDictionary(x => x.id, x => x.attempt!.Id);
 
@@ -30,7 +30,7 @@ public static class GuidedActionBindings
             // The scope holds only this attempt, so expressions cannot resolve from another
             // attempt of the same case.
             var scope = new Dictionary<string, string> { [attempt.CaseId] = attempt.Id };
-            foreach (var expression in ValueBindings.CaseExpressions(request, attempt.CaseId)) ValueBindings.Resolve(expression, run: run, caseAttemptIds: scope);
+            foreach (var expression in ValueBindings.CaseExpressions(request, attempt.CaseId)) ValueBindings.Resolve(expression, null, run: run, selectedAttempts: scope);
             return true;
         }
         catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or System.Text.Json.JsonException) { return false; }
@@ -41,6 +41,6 @@ public static class GuidedActionBindings
         selected ??= Defaults(request, run);
         // A caller-supplied map is checked too. Every dependency must have a chosen attempt.
         foreach (var id in ValueBindings.Dependencies(request)) if (!selected.ContainsKey(id)) throw new InvalidOperationException($"No saved response containing the required resource values was found for '{id}'. Use Find saved resource, choose another run, or enter the verified target manually.");
-        return ValueBindings.Request(request, run: run, caseAttemptIds: selected);
+        return ValueBindings.Request(request, null, run: run, selectedAttempts: selected);
     }
 }

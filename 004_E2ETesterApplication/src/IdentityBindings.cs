@@ -25,7 +25,7 @@ public static partial class IdentityBindings
         {
             if (KeyBinding(plan) is { } scalar)
                 yield return scalar.Alias;
-            if (plan.Kind == PreparationKind.RequestXml)
+            if (plan.Kind == PreparationKind.ApiValue)
             {
                 yield return plan.CaptureRequest.IdentityRef;
                 yield return plan.UpdateRequest.IdentityRef;
@@ -64,7 +64,7 @@ public static partial class IdentityBindings
         // treated as a literal.
         if (!match.Success)
             throw new InvalidDataException("Use a complete JSON string: {{identity.alias.claim}} for a preparation key.");
-        if (plan.Kind != PreparationKind.Database)
+        if (plan.Kind != PreparationKind.DatabaseValue)
             throw new InvalidDataException("Identity key bindings apply to database preparations.");
         return (match.Groups[1].Value, match.Groups[2].Value);
     }

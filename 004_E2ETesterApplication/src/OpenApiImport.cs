@@ -36,8 +36,9 @@ public static class OpenApiImport
         var serverUrl = fallbackBaseUrl;
         if (root.TryGetProperty("servers", out var servers) && servers.GetArrayLength() > 0) serverUrl = Str(servers[0],"url");
         else { var host = Str(root,"host"); if (host.Length > 0) { root.TryGetProperty("schemes", out var schemes); var protocol = schemes.ValueKind == JsonValueKind.Array && schemes.GetArrayLength() > 0 ? schemes[0].GetString() : "https"; serverUrl = protocol + "://" + host + Str(root,"basePath"); } }
-        // A relative server URL such as "/v1" is resolved against the fallback base URL.
-        if (!Uri.TryCreate(serverUrl, UriKind.Absolute, out var baseUri)) baseUri = new Uri(new Uri(fallbackBaseUrl), serverUrl);
+        // A relative server URL such as "/v1" is resolved against the fallback base URL. A rooted
+        // path is tested first, because on Linux it would parse as an absolute file URI.
+        if (serverUrl.StartsWith('/') || !Uri.TryCreate(serverUrl, UriKind.Absolute, out var baseUri)) baseUri = new Uri(new Uri(fallbackBaseUrl), serverUrl);
         // Credentials embedded in the server URL and non-HTTP schemes are rejected.
         if (baseUri.Scheme is not "http" and not "https" || baseUri.UserInfo.Length > 0) throw new InvalidDataException("Review the OpenAPI server URL.");
         var result = new List<ApiOperation>();

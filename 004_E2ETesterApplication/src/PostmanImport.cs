@@ -78,8 +78,8 @@ public static class PostmanImport
                             // An enabled explicit Content-Type header wins over the raw language
                             // hint; otherwise only the language "json" gives application/json.
                             definition.ContentType=definition.Headers.FirstOrDefault(h=>h.Enabled&&h.Name.Equals("Content-Type",StringComparison.OrdinalIgnoreCase))?.Value??(language?"application/json":"text/plain");
-                        } else if (mode=="urlencoded"){definition.BodyKind=RequestBodyKind.UrlEncoded;foreach(var v in body.GetProperty(mode).EnumerateArray())definition.Parts.Add(new BodyPart{Name=String(v,"key"),Value=Unknown(String(v,"value")),Enabled=!Disabled(v)});} 
-                        else if (mode=="formdata"){definition.BodyKind=RequestBodyKind.MultipartFormData;foreach(var v in body.GetProperty(mode).EnumerateArray()){if(String(v,"type")=="file"){warnings.Add($"{prefix}: attach multipart file '{String(v,"key")}' manually.");continue;}definition.Parts.Add(new BodyPart{Name=String(v,"key"),Value=Unknown(String(v,"value")),Enabled=!Disabled(v)});}} 
+                        } else if (mode=="urlencoded"){definition.BodyKind=RequestBodyKind.FormUrlEncoded;foreach(var v in body.GetProperty(mode).EnumerateArray())definition.Parts.Add(new BodyPart{Name=String(v,"key"),Value=Unknown(String(v,"value")),Enabled=!Disabled(v)});} 
+                        else if (mode=="formdata"){definition.BodyKind=RequestBodyKind.Multipart;foreach(var v in body.GetProperty(mode).EnumerateArray()){if(String(v,"type")=="file"){warnings.Add($"{prefix}: attach multipart file '{String(v,"key")}' manually.");continue;}definition.Parts.Add(new BodyPart{Name=String(v,"key"),Value=Unknown(String(v,"value")),Enabled=!Disabled(v)});}} 
                         else {definition.SendBody=false;warnings.Add($"{prefix}: unsupported body mode '{mode}'; configure the body before sending.");}
                     }
                 }

@@ -24,7 +24,7 @@ public static class Preparations
         Scalar(plan.ValueJson);Scalar(plan.KeyJson);
         if (!Enum.IsDefined(plan.Kind) || !Enum.IsDefined(plan.Provider)) throw new InvalidDataException("Unknown preparation type or provider.");
         if (plan.Flags.Any(f=>string.IsNullOrWhiteSpace(f.Name)||f.Value<0)) throw new InvalidDataException("Flags need names and nonnegative 64-bit values.");
-        if (plan.Kind==PreparationKind.Database) {
+        if (plan.Kind==PreparationKind.DatabaseValue) {
             if (string.IsNullOrWhiteSpace(plan.ConnectionRef)) throw new InvalidDataException("Preparation needs a local connection alias.");
             // Each dotted segment must be a plain identifier, so "dbo.Users" passes and "Users;x"
             // or a leading digit fail.
@@ -34,7 +34,7 @@ public static class Preparations
         } else {
             PackageJson.ValidateRequest(plan.CaptureRequest,"Preparation capture");PackageJson.ValidateRequest(plan.UpdateRequest,"Preparation update");
             if (plan.CaptureRequest.Method!="GET"||plan.CaptureRequest.FollowRedirects||plan.UpdateRequest.FollowRedirects) throw new InvalidDataException("Capture must use GET and preparation requests must not follow redirects.");
-            if (plan.UpdateRequest.Method is not ("PUT" or "PATCH" or "POST") || !plan.UpdateRequest.SendBody || plan.UpdateRequest.BodyKind!=RequestBodyKind.Raw || !plan.UpdateRequest.Body.Contains("{{valueJson}}",StringComparison.Ordinal)) throw new InvalidDataException("API preparation needs a PUT/PATCH/POST JSON body containing {{valueJson}} for apply and restore.");
+            if (plan.UpdateRequest.Method is not ("PUT" or "PATCH" or "POST") || !plan.UpdateRequest.SendBody || plan.UpdateRequest.BodyKind!=RequestBodyKind.Text || !plan.UpdateRequest.Body.Contains("{{valueJson}}",StringComparison.Ordinal)) throw new InvalidDataException("API preparation needs a PUT/PATCH/POST JSON body containing {{valueJson}} for apply and restore.");
             // Parsing the body with the value filled in shows that apply produces valid JSON
             // before any request is sent.
             using var _=JsonDocument.Parse(plan.UpdateRequest.Body.Replace("{{valueJson}}",plan.ValueJson));

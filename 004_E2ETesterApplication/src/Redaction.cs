@@ -88,7 +88,7 @@ public sealed class Redaction
             test.Instructions = Text(test.Instructions);
             // Snapshot expectations hold JSON, so the marker is written as a JSON string to keep
             // them parseable.
-            test.Assertions = [.. test.Assertions.Select(a => a with { Expected = IsSensitive(a.Selector) ? a.Kind == CheckKind.Snapshot ? PackageJson.Write("[REDACTED]") : Mask : Body(a.Expected) })];
+            test.Assertions = [.. test.Assertions.Select(a => a with { Expected = IsSensitive(a.Selector) ? a.Kind == CheckKind.JsonEquals ? PackageJson.Write("[REDACTED]") : Mask : Body(a.Expected) })];
             foreach (DatabaseCheck check in test.DatabaseChecks)
             {
                 // A check is masked when its column name looks sensitive or its query lists the

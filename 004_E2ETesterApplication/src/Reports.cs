@@ -82,13 +82,11 @@ public static class Reports
             for (var checkIndex = 0; checkIndex < attempt.Checks.Count; checkIndex++)
             {
                 var check = attempt.Checks[checkIndex];
-                // A check counts as structured when its assertion compares or validates JSON
-                // (body, header, cookie or JWT claim), or when it belongs to a database plan,
-                // whose check ids carry a "db:" prefix. Structured expected and actual strings are
-                // parsed as JSON, and all others are stored as JSON strings.
-                bool structured = attempt.Assertions.FirstOrDefault(a => a.Id == check.Id)?.Kind is CheckKind.JsonEquals or CheckKind.JsonSchema or CheckKind.HeaderJsonEquals or CheckKind.HeaderJsonSchema
-                    or CheckKind.CookieJsonEquals or CheckKind.CookieJsonSchema
-                    or CheckKind.JwtJsonClaimEquals or CheckKind.JwtJsonClaimSchema
+                // A check counts as structured when its assertion compares or validates body
+                // JSON, or when it belongs to a database plan, whose check ids carry a "db:"
+                // prefix. Structured expected and actual strings are parsed as JSON, and all
+                // others are stored as JSON strings.
+                bool structured = attempt.Assertions.FirstOrDefault(a => a.Id == check.Id)?.Kind is CheckKind.JsonEquals or CheckKind.JsonSchema
                     || attempt.DatabasePlans.Any(p => "db:" + p.Check.Id == check.Id);
                 checks.Add(new ReportCheck(attempt.Id, check.Id, check.Required, check.Verdict, Value(check.Expected, structured), Value(check.Actual, structured),
                     check.Expected, check.Actual, check.Message, $"/run/attempts/{attemptIndex}/checks/{checkIndex}"));
@@ -244,7 +242,7 @@ public static class Reports
             output.AppendLine($"Automated: {attempt.Verdict.ToString().ToUpperInvariant()} · Identity: {attempt.IdentityAlias} · {attempt.StartedAt:u}");
             // Sign-in steps send no HTTP request, so the request and response details are skipped
             // for them.
-            if (test.Kind == TestStepKind.SignIn) output.AppendLine("Sign-in recorded; no HTTP request.");
+            if (test.Kind == TestStepKind.SwaggerAuthentication) output.AppendLine("Sign-in recorded; no HTTP request.");
             else
             {
                 output.AppendLine($"IN: {attempt.Request.Method} {attempt.EffectiveUrl}");

@@ -104,12 +104,12 @@ public sealed class RunCoordinator(IRunStore store, IHttpTransport transport)
         bool preparationConfirmed, bool bypassPrerequisites)
     {
         var blockers = new List<ExecutionBlocker>();
-        var setup = cases.FirstOrDefault(c => c.Kind == TestStepKind.Setup);
+        var setup = cases.FirstOrDefault(c => c.Kind == TestStepKind.SwaggerAuthentication);
         // Bypass skips only the sign-in and validation order. Preparation and the setup identity
         // checks below still apply.
         if (!bypassPrerequisites && setup is not null && !string.Equals(baseline.Id, setup.Id, StringComparison.Ordinal))
         {
-            if (Outcomes.ForAttempt(attempts.LastOrDefault(a => a.CaseId == setup.Id)) != Verdict.Passed)
+            if (Outcomes.ForAttempt(attempts.LastOrDefault(a => a.CaseId == setup.Id)) != Verdict.Pass)
                 blockers.Add(new ExecutionBlocker("sign-in-step", "Complete the Swagger sign-in step first.", setup.Id));
 
             // The validation step is the case directly after the setup case in package order. If
@@ -121,7 +121,7 @@ public sealed class RunCoordinator(IRunStore store, IHttpTransport transport)
                 // A passed validation still blocks if it started before the latest sign-in
                 // finished. For example, sign-in finished at 10:05 and validation started at
                 // 10:00. A lifted comparison with a missing time is false, so it does not block.
-                if (Outcomes.ForAttempt(attempt) != Verdict.Passed || attempt?.StartedAt < attempts.LastOrDefault(a => a.CaseId == setup.Id)?.FinishedAt)
+                if (Outcomes.ForAttempt(attempt) != Verdict.Pass || attempt?.StartedAt < attempts.LastOrDefault(a => a.CaseId == setup.Id)?.FinishedAt)
                     blockers.Add(new ExecutionBlocker("remote-ip-step", "Complete remote-IP validation before running the suite.", validation.Id));
             }
         }
@@ -132,7 +132,7 @@ public sealed class RunCoordinator(IRunStore store, IHttpTransport transport)
             blockers.Add(new ExecutionBlocker("preparation", "This case requires explicit preparation in the desktop app before execution. Automated execution of preparation changes is not enabled.", null));
 
         // A setup case returns here, so fixture checks never apply to it.
-        if (baseline.Kind == TestStepKind.Setup)
+        if (baseline.Kind == TestStepKind.SwaggerAuthentication)
         {
             if (!string.Equals(identity.Alias, requiredIdentityRef, StringComparison.Ordinal)) blockers.Add(new ExecutionBlocker("identity-mismatch", $"The sign-in step requires identity '{requiredIdentityRef}', but '{identity.Alias}' is selected.", null));
             if (identity.Kind != AuthKind.Bearer) blockers.Add(new ExecutionBlocker("identity-kind", $"Choose Bearer authentication for identity '{identity.Alias}' to complete the Swagger sign-in step.", null));
@@ -176,12 +176,12 @@ public sealed class RunCoordinator(IRunStore store, IHttpTransport transport)
         // Only the first blocker's message is thrown.
         if (Prerequisites(run.Package.Cases, run.Attempts, baseline, draft.IdentityRef, identity, fixture, run.Package.Queries, preparationConfirmed, bypassPrerequisites).FirstOrDefault() is { } blocker)
             throw new InvalidOperationException(blocker.Message);
-        if (baseline.Kind == TestStepKind.Setup)
+        if (baseline.Kind == TestStepKind.SwaggerAuthentication)
         {
             // The setup step sends no HTTP request. It records only that a token was available.
-            var auth = new Attempt { ExecutionId = executionId, CaseId = baseline.Id, CaseTitle = baseline.Title, IdentityAlias = identity.Alias, AuthKind = identity.Kind,
+            var auth = new Attempt { ExecutionId = executionId ?? "", CaseId = baseline.Id, CaseTitle = baseline.Title, IdentityAlias = identity.Alias, AuthKind = identity.Kind,
                 Request = PackageJson.Clone(new RequestDefinition { Url = baseline.Request.Url, IdentityRef = identity.Alias }),
-                Checks = [new CheckResult("authentication-token", true, Verdict.Passed, "Bearer token available", "Token supplied", "No API request sent. Token availability only; the next remote-IP request validates server access.")] };
+                Checks = [new CheckResult("authentication-token", true, Verdict.Pass, "Bearer token available", "Token supplied", "No API request sent. Token availability only; the next remote-IP request validates server access.")] };
             if (applicabilityIssues?.Count > 0) auth.Changes.Add(new FieldChange("execution.applicability", string.Join(" ", applicabilityIssues), "Tester explicitly chose Run anyway; expected results unchanged."));
             if (bypassPrerequisites) auth.Changes.Add(new FieldChange("execution.prerequisites", "Normal flow requirements", "Tester explicitly chose Run anyway; authentication availability still verified."));
             run.Attempts.Add(auth);
@@ -212,7 +212,7 @@ public sealed class RunCoordinator(IRunStore store, IHttpTransport transport)
         // header name, compared case-insensitively.
         if (identity.Kind != AuthKind.None && frozen.Headers.Any(f => f.Enabled && f.Name.Equals(identity.Kind == AuthKind.Bearer ? "Authorization" : identity.HeaderName, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("The identity and request both set the authentication header. Disable the manual header or select no authentication.");
         var url = RequestUrls.Resolve(run.BaseUrl, frozen);
-        var attempt = new Attempt { ExecutionId = executionId, CaptureSources = frozen.CaptureSources, CaseId = baseline.Id, CaseTitle = baseline.Title,
+        var attempt = new Attempt { ExecutionId = executionId ?? "", CaptureSources = frozen.CaptureSources, CaseId = baseline.Id, CaseTitle = baseline.Title,
             IdentityAlias = identity.Alias, AuthKind = identity.Kind, VerifiedIdentity = identity.Verified, EffectiveUrl = url.AbsoluteUri, Request = PackageJson.Clone(frozen),
             Changes = Differences(PackageJson.Clone(expected), PackageJson.Clone(frozen)), Assertions = frozenAssertions, Fixture = fixture,
             DatabasePlans = [.. baseline.DatabaseChecks.Select(check => new DatabaseCheckPlan(PackageJson.Clone(check), PackageJson.Clone(run.Package.Queries.Single(q => q.Id == check.QueryId))))] };
@@ -279,7 +279,7 @@ public sealed class RunCoordinator(IRunStore store, IHttpTransport transport)
                 new CheckResult("db:" + plan.Check.Id, plan.Check.Required, Verdict.Inconclusive, plan.Check.ExpectedJson, "Pending", "Database verification has not run."));
         attempt.Verdict = Outcomes.Evaluate(attempt.Checks);
         // A response error caps the verdict at Inconclusive. An explicit failure still wins.
-        if (attempt.Response?.ErrorCode is not null && attempt.Verdict != Verdict.Failed) attempt.Verdict = Verdict.Inconclusive;
+        if (attempt.Response?.ErrorCode is not null && attempt.Verdict != Verdict.Fail) attempt.Verdict = Verdict.Inconclusive;
     }
 
     public async Task VerifyDatabaseAsync(TestRun run, Attempt attempt, DatabaseQueries queries, IReadOnlyList<DatabaseConnectionProfile> connections, CancellationToken cancellationToken)
@@ -315,7 +315,7 @@ public sealed class RunCoordinator(IRunStore store, IHttpTransport transport)
             // A retry happens only when polling is on, the check failed and the time limit has not
             // run out. The wait is capped at the time left. For example, with a 10 s limit, a
             // 2,000 ms interval and 9.5 s elapsed, it waits 500 ms.
-            if (plan.Check.PollTimeoutSeconds > 0 && evidence.Assessment?.Verdict == Verdict.Failed && !poll.IsCancellationRequested) {
+            if (plan.Check.PollTimeoutSeconds > 0 && evidence.Assessment?.Verdict == Verdict.Fail && !poll.IsCancellationRequested) {
                 var remaining = TimeSpan.FromSeconds(plan.Check.PollTimeoutSeconds) - timer.Elapsed;
                 if (remaining <= TimeSpan.Zero) break;
                 try { await Task.Delay(TimeSpan.FromMilliseconds(Math.Min(plan.Check.PollIntervalMilliseconds, remaining.TotalMilliseconds)), poll.Token); }

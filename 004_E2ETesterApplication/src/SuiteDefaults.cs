@@ -15,14 +15,14 @@ public static class SuiteDefaults
                 source.Cases.Any(c => c.Preparation is not null) ? "1.5" : "1.4"
         };
         // The first setup case moves to the front; any later setup cases stay where they are.
-        var primarySetup = suite.Cases.FirstOrDefault(c => c.Kind == TestStepKind.Setup);
+        var primarySetup = suite.Cases.FirstOrDefault(c => c.Kind == TestStepKind.SwaggerAuthentication);
         if (primarySetup is not null)
         {
             suite.Cases.Remove(primarySetup);
             suite.Cases.Insert(0, primarySetup);
             // An IP check already in second place, found by /whoami URL, "remote-ip" id or "-ip"
             // suffix, stops a duplicate from being inserted.
-            if (suite.Cases.Count > 1 && suite.Cases[1].Kind == TestStepKind.Request &&
+            if (suite.Cases.Count > 1 && suite.Cases[1].Kind == TestStepKind.Http &&
                 (suite.Cases[1].Request.Url == "/whoami" || suite.Cases[1].Id == "remote-ip" ||
                  suite.Cases[1].Id.EndsWith("-ip", StringComparison.Ordinal)))
                 return suite;
@@ -40,7 +40,7 @@ public static class SuiteDefaults
         {
             new TestCase
             {
-                Id = prefix + "-auth", Kind = TestStepKind.Setup, Title = "01 · Sign in with Swagger",
+                Id = prefix + "-auth", Kind = TestStepKind.SwaggerAuthentication, Title = "01 · Sign in with Swagger",
                 Instructions = "Sign in through Swagger and import the bearer token. Complete this step without sending an API request. Server access is validated next.",
                 Request = new RequestDefinition { Url = "/swagger/", IdentityRef = "cloud-user" }
             },
@@ -48,7 +48,7 @@ public static class SuiteDefaults
             {
                 Id = prefix + "-ip", Title = "02 · Validate remote IP", Instructions = "Send GET /whoami using the signed-in identity. Expect HTTP 200 and a non-empty string. Review the returned value.",
                 Request = new RequestDefinition { Url = "/whoami", IdentityRef = "cloud-user" },
-                Assertions = [new(), new() { Kind = CheckKind.NotEquals, Expected = "" }]
+                Assertions = [new(), new() { Kind = CheckKind.BodyNotEmpty, Expected = "" }]
             }
         });
         return suite;

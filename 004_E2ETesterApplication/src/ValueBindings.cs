@@ -41,8 +41,8 @@ public static class ValueBindings
                 throw new InvalidOperationException($"No saved response can supply '{expression}'. Enter the verified value manually to run without this source case.");
             // A chosen attempt only needs a complete, successful text response; an unselected
             // latest attempt must also have passed its verdict.
-            if (source is not { State: AttemptState.Succeeded, Response: { Truncated: false, ErrorCode: null, BodyEncoding: "text" } r } ||
-                (!selected && Outcomes.ForAttempt(source) != Verdict.Passed))
+            if (source is not { State: AttemptState.Completed, Response: { Truncated: false, ErrorCode: null, BodyEncoding: "text" } r } ||
+                (!selected && Outcomes.ForAttempt(source) != Verdict.Pass))
                 throw new InvalidOperationException($"Run source case '{sourceId}' successfully before using its response.");
             // Records which attempt supplied the value, so the built request keeps the exact
             // source it used.
@@ -103,7 +103,7 @@ public static class ValueBindings
         // sent.
         if (request.Url.Contains("{{", StringComparison.Ordinal)) throw new InvalidDataException("An incomplete URL binding could not be resolved.");
         foreach (var field in request.Query.Concat(request.Headers).Where(f => f.Enabled)) field.Value = Text(field.Value);
-        if (request.SendBody && request.BodyKind is RequestBodyKind.Form or RequestBodyKind.Multipart)
+        if (request.SendBody && request.BodyKind is RequestBodyKind.FormUrlEncoded or RequestBodyKind.Multipart)
             foreach (var part in request.Parts.Where(p => p.Enabled && !p.Binary)) part.Value = Text(part.Value);
         // Only query and header fields are checked for leftovers; disabled fields keep their
         // markers.
@@ -138,13 +138,13 @@ public static class ValueBindings
     public static bool RequiresFixture(RequestDefinition request) =>
         request.Query.Concat(request.Headers).Where(f => f.Enabled).Select(f => f.Value).Append(request.Url)
             .Concat(request.SendBody && request.BodyKind == RequestBodyKind.Text ? [request.Body] : [])
-            .Concat(request.SendBody && request.BodyKind is RequestBodyKind.Form or RequestBodyKind.Multipart ? request.Parts.Where(p => p.Enabled && !p.Binary).Select(p => p.Value) : [])
+            .Concat(request.SendBody && request.BodyKind is RequestBodyKind.FormUrlEncoded or RequestBodyKind.Multipart ? request.Parts.Where(p => p.Enabled && !p.Binary).Select(p => p.Value) : [])
             .Any(v => v.Contains("{{fixture.", StringComparison.Ordinal));
 
     static IEnumerable<string> BindingValues(RequestDefinition request) =>
         request.Query.Concat(request.Headers).Where(f => f.Enabled).Select(f => f.Value).Append(request.Url)
             .Concat(request.SendBody && request.BodyKind == RequestBodyKind.Text ? [request.Body] : [])
-            .Concat(request.SendBody && request.BodyKind is RequestBodyKind.Form or RequestBodyKind.Multipart ? request.Parts.Where(p => p.Enabled && !p.Binary).Select(p => p.Value) : []);
+            .Concat(request.SendBody && request.BodyKind is RequestBodyKind.FormUrlEncoded or RequestBodyKind.Multipart ? request.Parts.Where(p => p.Enabled && !p.Binary).Select(p => p.Value) : []);
 
     /// <summary>
     /// Joining with newlines keeps a marker from spanning two values, since markers cannot contain
