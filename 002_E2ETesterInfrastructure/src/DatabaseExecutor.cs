@@ -63,10 +63,15 @@ public sealed class DatabaseExecutor : IDatabaseExecutor
     {
         DatabaseProvider.Sqlite => new Microsoft.Data.Sqlite.SqliteConnection(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder(profile.ConnectionString) { Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly, Pooling = false }.ToString()),
         DatabaseProvider.SqlServer => new Microsoft.Data.SqlClient.SqlConnection(profile.ConnectionString),
-        DatabaseProvider.MySqlMariaDb => new MySqlConnector.MySqlConnection(profile.ConnectionString),
+        DatabaseProvider.MySql => new MySqlConnector.MySqlConnection(profile.ConnectionString),
         DatabaseProvider.PostgreSql => new Npgsql.NpgsqlConnection(profile.ConnectionString),
         _ => throw new InvalidDataException("Unsupported database provider.")
     };
+
+    /// <summary>
+    /// Limits of one result. No setting changes them; each row gets the response budget less 128 KiB.
+    /// </summary>
+    const int MaxResponseBytes = 1_048_576, MaxCellCharacters = 65_536, MaxStringBytes = 262_144, BlobMaxBytes = 65_536, MaxItems = 1_000, MaxDepth = 32;
 
     private static async Task<QueryResult> ExecuteCoreAsync(QueryDefinition query, DatabaseConnectionProfile profile, CancellationToken callerToken)
     {
@@ -82,7 +87,7 @@ public sealed class DatabaseExecutor : IDatabaseExecutor
         {
             timeout = CancellationTokenSource.CreateLinkedTokenSource(callerToken);
             var token = timeout.Token;
-            timeout.CancelAfter(TimeSpan.FromSeconds(query.QueryTimeoutSeconds));
+            timeout.CancelAfter(TimeSpan.FromSeconds(query.TimeoutSeconds));
             var sql = query.Sql.Trim();
             // Rejects any semicolon anywhere, including inside string literals or comments, so a
             // statement like SELECT ';' is refused too; the check runs before a connection is
@@ -104,7 +109,7 @@ public sealed class DatabaseExecutor : IDatabaseExecutor
             {
                 // The authorizer admits only the action codes listed below; every other action
                 // returns 1, which SQLite treats as a denial of the whole statement at prepare
-                // time, so the Setup and SkipSetup scripts are held to the same rule as the query.
+                // time.
                 SQLitePCL.raw.sqlite3_set_authorizer(sqlite.Handle, (object userData, int action, string pragma, string function, string database, string trigger) =>
                 {
                     var allowed = action is 20 or 21 or 22 or 33
@@ -112,22 +117,6 @@ public sealed class DatabaseExecutor : IDatabaseExecutor
                         || (action == 31 && function is not ("load_extension" or "writefile" or "readfile"));
                     return allowed ? 0 : 1;
                 }, null);
-                // On SQLite the SkipSetup script still runs on a skipped step, and only after the
-                // authorizer is installed; other providers run no script when skipping.
-                if (query.SkipExpensiveWork)
-                {
-                    if (!string.IsNullOrWhiteSpace(query.SkipSetup)) await SetupAsync(connection, query.SkipSetup, token);
-                    return Failure("skipped", "Skipped by stop at failure.", started, clock);
-                }
-                if (!string.IsNullOrWhiteSpace(query.Setup)) await SetupAsync(connection, query.Setup, token);
-                // SQLite setup may end through the interrupt without throwing, so the token is
-                // checked again before the main query runs.
-                if (token.IsCancellationRequested) return Failure("timeout", "The query exceeded the configured execution timeout.", started, clock);
-            }
-            else
-            {
-                if (query.SkipExpensiveWork) return Failure("skipped", "Skipped by stop at failure.", started, clock);
-                if (!string.IsNullOrWhiteSpace(query.Setup)) await SetupAsync(connection, query.Setup, token);
             }
             command = connection.CreateCommand();
             // Cancel can throw if the command is disposed or the driver refuses it; both are
@@ -135,7 +124,7 @@ public sealed class DatabaseExecutor : IDatabaseExecutor
             // timeout.
             cancelRegistration = token.Register(() => { try { command.Cancel(); } catch (DbException) { } catch (ObjectDisposedException) { } });
             command.CommandText = sql;
-            command.CommandTimeout = query.QueryTimeoutSeconds;
+            command.CommandTimeout = query.TimeoutSeconds;
             foreach (var parameter in query.Parameters)
             {
                 var p = command.CreateParameter();
@@ -156,15 +145,15 @@ public sealed class DatabaseExecutor : IDatabaseExecutor
             while (await reader.ReadAsync(token))
             {
                 // The check comes after ReadAsync succeeds, so a truncated result is reported only
-                // when at least one more row exists; with MaxRows 100 and exactly 100 rows the
+                // when at least one more row exists; with RowLimit 100 and exactly 100 rows the
                 // result is complete.
-                if (rows.Count >= query.MaxRows)
+                if (rows.Count >= query.RowLimit)
                 {
-                    return new QueryResult { StartedAt = started, DurationMs = clock.ElapsedMilliseconds, Columns = columns, Rows = rows, Truncated = true, TruncatedReasons = ["rows"], ErrorCode = "rows_limited", Error = $"SQL Viewer returned only the first {query.MaxRows:N0} rows. Narrow the query to see more." };
+                    return new QueryResult { StartedAt = started, DurationMs = clock.ElapsedMilliseconds, Columns = columns, Rows = rows, Truncated = true, ErrorCode = "rows_limited", Error = $"SQL Viewer returned only the first {query.RowLimit:N0} rows. Narrow the query to see more." };
                 }
                 // With MaxResponseBytes of 1,048,576 each row gets a budget of 917,504 bytes,
                 // leaving 131,072 bytes of headroom for the rest of the response.
-                rows.Add(StructuredValues.RowToJson(reader, columns, Math.Min(query.MaxResponseBytes, query.MaxResponseBytes - 128 * 1024), query.MaxCellCharacters, query.MaxStringBytes, query.BlobMaxBytes, query.MaxItems, query.MaxDepth));
+                rows.Add(StructuredValues.RowToJson(reader, columns, Math.Min(MaxResponseBytes, MaxResponseBytes - 128 * 1024), MaxCellCharacters, MaxStringBytes, BlobMaxBytes, MaxItems, MaxDepth));
             }
             return new QueryResult { StartedAt = started, DurationMs = clock.ElapsedMilliseconds, Columns = columns, Rows = rows, Truncated = false };
         }
@@ -181,31 +170,21 @@ public sealed class DatabaseExecutor : IDatabaseExecutor
         finally { cancelRegistration.Dispose(); interruptRegistration.Dispose(); if (command is not null) await command.DisposeAsync(); if (connection is not null) await connection.DisposeAsync(); timeout?.Dispose(); }
     }
 
-    private static async Task SetupAsync(DbConnection connection, string sql, CancellationToken token)
-    {
-        await using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        // Setup scripts have a fixed 10 second command timeout, apart from the query's own
-        // timeout.
-        command.CommandTimeout = 10;
-        await command.ExecuteNonQueryAsync(token);
-    }
-
     public static (DbType, object) ParameterValue(QueryParameter p)
     {
         // The DbType is fixed before the null check so a null parameter still carries its declared
         // type; unknown types fall back to String.
-        DbType type = p.Type switch { ParameterType.Integer => DbType.Int64, ParameterType.Decimal => DbType.Decimal, ParameterType.Boolean => DbType.Boolean, ParameterType.Guid => DbType.Guid, ParameterType.UtcDateTime => DbType.DateTimeOffset, _ => DbType.String };
+        DbType type = p.Type switch { ParameterType.Int64 => DbType.Int64, ParameterType.Decimal => DbType.Decimal, ParameterType.Boolean => DbType.Boolean, ParameterType.Guid => DbType.Guid, ParameterType.DateTimeOffset => DbType.DateTimeOffset, _ => DbType.String };
         if (p.IsNull) return (type, DBNull.Value);
         // Parsing uses the invariant culture; invalid text throws FormatException and a number too
         // large throws OverflowException.
         object value = p.Type switch
         {
-            ParameterType.Integer => long.Parse(p.Value, System.Globalization.CultureInfo.InvariantCulture),
+            ParameterType.Int64 => long.Parse(p.Value, System.Globalization.CultureInfo.InvariantCulture),
             ParameterType.Decimal => decimal.Parse(p.Value, System.Globalization.CultureInfo.InvariantCulture),
             ParameterType.Boolean => bool.Parse(p.Value),
             ParameterType.Guid => Guid.Parse(p.Value),
-            ParameterType.UtcDateTime => DateTimeOffset.Parse(p.Value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind).ToUniversalTime(),
+            ParameterType.DateTimeOffset => DateTimeOffset.Parse(p.Value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind).ToUniversalTime(),
             _ => p.Value
         };
         return (type, value);

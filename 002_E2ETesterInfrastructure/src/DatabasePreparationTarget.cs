@@ -36,7 +36,7 @@ public sealed class DatabasePreparationTarget(DatabaseConnectionProfile profile)
         }
         // SQLite opens in ReadWrite mode, which fails rather than creating a missing database
         // file.
-        return profile.Provider == DatabaseProvider.SQLite
+        return profile.Provider == DatabaseProvider.Sqlite
             ? new Microsoft.Data.Sqlite.SqliteConnection(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder(profile.ConnectionString)
                 { Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite, Pooling = false }.ToString())
             : DatabaseExecutor.CreateConnection(profile);
