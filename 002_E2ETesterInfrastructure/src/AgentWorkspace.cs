@@ -56,8 +56,8 @@ public sealed class AgentWorkspace : IAsyncDisposable
     }
     private async Task<IdentitySession> Identity(string alias)
     {
-        // The alias "none" gives an empty bearer session that adds no credential.
-        if (string.Equals(alias, "none", StringComparison.Ordinal)) return new("none", AuthKind.Bearer, "", "Authorization");
+        // The alias "none" gives a session of kind None, which adds no credential.
+        if (string.Equals(alias, "none", StringComparison.Ordinal)) return new("none", AuthKind.None);
         var i = configuration.Identities.SingleOrDefault(i => i.Alias == alias) ?? throw new InvalidOperationException("authentication_required: configure the identity outside MCP.");
         if (i.Browser is not null)
         {
@@ -81,7 +81,7 @@ public sealed class AgentWorkspace : IAsyncDisposable
     {
         // Attaches a blocked runner check to the case's latest attempt, creating an interrupted
         // attempt when the case has none, then recomputes the verdict from all checks.
-        await commands.WaitAsync(); try { Idle(); var run = await GetRunAsync(runId); var test = run.Package.Cases.Single(c => c.Id == caseId); var attempt = run.Attempts.LastOrDefault(a => a.CaseId == caseId) ?? new Attempt { CaseId = caseId, CaseTitle = test.Title, State = AttemptState.Interrupted, FinishedAt = DateTimeOffset.UtcNow }; if (!ReferenceEquals(run.Attempts.LastOrDefault(a => a.CaseId == caseId), attempt)) run.Attempts.Add(attempt); attempt.Checks.Add(new("runner",true,Verdict.Blocked,"Execution completed","Execution issue",message)); attempt.Verdict=Outcomes.Evaluate(attempt.Checks); await coordinator.SaveAsync(run); }
+        await commands.WaitAsync(); try { Idle(); var run = await GetRunAsync(runId); var test = run.Package.Cases.Single(c => c.Id == caseId); var attempt = run.Attempts.LastOrDefault(a => a.CaseId == caseId) ?? new Attempt { CaseId = caseId, CaseTitle = test.Title, State = AttemptState.Interrupted, FinishedAt = DateTimeOffset.UtcNow }; if (!ReferenceEquals(run.Attempts.LastOrDefault(a => a.CaseId == caseId), attempt)) run.Attempts.Add(attempt); attempt.Checks.Add(new("runner",true,Verdict.Inconclusive,"Execution completed","Execution issue",message)); attempt.Verdict=Outcomes.Evaluate(attempt.Checks); await coordinator.SaveAsync(run); }
         finally { commands.Release(); }
     }
     public async Task<TestRun> GetRunAsync(string id) => await store.LoadAsync(id) ?? throw new InvalidDataException("run_not_found");
@@ -208,7 +208,7 @@ public sealed class AgentWorkspace : IAsyncDisposable
     private IPreparationTarget EnvironmentTarget(PreparationRecovery entry)
     {
         var plan = entry.Plan;
-        if (plan.Kind == PreparationKind.Sql)
+        if (plan.Kind == PreparationKind.DatabaseValue)
         {
             var database = configuration.Databases.SingleOrDefault(d => d.Alias == plan.ConnectionRef && d.Provider == plan.Provider && d.AllowPreparation) ?? throw new InvalidOperationException("preparation_not_permitted");
             var connection = EnvironmentValue(database.ConnectionEnvironmentVariable) ?? "";
@@ -246,7 +246,7 @@ public sealed class AgentWorkspace : IAsyncDisposable
             if (!configuration.ApprovedPreparations.Any(p => PackageJson.Write(p) == PackageJson.Write(plan))) throw new InvalidOperationException("preparation_not_permitted");
             // A fresh-login plan may not send its capture or update requests as the identity under
             // test, because that identity's token is expected to change.
-            if (plan.RequireFreshLogin && plan.Kind == PreparationKind.Http && new[] { plan.CaptureRequest.IdentityRef, plan.UpdateRequest.IdentityRef }.Contains(test.Request.IdentityRef)) throw new InvalidOperationException("preparation_not_permitted");
+            if (plan.RequireFreshLogin && plan.Kind == PreparationKind.ApiValue && new[] { plan.CaptureRequest.IdentityRef, plan.UpdateRequest.IdentityRef }.Contains(test.Request.IdentityRef)) throw new InvalidOperationException("preparation_not_permitted");
             var identity = await Identity(test.Request.IdentityRef);
             var beforeResolution = plan;
             plan = await IdentityBindings.ResolveAsync(plan, Identity);
