@@ -111,7 +111,7 @@ public partial class App : System.Windows.Application
             }
             // Remembered sessions are passed only for normal launches. Smoke runs receive null, so
             // they cannot pick up the user's saved sign-ins.
-            var model = new MainViewModel(workspace, remembered: smokeArg is null ? RememberedSessions.DefaultDirectory : null);
+            var model = new MainViewModel(workspace, sessionDirectory: smokeArg is null ? RememberedSessions.DefaultDirectory : null);
             // A new suite is loaded only for normal launches. Smoke runs keep whatever the view
             // model starts with.
             if (smokeArg is null) model.LoadNewSuite();
@@ -191,14 +191,14 @@ public partial class App : System.Windows.Application
                             await model.ForgetEnvironment.RunAsync();
                             // Form-data parts, one of them binary, and an unsaved SQL text are set
                             // up to prove that the draft covers more than the request line.
-                            model.SelectedCase!.BodyKind = RequestBodyKind.formData;
+                            model.SelectedCase!.BodyKind = RequestBodyKind.Multipart;
                             model.SelectedCase.SendBody = true;
                             model.SelectedCase.Parts.Add(new BodyPart { Name = "description", Value = "Upload fixture", Required = true });
                             model.SelectedCase.Parts.Add(new BodyPart { Name = "file", FileName = "sample.bin", Binary = true, Value = "AP+A" });
                             model.Database.Draft.Sql = "SELECT 'unsaved query draft'";
                             await model.SaveDraftAsync();
                             await model.RestoreDraft.RunAsync();
-                            if (model.SelectedCase?.Parts.Count != 2 || model.SelectedCase.BodyKind != RequestBodyKind.formData || !model.Database.Draft.Sql.Contains("unsaved query draft"))
+                            if (model.SelectedCase?.Parts.Count != 2 || model.SelectedCase.BodyKind != RequestBodyKind.Multipart || !model.Database.Draft.Sql.Contains("unsaved query draft"))
                                 throw new InvalidOperationException("Extended draft recovery failed.");
                             await model.SaveLibrary.RunAsync();
                             // Exactly one library entry is expected because the smoke workspace
@@ -227,15 +227,15 @@ public partial class App : System.Windows.Application
                             await model.Send.RunAsync();
                             // A manual assessment needs an existing passing automatic attempt to
                             // sit alongside.
-                            if (model.SelectedAttempt is not { Verdict: Verdict.Passed }) throw new InvalidOperationException("Assessment smoke needs a completed passing attempt.");
+                            if (model.SelectedAttempt is not { Verdict: Verdict.Pass }) throw new InvalidOperationException("Assessment smoke needs a completed passing attempt.");
                             var editor = model.CreateAssessmentEditor();
                             editor.Reviewer = "Local reviewer";
-                            editor.Verdict = Verdict.Failed;
+                            editor.Verdict = Verdict.Fail;
                             editor.Reason = "HTTP succeeded, but the business requirement needs investigation.";
                             await editor.Record.RunAsync();
                             // The recorded manual FAIL must be added next to the automatic PASS.
                             // The automatic verdict has to stay Passed.
-                            if (model.SelectedAttempt.ManualAssessments.Count != 1 || model.SelectedAttempt.Verdict != Verdict.Passed || !model.VerdictText.Contains("MANUAL: FAIL"))
+                            if (model.SelectedAttempt.ManualAssessments.Count != 1 || model.SelectedAttempt.Verdict != Verdict.Pass || !model.VerdictText.Contains("MANUAL: FAIL"))
                                 throw new InvalidOperationException("Manual assessment overwrote or failed to accompany automatic result.");
                             var manualWindow = new ManualAssessmentWindow(editor) { Owner = window, ShowInTaskbar = false };
                             manualWindow.Show();
@@ -342,18 +342,18 @@ public partial class App : System.Windows.Application
                         if (e.Args.Contains("--exercise"))
                         {
                         await model.Send.RunAsync();
-                        if (model.SelectedAttempt is not { Verdict: Verdict.Passed }) throw new InvalidOperationException($"Desktop health case failed: {model.Message}");
+                        if (model.SelectedAttempt is not { Verdict: Verdict.Pass }) throw new InvalidOperationException($"Desktop health case failed: {model.Message}");
                         // Editing a query and resending must add a second attempt that records the
                         // change.
                         model.SelectedCase!.Query[0].Value = "manual-variation"; await model.Send.RunAsync();
                         if (model.Attempts.Count != 2 || model.SelectedAttempt?.Changes.Count == 0) throw new InvalidOperationException("Desktop rerun did not retain changes.");
                         await model.AddVariation.RunAsync(); await model.Send.RunAsync();
                         // The added variation raises the case count to four.
-                        if (model.Cases.Count != 4 || model.SelectedAttempt is not { Verdict: Verdict.Passed }) throw new InvalidOperationException("Desktop variation failed.");
+                        if (model.Cases.Count != 4 || model.SelectedAttempt is not { Verdict: Verdict.Pass }) throw new InvalidOperationException("Desktop variation failed.");
                         model.Next!.Execute(null); await model.Send.RunAsync();
-                        if (model.SelectedAttempt is not { Verdict: Verdict.Passed }) throw new InvalidOperationException("Desktop POST case failed.");
+                        if (model.SelectedAttempt is not { Verdict: Verdict.Pass }) throw new InvalidOperationException("Desktop POST case failed.");
                         model.Next!.Execute(null); await model.Send.RunAsync();
-                        if (model.SelectedAttempt is not { Verdict: Verdict.Passed }) throw new InvalidOperationException("Desktop negative case failed.");
+                        if (model.SelectedAttempt is not { Verdict: Verdict.Pass }) throw new InvalidOperationException("Desktop negative case failed.");
                         await File.WriteAllTextAsync(path + ".report.json", model.ReportJson());
                         await File.WriteAllTextAsync(path + ".package.json", PackageJson.Write(MainViewModel.Demo()));
                         // Visiting each request tab forces every editor to bind, so binding
@@ -403,7 +403,7 @@ public partial class App : System.Windows.Application
                             using (var inconclusiveStream = File.Create(path + ".inconclusive.png")) inconclusiveEncoder.Save(inconclusiveStream);
                             await model.VerifyDatabase.RunAsync();
                             // Only after the database verification does the attempt become Passed.
-                            if (model.SelectedAttempt is not { Verdict: Verdict.Passed }) throw new InvalidOperationException($"Desktop DB verification failed: {model.Message}");
+                            if (model.SelectedAttempt is not { Verdict: Verdict.Pass }) throw new InvalidOperationException($"Desktop DB verification failed: {model.Message}");
                             await File.WriteAllTextAsync(path + ".report.json", model.ReportJson());
                             await File.WriteAllTextAsync(path + ".package.json", PackageJson.Write(MainViewModel.DatabaseDemoPackage()));
                             var studio = new DatabaseWindow(model.Database) { ShowInTaskbar = false, Owner = window };

@@ -12,7 +12,7 @@ public sealed class CaseEditor(TestCase definition) : Observable
 {
     private RequestDefinition? resolvedOriginal;
     public TestCase Baseline { get; } = PackageJson.Clone(definition);
-    public bool IsHttpStep => Baseline.Kind == TestStepKind.Api;
+    public bool IsHttpStep => Baseline.Kind == TestStepKind.Http;
     public ObservableCollection<FieldEditor> Query { get; } = new(definition.Request.Query.Select(f => new FieldEditor(f, null)));
     public ObservableCollection<FieldEditor> Headers { get; } = new(definition.Request.Headers.Select(f => new FieldEditor(f, null)));
     public ObservableCollection<Assertion> Checks { get; } = new(PackageJson.Clone(definition.Assertions));
@@ -180,7 +180,7 @@ public sealed class CaseEditor(TestCase definition) : Observable
     /// <summary>
     /// Form body kinds show the parts tab (1); every other kind shows the raw body tab (0).
     /// </summary>
-    public int BodyTabIndex => BodyKind is RequestBodyKind.UrlEncoded or RequestBodyKind.MultipartForm ? 1 : 0;
+    public int BodyTabIndex => BodyKind is RequestBodyKind.FormUrlEncoded or RequestBodyKind.Multipart ? 1 : 0;
     public bool UseCookies { get; set; } = definition.Request.UseCookies;
     public bool FollowRedirects { get; set; } = definition.Request.FollowRedirects;
     public ObservableCollection<BodyPart> Parts { get; } = new(PackageJson.Clone(definition.Request.Parts));
@@ -200,7 +200,7 @@ public sealed class IdentityEditor : Observable
     {
         // Pinned before the alias changes so that the key captured is the old alias.
         browserProfileKey ??= Alias;
-        Set(ref alias, value);
+        Set(ref alias, value, nameof(Alias));
         Changed(nameof(IsConfigurable));
     }
     public bool IsConfigurable => Alias != "none";

@@ -194,7 +194,7 @@ public sealed class DatabaseViewModel : Observable
         }, () => CanEditSelectedConnection);
         // The chosen file is opened in read-only mode, whatever connection string was there
         // before.
-        BrowseSqlite = new(() => { var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "SQLite database|*.db;*.sqlite;*.sqlite3|All files|*.*" }; if (dialog.ShowDialog() == true && SelectedConnection is not null) { SelectedConnection.ConnectionString = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder { DataSource = dialog.FileName, Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly }.ToString(); Changed(nameof(SelectedConnection)); Message = "SQLite file selected. It will be opened read-only."; } }, () => CanEditSelectedConnection && SelectedConnection!.Provider == DatabaseProvider.SQLite);
+        BrowseSqlite = new(() => { var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "SQLite database|*.db;*.sqlite;*.sqlite3|All files|*.*" }; if (dialog.ShowDialog() == true && SelectedConnection is not null) { SelectedConnection.ConnectionString = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder { DataSource = dialog.FileName, Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly }.ToString(); Changed(nameof(SelectedConnection)); Message = "SQLite file selected. It will be opened read-only."; } }, () => CanEditSelectedConnection && SelectedConnection!.Provider == DatabaseProvider.Sqlite);
     }
     private void Refresh() { RefreshConnectionActions(); foreach (var c in new[] { RunQuery, TestConnection, Attach }) c?.Refresh(); foreach (var c in new[] { Cancel, SelectFixture, NewQuery, SaveQuery, AddParameter, AddConnection, BrowseSqlite }) c?.Refresh(); }
     public void LoadQueries(IEnumerable<QueryDefinition> queries)

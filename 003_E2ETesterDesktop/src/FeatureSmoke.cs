@@ -29,7 +29,7 @@ internal static class FeatureSmoke
         // Selecting a different case first guarantees a real selection change, even if the HTTP
         // case below was already selected, so the RunAnyway reset is actually exercised.
         model.SelectedCase = model.Cases.First(c => c != originalCase);
-        model.SelectedCase = model.Cases.First(c => c.Baseline.Kind == TestStepKind.HttpStep);
+        model.SelectedCase = model.Cases.First(c => c.Baseline.Kind == TestStepKind.Http);
         if (model.RunAnyway) throw new InvalidOperationException("Run anyway must reset when selecting another case.");
         ResponseSnapshot jsonResponse = new() { Body = "{\"items\":[{\"name\":\"Example result\",\"active\":true}],\"description\":\"A long response value that should wrap to the available width instead of requiring horizontal scrolling.\"}", StatusCode = 200 };
         model.SelectedAttempt = new Attempt { Response = jsonResponse, State = AttemptState.Completed };
@@ -55,8 +55,8 @@ internal static class FeatureSmoke
         model.SelectedCase = originalCase;
         model.SelectedAttempt = null;
         string defaultsDirectory = Path.Combine(Path.GetTempPath(), "E2E-defaults-smoke", Guid.NewGuid().ToString("N"));
-        new ConnectionDefaultsStore(Path.Combine(defaultsDirectory, "Connections")).Save("https://seed.example.test", new DatabaseConnectionDetails { Alias = "seed-db", Provider = DatabaseProvider.MySQL, Host = "db.example.test", Database = "testing" }, false);
-        TestPackage seededBuilder = new() { BaseUrl = "https://seed.example.test", Cases = [new TestCase()], Queries = [new QueryDefinition { ConnectionRef = "seed-db", Provider = DatabaseProvider.MySQL, Sql = "SELECT 1" }] };
+        new ConnectionDefaultsStore(Path.Combine(defaultsDirectory, "Connections")).Save("https://seed.example.test", new DatabaseConnectionDetails { Alias = "seed-db", Provider = DatabaseProvider.MySql, Host = "db.example.test", Database = "testing" }, false);
+        TestPackage seededBuilder = new() { BaseUrl = "https://seed.example.test", Cases = [new TestCase()], Queries = [new QueryDefinition { ConnectionRef = "seed-db", Provider = DatabaseProvider.MySql, Sql = "SELECT 1" }] };
         string seededPackage = Path.Combine(defaultsDirectory, "seeded.jsee");
         File.WriteAllText(seededPackage, PackageJson.Write(seededBuilder));
         // A separate model with its own workspace and session folders keeps seeded connections out
@@ -78,7 +78,7 @@ internal static class FeatureSmoke
         string openPath = Path.Combine(Path.GetTempPath(), "package with spaces-" + Guid.NewGuid().ToString("N") + ".jsee");
         await File.WriteAllTextAsync(openPath, AgentResources.Template);
         model.OpenPackageFile(openPath);
-        if (model.Cases.Count != 2 || model.SelectedCase?.Baseline.Kind != TestStepKind.SetupStep) throw new InvalidOperationException(".jsee package did not open its setup flow.");
+        if (model.Cases.Count != 2 || model.SelectedCase?.Baseline.Kind != TestStepKind.SwaggerAuthentication) throw new InvalidOperationException(".jsee package did not open its setup flow.");
         model.BaseUrl = "https://gateway.example.test";
         // A relative Swagger path is joined to BaseUrl, so it follows environment changes; the
         // absolute URL set further down must be kept as written.
@@ -282,7 +282,7 @@ internal static class FeatureSmoke
         TestPackage package = SuiteDefaults.Create("New API test suite", "https://api.example.test");
         // The first case fails and the rest are blocked, so every case counts as completed while
         // none passes.
-        TestRun finished = new() { Package = package, BaseUrl = package.BaseUrl, Attempts = package.Cases.Select((c, i) => new Attempt { CaseId = c.Id, CaseTitle = c.Title, State = AttemptState.Completed, Verdict = i == 0 ? Verdict.Fail : Verdict.Blocked, FinishedAt = DateTimeOffset.UtcNow }).ToList() };
+        TestRun finished = new() { Package = package, BaseUrl = package.BaseUrl, Attempts = package.Cases.Select((c, i) => new Attempt { CaseId = c.Id, CaseTitle = c.Title, State = AttemptState.Completed, Verdict = i == 0 ? Verdict.Fail : Verdict.Inconclusive, FinishedAt = DateTimeOffset.UtcNow }).ToList() };
         using (SqliteRunStore store = new(workspace)) await store.SaveAsync(finished);
         using MainViewModel model = new(workspace); MainWindow view = new(model, false, true) { Owner = owner }; view.Show();
         try {

@@ -46,10 +46,10 @@ internal static class GuidedActionsSmoke
         var packagePath = Path.Combine(root, "actions.jsee");
         File.WriteAllText(packagePath, PackageJson.Write(package));
         var runPath = Path.Combine(root, "workspace");
-        var run = new TestRun { Package = package, BaseUrl = baseUrl, Attempts = [new() { CaseId = "create", State = AttemptState.Sent, Verdict = Verdict.Pass, Response = new ResponseSnapshot { StatusCode = 201, Body = """{"id":123}""" } }] };
+        var run = new TestRun { Package = package, BaseUrl = baseUrl, Attempts = [new() { CaseId = "create", State = AttemptState.Completed, Verdict = Verdict.Pass, Response = new ResponseSnapshot { StatusCode = 201, Body = """{"id":123}""" } }] };
         // A later failed attempt of the same case is saved on purpose; the source lookup must
         // still reach the earlier 201 response carrying id 123.
-        run.Attempts.Add(new Attempt { CaseId = "create", State = AttemptState.Sent, Verdict = Verdict.Fail, Response = new ResponseSnapshot { StatusCode = 400, Body = "UICC already exists." } });
+        run.Attempts.Add(new Attempt { CaseId = "create", State = AttemptState.Completed, Verdict = Verdict.Fail, Response = new ResponseSnapshot { StatusCode = 400, Body = "UICC already exists." } });
         // The store is disposed before the view model opens the same workspace.
         using (var store = new SqliteRunStore(runPath)) await store.SaveAsync(run);
         using (var viewModel = new MainViewModel(runPath))
@@ -99,7 +99,7 @@ internal static class GuidedActionsSmoke
             // '-' and '_'.
             var payload = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(new { permissions = "4", exp = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds() })))
                 .TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            viewModel.Identities.Add(new() { Alias = "manual-role", Kind = AuthKind.Jwt, Secret = "e30." + payload + ".signature" });
+            viewModel.Identities.Add(new() { Alias = "manual-role", Kind = AuthKind.Bearer, Secret = "e30." + payload + ".signature" });
             await viewModel.ApplyGuidedPermissionsAsync(permissions with { Preparation = explicitManual }, explicitManual, "manual-role");
             using (var db = new SqliteConnection(connection))
             {

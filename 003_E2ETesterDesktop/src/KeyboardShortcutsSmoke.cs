@@ -1,10 +1,3 @@
-global using System;
-global using System.Windows;
-global using System.Windows.Controls;
-global using System.Windows.Media.Imaging;
-global using System.Windows.Threading;
-global using System.Windows.Data;
-global using System.Windows.Input;
 using System.IO;
 
 namespace E2ETester.Desktop;
@@ -35,7 +28,7 @@ internal static class KeyboardShortcutsSmoke
         // be handled.
         using (MainViewModel runtimeModel = new(Path.Combine(Path.GetDirectoryName(file)!, "workspace"), null))
         {
-            MainWindow runtime = new MainWindow(runtimeModel, replayBrowser: false, pumpMessages: true, shortcutPreferencesPath: file) { Owner = window };
+            MainWindow runtime = new MainWindow(runtimeModel, restoreDraft: false, recoverOnStartup: true, shortcutSettingsPath: file) { Owner = window };
             runtime.Show();
             runtimeModel.SelectedCase = runtimeModel.Cases[0];
             if (runtime.HandleShortcut(Key.D, ModifierKeys.Alt, false)) { throw new InvalidOperationException("Old mapping is still active."); }
@@ -78,9 +71,9 @@ internal static class KeyboardShortcutsSmoke
         if (window.HandleShortcut(Key.Enter, ModifierKeys.None, false) || window.HandleShortcut(Key.S, ModifierKeys.Control | ModifierKeys.Shift, false)) { throw new InvalidOperationException("Shortcut swallowed ordinary editing or a different modifier combination."); }
         window.HandleShortcut(Key.A, ModifierKeys.Alt, false);
         if (!ReferenceEquals(model.SelectedCase, model.Cases[0])) { throw new InvalidOperationException("Disabled Previous changed case."); }
-        // isRepeat marks a held key; navigation and Send must ignore it so holding a key cannot
+        // repeat marks a held key; navigation and Send must ignore it so holding a key cannot
         // step through cases or create attempts.
-        window.HandleShortcut(Key.D, ModifierKeys.Alt, isRepeat: true);
+        window.HandleShortcut(Key.D, ModifierKeys.Alt, repeat: true);
         if (!ReferenceEquals(model.SelectedCase, model.Cases[0])) { throw new InvalidOperationException("Held shortcut repeated navigation."); }
         window.HandleShortcut(Key.D, ModifierKeys.Alt, false);
         if (!ReferenceEquals(model.SelectedCase, model.Cases[1])) { throw new InvalidOperationException("Next shortcut did not navigate."); }
@@ -88,7 +81,7 @@ internal static class KeyboardShortcutsSmoke
         if (!ReferenceEquals(model.SelectedCase, model.Cases[0])) { throw new InvalidOperationException("Previous shortcut did not navigate."); }
 
         int attemptCount = model.Attempts.Count;
-        window.HandleShortcut(Key.S, ModifierKeys.Alt, isRepeat: true);
+        window.HandleShortcut(Key.S, ModifierKeys.Alt, repeat: true);
         if (model.Attempts.Count != attemptCount) { throw new InvalidOperationException("Held Send created an attempt."); }
 
         TextBox textBox = window.CaseInstructions;

@@ -47,13 +47,13 @@ public sealed partial class MainViewModel : Observable,IDisposable
         Finish=Command(FinishAsync,()=>run != null&&run.FinishedAt==null); Resume=Command(ResumeAsync);
         AddVariation=Command(AddVariationAsync,()=>SelectedCase != null && run?.FinishedAt == null);
         BrowseRuns=Command(BrowseRunsAsync);
-        ReviewAttempt=Command(ReviewAttemptAsync,()=>SelectedAttempt is { State:not AttemptState.NotSent });
+        ReviewAttempt=Command(ReviewAttemptAsync,()=>SelectedAttempt is { State:not AttemptState.Running });
         MarkAttemptFailed=new(() =>
         {
             var evidence=CreateAssessmentEditor();
-            evidence.Verdict=Verdict.Failed;
+            evidence.Verdict=Verdict.Fail;
             new ManualAssessmentWindow(evidence){Owner=System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(w=>w.DataContext==this)}.ShowDialog();
-        },()=>!Busy && run is { FinishedAt:null } && SelectedAttempt is { State:not AttemptState.NotSent });
+        },()=>!Busy && run is { FinishedAt:null } && SelectedAttempt is { State:not AttemptState.Running });
         Cancel=new(()=>cancellation?.Cancel(),()=>Busy); Next=new(()=>Navigate(1),()=>!Busy&&SelectedCase != null&&Cases.IndexOf(SelectedCase)<Cases.Count-1); Previous=new(()=>Navigate(-1),()=>!Busy&&SelectedCase != null&&Cases.IndexOf(SelectedCase)>0);
         NewCase=new(() => { if(IsPlayground)run=null;var editor=new CaseEditor(new(){Title=$"Test {Cases.Count+1}"});Cases.Add(editor);SelectedCase=editor;Changed(nameof(Progress)); },()=>!Busy&&(run == null||IsPlayground)); NewRun=new(ResetRun,()=>!Busy); AddQuery=new(()=>SelectedCase?.Query.Add(new(new(){Name="parameter"})),()=>!Busy&&SelectedCase != null); AddHeader=new(()=>SelectedCase?.Headers.Add(new(new(){Name="X-Header"})),()=>!Busy&&SelectedCase != null); AddCheck=new(()=>SelectedCase?.Checks.Add(new()),()=>!Busy&&SelectedCase != null); NewIdentity=new(()=>SelectedIdentity=AddIdentity(NextIdentityAlias()),()=>!Busy);
         LoginBrowser=Command(LoginBrowserAsync,()=>SelectedIdentity?.IsConfigurable==true); ForgetLogin=new(()=>{SelectedIdentity?.ForgetBrowser();Message="Browser session removed from this identity. The browser's own sign-in session is unchanged.";},()=>!Busy&&SelectedIdentity?.IsConfigurable==true);
@@ -73,7 +73,7 @@ public sealed partial class MainViewModel : Observable,IDisposable
         OpenGuidedActions?.Refresh();
         Database.RefreshConnectionActions();
         Changed(nameof(AllCasesCompleted));Changed(nameof(NextIsPrimary));Changed(nameof(PreparationStatus));Changed(nameof(HasPendingPreparation));Changed(nameof(HasCasePreparation));PrepareCase?.Refresh();RestorePreparation?.Refresh();ConfigurePreparation?.Refresh();foreach(var command in new AsyncCommand[] { Import,ExportPackage,Send,ExportReport,SaveResponse,Finish,Resume,AddVariation,BrowseRuns})command?.Refresh();foreach(var command in new ActionCommand[] { Cancel,Next,Previous,NewCase,NewRun,AddQuery,AddHeader,AddCheck,NewIdentity})command?.Refresh();ReviewTesterSetup?.Refresh();OpenDatabase?.Refresh();AddDatabaseCheck?.Refresh();VerifyDatabase?.Refresh();LoadDatabaseDemo?.Refresh();LoginBrowser?.Refresh();ForgetLogin?.Refresh();ReviewAttempt?.Refresh();MarkAttemptFailed?.Refresh();CopyCurl?.Refresh();OpenSwagger?.Refresh();RemoveField?.Refresh();LoadCloudSample?.Refresh();OpenUpdates?.Refresh();ManageIdentities?.Refresh();OpenPlayground?.Refresh();ImportOpenApi?.Refresh();ViewReport?.Refresh();foreach(var command in new AsyncCommand[] { OpenWorkspace,SaveEnvironment,LoadEnvironment,ForgetEnvironment,SaveLibrary,LoadLibrary,BackupWorkspace,ExportDiagnostics})command?.Refresh();SaveDraft?.Refresh();RestoreDraft?.Refresh();DuplicateCase?.Refresh();DeleteCase?.Refresh();MoveCaseUp?.Refresh();MoveCaseDown?.Refresh();Changed(nameof(CanAuthor));RefreshReadiness();}
-    private IdentityEditor AddIdentity(string alias){var editor=new IdentityEditor{Alias=alias,Kind=AuthKind.ExistingBearer};Identities.Add(editor);return editor;}
+    private IdentityEditor AddIdentity(string alias){var editor=new IdentityEditor{Alias=alias,Kind=AuthKind.Bearer};Identities.Add(editor);return editor;}
     private void LoadPackage(TestPackage value,bool selectFirst=true)
     {
         draftRecoveryBlocked=false;
@@ -98,7 +98,7 @@ public sealed partial class MainViewModel : Observable,IDisposable
     /// at "1.6" that gains a database check stays at "1.6", because that branch is tested before
     /// the "1.5" one.
     /// </summary>
-    private TestPackage CurrentPackage(){var clone=package with{ };clone.SchemaVersion=package.SchemaVersion=="1.8"||Cases.Select(c=>c.Baseline).Concat(package.GuidedActions??[]).Any(c=>PermissionPlan.IsValid(c.Preparation))?"1.8":package.SchemaVersion=="1.7"||Cases.Any(c=>c.Baseline.Preparation!=null)?"1.7":package.SchemaVersion=="1.6"||package.GuidedActions!=null?"1.6":Cases.Any(c=>c.Baseline.Checks.Any(a=>a.Target==AssertionTarget.Database))?"1.5":"1.4";clone.BaseUrl=BaseUrl;clone.Cases=Cases.Select(c=>c.Baseline).ToList();clone.Queries=PackageJson.Clone(Database.Queries.ToList());return clone;}
+    private TestPackage CurrentPackage(){var clone=package with{ };clone.SchemaVersion=package.SchemaVersion=="1.8"||Cases.Select(c=>c.Baseline).Concat(package.GuidedActions??[]).Any(c=>c.Preparation is {} plan&&PermissionIdentity.IsPermissionPlan(plan))?"1.8":package.SchemaVersion=="1.7"||Cases.Any(c=>c.Baseline.Preparation!=null)?"1.7":package.SchemaVersion=="1.6"||package.GuidedActions!=null?"1.6":Cases.Any(c=>c.Baseline.DatabaseChecks.Count>0)?"1.5":"1.4";clone.BaseUrl=BaseUrl;clone.Cases=Cases.Select(c=>c.Baseline).ToList();clone.Queries=PackageJson.Clone(Database.Queries.ToList());return clone;}
     private void NotifyRun()
     {
         OpenGuidedActions?.Refresh();
@@ -107,7 +107,7 @@ public sealed partial class MainViewModel : Observable,IDisposable
         Changed(nameof(PackageDescription));Changed(nameof(Progress));Changed(nameof(RunLabel));Changed(nameof(HasGuidedActions));Changed(nameof(HasDatabaseWork));RefreshCommands();
     }
     public bool HasGuidedActions=>package.GuidedActions?.Count>0||PermissionActions.ForPackage(CurrentPackage()).Count>0;
-    public bool HasDatabaseWork=>ShowAdvanced||Database.Queries.Count>0||Cases.Any(c=>c.Baseline.Checks.Any(a=>a.Target==AssertionTarget.Database));
+    public bool HasDatabaseWork=>ShowAdvanced||Database.Queries.Count>0||Cases.Any(c=>c.Baseline.DatabaseChecks.Count>0);
     private void LoadAttempts()
     {
         Attempts.Clear();
@@ -157,7 +157,7 @@ public sealed partial class MainViewModel : Observable,IDisposable
         // A credential step with no browser session and no secret first tries to import a token
         // from Swagger. The identity is read again afterwards because the import can change which
         // identity is selected.
-        if(editor.Baseline.Kind==TestStepKind.CredentialAction&&identityEditor.BrowserSession is null&&string.IsNullOrWhiteSpace(identityEditor.Secret))
+        if(editor.Baseline.Kind==TestStepKind.SwaggerAuthentication&&identityEditor.BrowserSession is null&&string.IsNullOrWhiteSpace(identityEditor.Secret))
         {
             SwaggerUrl=new Uri(new Uri(BaseUrl.TrimEnd('/')+"/"),editor.Url).AbsoluteUri;
             if(!await ImportSwaggerTokenAsync()){Message="No token imported. In Swagger, read the authorized token, then choose Use token for selected identity. No API request was sent.";return;}
@@ -216,7 +216,7 @@ public sealed partial class MainViewModel : Observable,IDisposable
         // The identity is reset to an empty existing-bearer state before sign-in starts. If the
         // login fails or is cancelled, the identity is left without the previous credentials
         // rather than holding stale ones.
-        identity.ForgetBrowser();identity.Secret="";identity.Kind=AuthKind.ExistingBearer;Changed(nameof(SelectedIdentity));
+        identity.ForgetBrowser();identity.Secret="";identity.Kind=AuthKind.Bearer;Changed(nameof(SelectedIdentity));
         try
         {
             Message="Complete sign-in in your browser. Cancel stops waiting; no API request will be sent.";

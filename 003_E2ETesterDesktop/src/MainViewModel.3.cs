@@ -29,7 +29,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             this.run = restored;
             this.BaseUrl = restored.BaseUrl;
             foreach (var testCase in this.Cases)
-                testCase.Status = this.CaseStatus(restored.Attempts.LastOrDefault(a => a.CaseId == testCase.Baseline.Id));
+                testCase.Status = CaseStatus(restored.Attempts.LastOrDefault(a => a.CaseId == testCase.Baseline.Id));
             this.LoadAttempts();
             this.NotifyRun();
             this.Message = restored.FinishedAt is null ? "Run restored with saved values. Requests were not replayed." :
@@ -199,7 +199,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                     Query = [new() { Name = "source", Value = "e2e-tester", Required = true }],
                     Headers = [new() { Name = "Accept", Value = "application/json", Required = true }]
                 },
-                Assertions = [new(), new() { Kind = CheckKind.JsonValue, Selector = "/status", Expected = "\"ok\"" }]
+                Assertions = [new(), new() { Kind = CheckKind.JsonEquals, Selector = "/status", Expected = "\"ok\"" }]
             },
             new()
             {
@@ -210,7 +210,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                     Method = "POST", Url = "/echo", SendBody = true,
                     Body = "{\n  \"name\": \"Example test\",\n  \"enabled\": true\n}"
                 },
-                Assertions = [new(), new() { Kind = CheckKind.JsonValue, Selector = "/name", Expected = "\"Example test\"" }]
+                Assertions = [new(), new() { Kind = CheckKind.JsonEquals, Selector = "/name", Expected = "\"Example test\"" }]
             },
             new()
             {
@@ -226,13 +226,13 @@ public sealed partial class MainViewModel : Observable, IDisposable
     public AsyncCommand VerifyDatabase { get; private set; } = null!;
     public event Action? OpenDatabaseRequested;
     /// <summary>
-    /// Each evidence entry shows at most the first 16 bytes of its label as lowercase hex. For
-    /// example, the bytes 0x0a and 0xff become "0aff".
+    /// One paragraph per evidence entry: an incomplete result first shows its error, then the
+    /// check verdict (or the purpose when no check was assessed), the query and its row count.
     /// </summary>
     public string DatabaseEvidenceText => this.SelectedAttempt is null ? "Select an API attempt to inspect database evidence." :
         this.SelectedAttempt.DatabaseEvidence.Count == 0 ? "No database evidence attached yet. Required checks remain INCONCLUSIVE until verified." :
-        string.Join("\n\n", this.SelectedAttempt.DatabaseEvidence.Select(e => (e.Passed ? "" : $"BLOCKED: {e.Failure}\n") +
-            $"{e.Fixture} ({string.Join(" + ", e.Fixture.QueryIds)}) {string.Join("", e.Label.Take(16).Select(b => b.ToString("x2")))}"));
+        string.Join("\n\n", this.SelectedAttempt.DatabaseEvidence.Select(e => (e.Result.ErrorCode is null ? "" : $"BLOCKED: {e.Result.Error}\n") +
+            $"{e.Assessment?.Verdict.ToString().ToUpperInvariant() ?? e.Purpose} · {e.Query.Title} ({e.Query.Id}) · {e.Result.Rows.Count} rows"));
 
     private void SeedDatabaseConnections()
     {
@@ -280,7 +280,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         // unrestored SQL preparation is blocked.
         this.Database.ConnectionChangeRestriction = connection => this.Busy
             ? "Finish the current operation before changing connections."
-            : (this.preparationRecoveryUnreadable || this.preparations.Any(p => p.Status != "restored" && p.Plan.Kind == PreparationKind.Sql &&
+            : (this.preparationRecoveryUnreadable || this.preparations.Any(p => p.Status != "restored" && p.Plan.Kind == PreparationKind.DatabaseValue &&
                 p.Plan.ConnectionRef == connection.Alias))
                 ? "Restore prepared changes before editing or deleting this connection."
                 : null;
@@ -341,7 +341,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         this.LoadAttempts();
         this.SelectedAttempt = this.Attempts.FirstOrDefault(a => a.Id == selectedId);
         if (this.SelectedCase is not null && this.run is not null)
-            this.SelectedCase.Status = this.CaseStatus(this.run.Attempts.LastOrDefault(a => a.CaseId == this.SelectedCase.Baseline.Id));
+            this.SelectedCase.Status = CaseStatus(this.run.Attempts.LastOrDefault(a => a.CaseId == this.SelectedCase.Baseline.Id));
         this.NotifyRun();
     }
 

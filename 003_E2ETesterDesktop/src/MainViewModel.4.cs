@@ -45,7 +45,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     /// </summary>
     internal async Task CheckForUpdatesOnStartupAsync(Window owner)
     {
-        UpdatesViewModel check = new(() => Task.CompletedTask, workspacePath: null);
+        UpdatesViewModel check = new(() => Task.CompletedTask, workspace: null);
         if (await check.CheckAtStartupAsync())
         {
             UpdateLabel = "Update " + check.NewestVersion + " available";
@@ -61,7 +61,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     public string ThemeLabel => ThemeManager.IsDark ? "☀ Light" : "☾ Dark";
 
     public string RequestDetails =>
-        SelectedAttempt is not null && SelectedCase?.Baseline.Kind != TestStepKind.Authenticate
+        SelectedAttempt is not null && SelectedCase?.Baseline.Kind != TestStepKind.SwaggerAuthentication
             ? RequestDiagnostics.Describe(SelectedAttempt)
             : SelectedAttempt is not null
                 ? "Authentication-only step: no HTTP request or cURL was generated."
@@ -77,7 +77,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     {
         // Use the first native authentication step URL as the hint for where
         // to open Swagger. Falls back to /swagger/.
-        string path = Cases.FirstOrDefault(c => c.Baseline.Kind == TestStepKind.Authenticate)?.Url ?? "/swagger/";
+        string path = Cases.FirstOrDefault(c => c.Baseline.Kind == TestStepKind.SwaggerAuthentication)?.Url ?? "/swagger/";
         Uri? candidate = null;
         // The trailing slash makes relative paths like "swagger/" resolve under the base path
         // instead of replacing its last segment.
@@ -98,7 +98,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         // Saves before and after loading, so the previous draft is kept and the sample is stored
         // straight away.
         LoadCloudSample = Command(async () => { await SaveDraftAsync(); LoadGatewayAuthCheck(); await SaveDraftAsync(); });
-        ToggleTheme = new(() => { ThemeManager.Apply(!ThemeManager.IsDark, save: true); Changed(nameof(ThemeLabel)); });
+        ToggleTheme = new(() => { ThemeManager.Apply(!ThemeManager.IsDark, persist: true); Changed(nameof(ThemeLabel)); });
         CopyCurl = new(() =>
         {
             if (SelectedAttempt?.Response?.Requests.Count > 0)
@@ -195,7 +195,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             return;
         }
         using var stream = new StreamReader(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Samples/cloud-checkremoteip.json"))!.Stream);
-        LoadPackage(SuiteDefaults.Create("Example Cloud · Remote IP round trip", "https://api.example.test"), replaceEnvironment: true);
+        LoadPackage(SuiteDefaults.Create("Example Cloud · Remote IP round trip", "https://api.example.test"), selectFirst: true);
         ShowAdvanced = false;
         Message = "Start with Swagger sign-in, then validate the remote IP. Nothing has been sent.";
     }
@@ -296,15 +296,10 @@ public sealed partial class MainViewModel : Observable, IDisposable
         foreach (var reference in referenced)
         {
             var candidate = Identities.First(i => i.Alias == reference);
-            // An unattended root cannot show the browser sign-in, so identities whose profile key
-            // names the desktop browser profile are refused there instead of hanging.
-            if (unattendedRoot && candidate.BrowserProfileKey?.Contains("desktop-browser-profile", StringComparison.Ordinal) == true)
-                throw new InvalidOperationException("The unattended updater cannot open the interactive Swagger/browser sign-in window.");
             await candidate.PrepareSessionAsync(CancellationToken.None);
         }
-        Busy = true;
-        try { await ProvisionAsync(action.Id, plan); }
-        finally { Busy = false; }
+        // ApplyPreparationAsync sets Busy itself and refuses to start while it is set.
+        await ApplyPreparationAsync(identityRef ?? "", plan, action);
     }
 
     internal void IncludeReferencedIdentities()
@@ -366,7 +361,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         {
             if (replacement is null || ReferenceEquals(replacement, identity) || !Identities.Contains(replacement))
                 throw new InvalidOperationException("Choose a replacement for the tests using this identity.");
-            if (!replacement.IsConfigurable && Cases.Any(c => c.Baseline.Kind == TestStepKind.Authenticate))
+            if (!replacement.IsConfigurable && Cases.Any(c => c.Baseline.Kind == TestStepKind.SwaggerAuthentication))
                 throw new InvalidOperationException("Sign-in steps need a named replacement identity, not 'none'.");
         }
         // The alias that replaces the old one in key bindings. It is null when only clearing a
@@ -376,24 +371,21 @@ public sealed partial class MainViewModel : Observable, IDisposable
         // only when the old alias actually appears in a binding, so unused identities can still
         // take such names.
         if (replacementAlias is not null && replacementAlias.IndexOfAny(['.', '{', '}']) >= 0 &&
-            Cases.Select(c => c.Definition()).Concat(package!.GuidedActions ?? []).Any(c => IdentityBindings.IsReferenced(c, old)))
+            Cases.Select(c => c.Definition()).Concat(package!.GuidedActions ?? []).Any(c => IdentityBindings.References(c).Contains(old)))
             throw new InvalidOperationException("An identity used in a key binding cannot contain dots or braces.");
 
         var savedBefore = await profiles!.LoadAsync<List<SavedEnvironment>>() ?? [];
         // Checked against saved environments, not just live identities. Otherwise a rename could
-        // produce two environments with the same alias.
-        if (rename is not null && savedBefore.Any(e => e.Alias.Equals(rename, StringComparison.OrdinalIgnoreCase)))
+        // give one saved environment two identities with the same alias.
+        if (rename is not null && savedBefore.Any(e => e.Identities.Any(i => i.Alias.Equals(rename, StringComparison.OrdinalIgnoreCase))))
             throw new InvalidOperationException("A saved environment already uses that name. Choose another name.");
-        // Each environment is cloned first, so the list loaded in savedBefore is never mutated.
-        // Environments that don't contain the old alias pass through unchanged.
+        // Each changed environment gets a new identity list, so the list loaded in savedBefore is
+        // never mutated. Environments that don't contain the old alias pass through unchanged.
         List<SavedEnvironment>? changedProfiles = savedBefore
-            .Select(SavedEnvironment.Clone)
-            .Select(e => e.Identities.FirstOrDefault(i => i.Alias == old) is { } saved
-                ? (rename is not null ? new SavedEnvironment {
-                    Alias = rename, DisplayName = e.DisplayName, Origin = e.Origin, Environment = ApiEnvironmentSet.Clone(e.Environment),
-                    FullReplay = e.FullReplay, UpdateCredentialName = e.UpdateCredentialName, UpdateCredential = e.UpdateCredential,
-                    Identities = e.Identities.Select(i => i.Alias == old ? IdentityViewModel.DetachAlias(i, rename) : i).ToList()
-                } : IdentityViewModel.RemoveFromEnvironment(e, saved))
+            .Select(e => e.Identities.Any(i => i.Alias == old)
+                ? e with { Identities = rename is not null ? [.. e.Identities.Select(i => i.Alias == old ? i with { Alias = rename } : i)]
+                    : clearToken ? [.. e.Identities.Select(i => i.Alias == old ? i with { Secret = "" } : i)]
+                    : [.. e.Identities.Where(i => i.Alias != old)] }
                 : e)
             .ToList();
         // Skipped when nothing was saved, so an empty store doesn't get an empty list written to
@@ -408,8 +400,8 @@ public sealed partial class MainViewModel : Observable, IDisposable
             rememberedSessions.Update(sessions => {
                 if (rename is not null)
                 {
-                    var saved = sessions.FirstOrDefault(s => s.Origin == origin && s.Alias == old);
-                    if (saved is not null) { saved.Alias = rename; saved.UpdatedAt = DateTimeOffset.UtcNow; }
+                    var saved = sessions.FindIndex(s => s.Origin == origin && s.Alias == old);
+                    if (saved >= 0) sessions[saved] = sessions[saved] with { Alias = rename };
                 }
                 else sessions.RemoveAll(s => s.Origin == origin && s.Alias == old);
             });
@@ -486,7 +478,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                 Assertions = [new()],
                 DatabaseChecks = [new()
                 {
-                    Id = "verify-name", QueryId = "demo-verify", Kind = DatabaseCheckKind.Values,
+                    Id = "verify-name", QueryId = "demo-verify", Kind = DatabaseCheckKind.ScalarEquals,
                     Column = "name", ExpectedJson = "\"Example fixture\""
                 }]
             }

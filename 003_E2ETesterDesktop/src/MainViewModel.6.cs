@@ -59,7 +59,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         }
         else if (identity.Secret.Length == 0)
         {
-            if (identity.Kind != AuthKind.BearerToken)
+            if (identity.Kind != AuthKind.Bearer)
             {
                 Block($"Needs: a token for '{identity.Alias}' · enter it under Auth");
             }
@@ -127,7 +127,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         {
             var blockers = RunCoordinator.Prerequisites(Cases.Select(c => c.ExecutionBaseline()).ToList(),
                 run?.Attempts ?? new List<Attempt>(), editor.ExecutionBaseline(), editor.IdentityRef, source,
-                editor.Fixture, Database.Queries.ToList(), includeAuthentication: true, RunAnyway);
+                editor.Fixture, Database.Queries.ToList(), preparationConfirmed: true, RunAnyway);
             foreach (var blocker in blockers)
             {
                 var label2 = blocker.Code switch
@@ -237,7 +237,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             {
                 notes.Add("Run anyway · applicability and prerequisites bypassed for this request");
             }
-            else if (conditions.All(c => c.Alias == source.Alias))
+            else if (conditions.All(c => c.IdentityRef == source.Alias))
             {
                 var mismatches = IdentityBindings.ApplicabilityAsync(editor.Baseline, ResolveSetupIdentity).GetAwaiter().GetResult();
                 if (mismatches.Count > 0)
@@ -267,7 +267,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         }
         // For an authentication poll step, the ready message says the step will complete the
         // sign-in instead of send a request.
-        var ready = editor.Baseline.Kind == TestStepKind.AuthenticationPoll ? "ready to complete the sign-in step" : "ready to send";
+        var ready = editor.Baseline.Kind == TestStepKind.SwaggerAuthentication ? "ready to complete the sign-in step" : "ready to send";
         // "Blocked" always has first set, because only Block sets that state. "Info" is never
         // assigned in this method, because the Info cases return early through Publish.
         var text = state switch
@@ -456,13 +456,13 @@ public sealed partial class MainViewModel : Observable, IDisposable
         continueButton.Click += (_, _) =>
         {
             // Blank fields are rejected. An empty string has to be entered as a quoted "" so that
-            // it passes ParseValue as JSON.
+            // it passes JsonLiteral as JSON.
             if (fields.Any(pair => string.IsNullOrWhiteSpace(pair.Value.Text)))
             {
                 System.Windows.MessageBox.Show(dialog, "Enter each value. Use \"\" for an empty string.");
                 return;
             }
-            result = fields.ToDictionary(pair => pair.Key, pair => ParseValue(pair.Value.Text));
+            result = fields.ToDictionary(pair => pair.Key, pair => JsonLiteral(pair.Value.Text));
             // Setting DialogResult closes the dialog and makes ShowDialog return true. Cancel
             // closes without setting it, so the result is null.
             dialog.DialogResult = true;
@@ -588,6 +588,6 @@ public sealed partial class MainViewModel : Observable, IDisposable
     internal Task<IdentitySession> ResolveSetupIdentity(string alias) =>
         (Identities.SingleOrDefault(i => i.Alias == alias)
             ?? throw new InvalidOperationException($"Sign in as source identity '{alias}' before reviewing tester setup."))
-        .ResolveAsync();
+        .ResolveAsync(default);
     internal Task<PreparationPlan> ResolvePreparation(PreparationPlan plan) => IdentityBindings.ResolveAsync(plan, ResolveSetupIdentity);
 }

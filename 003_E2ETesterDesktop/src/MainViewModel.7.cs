@@ -37,7 +37,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                     if (IdentityBindings.KeyBinding(original) is null) text.AppendLine("Static target: verify this key belongs to the tester. It is not linked to the current login.");
                     // Only direct database preparations name a row and column that can be read
                     // here; API preparations skip the remaining checks for this case.
-                    if (plan.Kind is not PreparationKind.DirectDatabase) { text.AppendLine("API preparation: review capture and restoration in Prepare."); continue; }
+                    if (plan.Kind is not PreparationKind.DatabaseValue) { text.AppendLine("API preparation: review capture and restoration in Prepare."); continue; }
                     var target = $"{plan.ConnectionRef}: {plan.Table}.{plan.KeyColumn} = {plan.KeyJson}; column {plan.ValueColumn}";
                     text.AppendLine(target);
                     // A target shared by several cases is read and listed with its original value
@@ -50,7 +50,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                         var pending = preparations.LastOrDefault(p => p.Status != "restored" && p.Plan.ConnectionRef == plan.ConnectionRef && p.Plan.Table == plan.Table && p.Plan.KeyColumn == plan.KeyColumn && p.Plan.KeyJson == plan.KeyJson && p.Plan.ValueColumn == plan.ValueColumn);
                         // Without a pending recovery the current value is read from the target
                         // now, so the preview performs a database read but no write.
-                        var captured = pending?.OriginalJson ?? await Target(new PreparationRecovery { Plan = plan, BaseUrl = BaseUrl }).ReadAsync(plan);
+                        var captured = pending?.OriginalJson ?? await Target(new PreparationRecovery { Plan = plan, BaseUrl = BaseUrl }).ReadAsync(plan, default);
                         text.AppendLine("Original value for restoration: " + captured + (pending is null ? " (read now; captured and verified again before Apply)" : " (from pending recovery)"));
                     }
                 }
@@ -75,7 +75,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     public ActionCommand ManageIdentities { get; private set; }
     public ActionCommand ShowAbout { get; private set; }
     public bool IsPlayground { get; private set; }
-    public string SendLabel => SelectedCase?.Baseline.Kind == TestStepKind.BrowserSignIn ? "Complete sign-in step" : "Send request";
+    public string SendLabel => SelectedCase?.Baseline.Kind == TestStepKind.SwaggerAuthentication ? "Complete sign-in step" : "Send request";
     public ActionCommand OpenPlayground { get; private set; }
     public ActionCommand ImportOpenApi { get; private set; }
     public ActionCommand ViewReport { get; private set; }
@@ -133,7 +133,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     /// The first two cases count as setup only in a suite that starts with a browser sign-in step;
     /// the API workspace never has setup cases.
     /// </summary>
-    private bool IsSetupCase(CaseEditor item) => !IsPlayground && Cases.FirstOrDefault()?.Baseline.Kind == TestStepKind.BrowserSignIn && Cases.IndexOf(item) < 2;
+    private bool IsSetupCase(CaseEditor item) => !IsPlayground && Cases.FirstOrDefault()?.Baseline.Kind == TestStepKind.SwaggerAuthentication && Cases.IndexOf(item) < 2;
     public void LoadNewSuite()
     {
         var suiteFile = Path.Combine(RememberedSessions.Root, "Packages", "default-suite.jsee");
@@ -240,7 +240,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     {
         // Sending continues only when the token import succeeded and the selected case is the
         // sign-in step.
-        if (await ImportSwaggerTokenAsync() && SelectedCase?.Baseline.Kind == TestStepKind.BrowserSignIn)
+        if (await ImportSwaggerTokenAsync() && SelectedCase?.Baseline.Kind == TestStepKind.SwaggerAuthentication)
             await SendAsync();
     }
     /// <summary>
@@ -248,7 +248,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     /// count.
     /// </summary>
     private bool IsAttemptSelectedCase(CaseEditor c)
-        => run.Attempts.LastOrDefault(a => a.CaseId == c.Baseline.Id)?.State == AttemptState.Succeeded;
+        => run.Attempts.LastOrDefault(a => a.CaseId == c.Baseline.Id)?.State == AttemptState.Completed;
     private bool IsConnectionSelectedCase(ConnectionEditor c) => c.Alias == Database.Draft.ConnectionRef;
     private void CopyCurlForSelectedAttempt()
     {

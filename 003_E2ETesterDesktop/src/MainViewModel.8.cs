@@ -20,7 +20,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         Preparations.Validate(plan);
         // A role change that forces a fresh login must not be captured or updated by the identity
         // being changed.
-        if (plan.Kind == PreparationKind.RoleMembership && plan.RequireFreshLogin && (plan.CaptureRequest.IdentityRef == identityRef || plan.UpdateRequest.IdentityRef == identityRef))
+        if (plan.Kind == PreparationKind.ApiValue && plan.RequireFreshLogin && (plan.CaptureRequest.IdentityRef == identityRef || plan.UpdateRequest.IdentityRef == identityRef))
             throw new InvalidOperationException("Use a separate administrator identity for permission capture and restoration.");
         var identity = Identities.SingleOrDefault(i => i.Alias == identityRef) ?? throw new InvalidOperationException("Choose the test identity whose permissions are being changed.");
         plan = await ResolvePreparation(plan);
@@ -36,15 +36,15 @@ public sealed partial class MainViewModel : Observable, IDisposable
             // itself; other kinds store an empty fingerprint.
             var recovery = new PreparationRecovery { RunId = run.Id, PackageId = package.Id, CaseId = "$action:" + action.Id,
                 BaseUrl = BaseUrl, IdentityRef = identityRef, PreviousTokenHash = TokenHash(previousToken), Plan = PackageJson.Clone(plan),
-                ConnectionFingerprint = plan.Kind == PreparationKind.SqlFixture ? TokenHash(Database.Connections.SingleOrDefault(c => c.Alias == plan.ConnectionRef)?.ConnectionString ?? "") : "" };
+                ConnectionFingerprint = plan.Kind == PreparationKind.DatabaseValue ? TokenHash(Database.Connections.SingleOrDefault(c => c.Alias == plan.ConnectionRef)?.ConnectionString ?? "") : "" };
             var target = Target(recovery);
             // The original value is read before any change so that restoring can put it back.
-            recovery = recovery with { OriginalJson = await target.ReadAsync(plan) };
+            recovery = recovery with { OriginalJson = await target.ReadAsync(plan, default) };
             // The recovery entry is added before applying, so a failure partway still leaves a
             // record that restoration can act on.
             preparations.Add(recovery);
             Exception? applyException = null;
-            try { await Preparations.ApplyAsync(recovery, target, PersistPreparations); }
+            try { await Preparations.ApplyAsync(recovery, target, PersistPreparations, default); }
             catch (Exception ex) { applyException = ex; }
             await AuditPreparation(recovery);
             // The audit is written before a failed apply is rethrown, so every attempt is

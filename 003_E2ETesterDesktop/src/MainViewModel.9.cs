@@ -19,7 +19,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     {
         try
         {
-            IdentitySession session = await identity.ResolveAsync();
+            IdentitySession session = await identity.ResolveAsync(default);
             await IdentityBindings.CheckSameAccountAsync(plan, session, ResolveSetupIdentity);
             PreparationPlan resolved = await ResolvePreparation(plan);
             BrowserTokenSession browserSession = identity.BrowserSession;
@@ -65,7 +65,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         Preparations.Validate(plan);
         // With a fresh login required, the identity that captures or updates permissions must
         // differ from the case's identity, which is about to be signed out.
-        if (plan.Kind == PreparationKind.Api && plan.RequireFreshLogin && (plan.CaptureRequest.IdentityRef == selectedCase.IdentityRef || plan.UpdateRequest.IdentityRef == selectedCase.IdentityRef))
+        if (plan.Kind == PreparationKind.ApiValue && plan.RequireFreshLogin && (plan.CaptureRequest.IdentityRef == selectedCase.IdentityRef || plan.UpdateRequest.IdentityRef == selectedCase.IdentityRef))
         {
             throw new InvalidOperationException("Use a separate administrator identity for API preparation so it can restore permissions after the test identity signs in again. Database preparation can use the same test identity.");
         }
@@ -86,7 +86,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
 
             // Only database plans get a fingerprint of the connection string; a connection id that
             // is not found hashes an empty string.
-            string fingerprint = plan.Kind == PreparationKind.Database ? TokenHash(Database.Connections.SingleOrDefault(c => c.Id == plan.DatabaseConnectionId)?.ConnectionString ?? "") : "";
+            string fingerprint = plan.Kind == PreparationKind.DatabaseValue ? TokenHash(Database.Connections.SingleOrDefault(c => c.Alias == plan.ConnectionRef)?.ConnectionString ?? "") : "";
             PreparationRecovery recovery = new PreparationRecovery
             {
                 RunId = run.Id,
@@ -101,7 +101,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             IPreparationTarget target = Target(recovery);
             // The pre-change state is read before the record is stored and audited, so a restore
             // has the original values even if the apply fails partway.
-            recovery = recovery with { OriginalJson = await target.ReadAsync(plan) };
+            recovery = recovery with { OriginalJson = await target.ReadAsync(plan, default) };
             // The record is kept before any write happens; a failed or interrupted apply leaves it
             // in the list for Restore changes.
             preparations.Add(recovery);
@@ -110,7 +110,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             {
                 // The record is audited before, on failure, and after applying, so the audit trail
                 // shows whether a write may have occurred.
-                await Preparations.ApplyAsync(recovery, target, PersistPreparations);
+                await Preparations.ApplyAsync(recovery, target, PersistPreparations, default);
             }
             catch
             {

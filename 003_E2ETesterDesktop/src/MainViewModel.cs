@@ -72,7 +72,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         await Reports.WriteAtomicAsync(Path.Combine(directory, "package.jsee"), PackageJson.Write(run.Package));
     }
 
-    internal async Task<(string Json, string Text)> SaveLocalReportsAsync()
+    internal async Task<(string Human, string Machine)> SaveLocalReportsAsync()
     {
         if (run is null) throw new InvalidOperationException("Start a run before generating reports.");
         await ArchiveRunPackageAsync();
@@ -281,7 +281,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     /// A sign-in step records an attempt but sends no request, so its response fields are replaced
     /// with an explanation.
     /// </summary>
-    public string ResponseText => SelectedAttempt is not null && SelectedCase?.Baseline.Kind == TestStepKind.Login
+    public string ResponseText => SelectedAttempt is not null && SelectedCase?.Baseline.Kind == TestStepKind.SwaggerAuthentication
         ? "Sign-in step recorded. No API request was sent. Continue to remote-IP validation to check server access."
         : SelectedAttempt?.Response is not { } response
             ? "Send a request to inspect its response here."
@@ -289,7 +289,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                 ? $"{response.ErrorCode}\n{response.Error}\n\n{DisplayResponseBody(response)}"
                 : DisplayResponseBody(response);
 
-    public string ResponseMeta => SelectedAttempt is not null && SelectedCase?.Baseline.Kind == TestStepKind.Login
+    public string ResponseMeta => SelectedAttempt is not null && SelectedCase?.Baseline.Kind == TestStepKind.SwaggerAuthentication
         ? "Authentication only · no HTTP request"
         : SelectedAttempt?.Response is not { } response
             ? "No response yet"
@@ -359,7 +359,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                 // When the leading sign-in case changes identity, the following remote-IP case
                 // follows it, but only if it was still using the same identity, so a deliberate
                 // different choice is kept.
-                if (SelectedCase.Baseline.Kind == TestStepKind.Login &&
+                if (SelectedCase.Baseline.Kind == TestStepKind.SwaggerAuthentication &&
                     Cases.FirstOrDefault() == SelectedCase)
                 {
                     var validateRemote = Cases.Skip(1).FirstOrDefault();

@@ -160,7 +160,7 @@ public partial class MainWindow : Window
     activityTimer.Tick += (_, _) => DismissActivity();
     SizeChanged += (_, _) => UpdateToolbarLayout();
     Loaded += (_, _) => UpdateToolbarLayout();
-    if (model.SelectedCase?.Baseline.Kind == TestStepKind.VariableExtraction)
+    if (model.SelectedCase?.Baseline.Kind == TestStepKind.SwaggerAuthentication)
       RequestTabs.SelectedIndex = 3;
     // EditPackage is opened only while authoring is allowed, even if it was last saved as
     // expanded.
@@ -378,7 +378,7 @@ public partial class MainWindow : Window
       }, DispatcherPriority.Loaded);
     }
     if (e.PropertyName == nameof(MainViewModel.SelectedCase)
-      && viewModel.SelectedCase?.Baseline.Kind == TestStepKind.VariableExtraction)
+      && viewModel.SelectedCase?.Baseline.Kind == TestStepKind.SwaggerAuthentication)
       RequestTabs.SelectedIndex = 3;
     if (e.PropertyName != nameof(MainViewModel.SelectedIdentity)) return;
     // Suppresses TokenChanged so that loading the selected identity's secret does not write it

@@ -126,7 +126,7 @@ internal static class PreparationSmoke
         // the preparation.
         identity.Secret = "e30." + claim + ".local-ui-signature";
         await model.Send.RunAsync();
-        if (model.SelectedAttempt is null || model.SelectedAttempt.Verdict != Verdict.Passed)
+        if (model.SelectedAttempt is null || model.SelectedAttempt.Verdict != Verdict.Pass)
             throw new InvalidOperationException("Fresh-token preparation flow failed: " + model.Message);
 
         // A third party changes the row. Restoration must be skipped rather than overwritten.
@@ -181,7 +181,7 @@ internal static class PreparationSmoke
         using MainViewModel reopened = new(Path.Combine(temporaryDirectory, "workspace"), Path.Combine(temporaryDirectory, "sessions"));
         reopened.OpenPackageFile(package_path);
         await reopened.Send.RunAsync();
-        if (reopened.SelectedAttempt is null || reopened.SelectedAttempt.Verdict != Verdict.Passed)
+        if (reopened.SelectedAttempt is null || reopened.SelectedAttempt.Verdict != Verdict.Pass)
             throw new InvalidOperationException("A reopened package did not reuse its matching saved permission identity: " + reopened.Message);
         reopened.Database.Connections.Add(new()
         {

@@ -67,7 +67,7 @@ internal static class RoleIdentitySmoke {
             // Close the response before awaiting the send; the send cannot finish until the reply
             // is complete.
             await context.Response.OutputStream.WriteAsync(body); context.Response.Close(); await send;
-            if (model.SelectedAttempt?.Verdict != Verdict.Passed) throw new InvalidOperationException("Role reuse blocked: " + model.Message);
+            if (model.SelectedAttempt?.Verdict != Verdict.Pass) throw new InvalidOperationException("Role reuse blocked: " + model.Message);
         }
     }
     /// <summary>

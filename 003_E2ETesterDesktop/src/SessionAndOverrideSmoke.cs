@@ -30,11 +30,11 @@ internal static class SessionAndOverrideSmoke {
             first.LoadNewSuite();
             IdentityEditor declared = first.Identities.Single(i => i.Alias == "cloud-user");
             first.SelectedIdentity = declared;
-            declared.Kind = AuthKind.Token;
+            declared.Kind = AuthKind.Bearer;
             declared.Secret = jwt;
             first.RememberIdentity(declared);
             IdentityEditor fresh = first.CreateIdentity("cloud-clientadmin");
-            fresh.Kind = AuthKind.Token;
+            fresh.Kind = AuthKind.Bearer;
             fresh.Secret = "new-permissions-token";
             first.RememberIdentity(fresh);
             first.RememberIdentity(fresh); // still one row
@@ -138,7 +138,7 @@ internal static class SessionAndOverrideSmoke {
 
         // Besides passing, RunAnyway must reset after one use, and the attempt must record both
         // the skipped prerequisite and the edited URL.
-        if (bench.SelectedAttempt?.Verdict != AttemptVerdict.Passed || bench.RunAnyway ||
+        if (bench.SelectedAttempt?.Verdict != Verdict.Pass || bench.RunAnyway ||
             !bench.SelectedAttempt.Changes.Any(c => c.Path == "execution.prerequisites") ||
             !bench.SelectedAttempt.Changes.Any(c => c.Path == "url"))
             throw new InvalidOperationException(

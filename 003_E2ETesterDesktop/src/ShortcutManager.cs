@@ -3,7 +3,6 @@ using System.Windows.Input;
 
 namespace E2ETester.Desktop;
 
-internal sealed record ShortcutDefinition(string Id, string Label, string Scope, Key Key, ModifierKeys Modifiers);
 
 internal sealed record ShortcutKey(Key Key, ModifierKeys Modifiers)
 {

@@ -140,7 +140,7 @@ internal static class TesterSetupSmoke
         await executionTask;
         // Even with an empty 200 response, the overridden run is expected to be Failed and to
         // record an execution.applicability change as its audit trail.
-        if (model.SelectedAttempt?.Verdict != Verdict.Failed
+        if (model.SelectedAttempt?.Verdict != Verdict.Fail
             || !model.SelectedAttempt.Changes.Any(c => c.Path == "execution.applicability"))
             throw new InvalidOperationException("Explicit applicability override was blocked or not audited: " + model.Message);
 

@@ -211,7 +211,7 @@ public sealed class UpdatesViewModel : Observable
                 try
                 {
                     var attemptSource = CreateSource(candidate);
-                    var feed = await attemptSource.GetReleaseFeed(Velopack.Logging.NullVelopackLogger.Instance, "E2ETester")
+                    var feed = await attemptSource.GetReleaseFeed(Velopack.Logging.NullVelopackLogger.Instance, "E2ETester", "win")
                         .WaitAsync(TimeSpan.FromSeconds(30));
                     updateSource = attemptSource;
                     nextManager = new UpdateManager(attemptSource);

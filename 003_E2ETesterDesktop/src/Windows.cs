@@ -34,7 +34,7 @@ public sealed class AssessmentEditor : Observable
     private readonly bool writable;
     private string reviewer = "";
     private string reason = "";
-    private Verdict verdict = Verdict.Warn;
+    private Verdict verdict = Verdict.Inconclusive;
     private string message;
     private bool saving;
 
