@@ -278,5 +278,16 @@ public sealed class IdentityEditor : Observable
 
     public IdentitySession Session => new(Alias, Kind, Secret, HeaderName, Prefix);
 
+    /// <summary>
+    /// Makes sure the identity can supply a session before a permission action: a browser session
+    /// is refreshed when due, a token must be present and unexpired. "none" needs nothing.
+    /// </summary>
+    public async Task PrepareSessionAsync(CancellationToken token)
+    {
+        if (!IsConfigurable) return;
+        if (BrowserSession is null && Secret.Length == 0) throw new InvalidOperationException($"Sign in as '{Alias}' before applying this action.");
+        await ResolveAsync(token);
+    }
+
     public override string ToString() => Alias;
 }

@@ -14,10 +14,11 @@ internal sealed class RememberedSessions(string directory) {
   internal static string BrowserDirectory=>Path.Combine(Root,"Browser");
   string FilePath=>Path.Combine(directory,"identities.protected");
   internal static string Origin(string address)=>new Uri(address).GetLeftPart(UriPartial.Authority);
+  string ProfileMap=>Path.Combine(directory,"browser-profiles.json");
+  Dictionary<string,string> ReadProfiles()=>File.Exists(ProfileMap)?JsonSerializer.Deserialize<Dictionary<string,string>>(File.ReadAllText(ProfileMap))??[]:[];
   internal string SharedBrowserProfile(string address,string preferred) => Locked(() => {
     var origin=Origin(address);
-    var map=Path.Combine(directory,"browser-profiles.json");
-    var profiles=File.Exists(map)?JsonSerializer.Deserialize<Dictionary<string,string>>(File.ReadAllText(map))??[]:[];
+    var profiles=ReadProfiles();
     if(profiles.TryGetValue(origin,out var mapped))return mapped;
     var candidates=ReadCore()
       .Where(s=>s.Origin==origin)
@@ -32,14 +33,27 @@ internal sealed class RememberedSessions(string directory) {
     var selected=candidates.FirstOrDefault(key=>
       Directory.Exists(Path.Combine(BrowserDirectory,"EBWebView",SwaggerLoginWindow.ProfileName(origin,key))))??candidates[0];
     profiles[origin]=selected;
+    WriteProfiles(profiles);
+    return selected;
+  });
+  /// <summary>
+  /// Pins the profile a Swagger sign-in used for its origin, so later identities of that server
+  /// share its browser session. The alias is not part of the map: one profile serves an origin.
+  /// </summary>
+  internal void RememberSharedBrowser(string origin,string alias,string profileKey) => Locked(() => {
+    var profiles=ReadProfiles();
+    profiles[origin]=profileKey;
+    WriteProfiles(profiles);
+    return true;
+  });
+  void WriteProfiles(Dictionary<string,string> profiles) {
     Directory.CreateDirectory(directory);
     // Writing to a unique temp file and then moving it over the map means a reader never sees a
     // half-written file, and a failed write leaves no temp behind.
-    var temp=map+"."+Guid.NewGuid().ToString("N")+".tmp";
-    try { File.WriteAllText(temp,JsonSerializer.Serialize(profiles)); File.Move(temp,map,true); }
+    var temp=ProfileMap+"."+Guid.NewGuid().ToString("N")+".tmp";
+    try { File.WriteAllText(temp,JsonSerializer.Serialize(profiles)); File.Move(temp,ProfileMap,true); }
     finally { if(File.Exists(temp)) File.Delete(temp); }
-    return selected;
-  });
+  }
   /// <summary>
   /// Reading goes through Update, so each read also prunes expired entries and rewrites the file.
   /// </summary>

@@ -24,4 +24,12 @@ public static class SwaggerTokenCapture
         // null is returned.
         return capture.Length > 0 && capture.Length <= 65_536 && !capture.Any(char.IsWhiteSpace) ? capture : null;
     }
+
+    /// <summary>
+    /// Validation and state errors carry messages written for the tester. Any other failure may
+    /// quote addresses, headers or tokens, so only its kind is named.
+    /// </summary>
+    public static string SafeError(Exception error) => error is InvalidDataException or InvalidOperationException
+        ? error.Message
+        : $"Swagger sign-in did not complete ({error.GetType().Name}). Check the Swagger URL and try again.";
 }

@@ -138,4 +138,21 @@ public class DatabaseTests
         Assert.Equal(("prerequisite_unavailable", Verdict.Inconclusive), (attempt.DatabaseEvidence[^1].Result.ErrorCode, attempt.Verdict));
         Assert.Equal(Verdict.Inconclusive, (await store.LoadAsync(run.Id))!.Attempts[0].Verdict);
     }
+
+    [Fact]
+    public async Task Connection_details_build_a_working_connection_string_and_read_it_back()
+    {
+        var server = Profile(DatabaseProvider.PostgreSql);
+        var (details, password) = DatabaseConnectionDetails.Read(server);
+        Assert.Equal(("127.0.0.1", 15432, "e2e", "e2e"), (details.Host, details.Port, details.Database, details.Username));
+        // Editing keeps options the form does not show, such as the command timeout.
+        var edited = (details with { Database = "postgres" }).Build(password, server.ConnectionString + ";Command Timeout=17");
+        Assert.Contains("Command Timeout=17", edited);
+        Assert.Null((await new DatabaseExecutor().TestConnectionAsync(server with { ConnectionString = edited }, default)).ErrorCode);
+        // A template without credentials keeps host and database only.
+        var template = PackageJson.Read<DatabaseConnectionDetails>(PackageJson.Write(details with { Username = "" }));
+        var mySql = new MySqlConnector.MySqlConnectionStringBuilder((template with { Provider = DatabaseProvider.MySql, Port = 0 }).Build("", null));
+        Assert.Equal(("127.0.0.1", "e2e", "", "", 3306u), (mySql.Server, mySql.Database, mySql.UserID, mySql.Password, mySql.Port));
+        Assert.Equal("/tmp/x.db", DatabaseConnectionDetails.Read(new DatabaseConnectionProfile("f", DatabaseProvider.Sqlite, new DatabaseConnectionDetails { Provider = DatabaseProvider.Sqlite, File = "/tmp/x.db" }.Build(null, null))).Database.File);
+    }
 }
