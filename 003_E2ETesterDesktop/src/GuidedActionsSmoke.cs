@@ -56,6 +56,7 @@ internal static class GuidedActionsSmoke
         {
             viewModel.OpenPackageFile(packagePath);
             viewModel.Database.Connections.Add(new() { Alias = "admin", Provider = DatabaseProvider.Sqlite, ConnectionString = connection });
+            viewModel.PermissionConfirmation = () => true;
             // The cleanup URL refers to the create case's /id, so the run saved above must be
             // found as the source before the request can be built.
             if ((await viewModel.FindGuidedActionSourceAsync(cleanup.Request))?.Id != run.Id) throw new InvalidOperationException("Could not find the prior saved resource response.");
@@ -91,6 +92,7 @@ internal static class GuidedActionsSmoke
         {
             viewModel.OpenPackageFile(packagePath);
             viewModel.Database.Connections.Add(new() { Alias = "admin", Provider = DatabaseProvider.Sqlite, ConnectionString = connection });
+            viewModel.PermissionConfirmation = () => true;
             if (!viewModel.HasPendingPreparation) throw new InvalidOperationException("Action recovery did not survive restart.");
             await viewModel.RestorePreparation.RunAsync();
             if (viewModel.HasPendingPreparation) throw new InvalidOperationException("Could not restore action: " + viewModel.Message);

@@ -195,7 +195,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             return;
         }
         using var stream = new StreamReader(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Samples/cloud-checkremoteip.json"))!.Stream);
-        LoadPackage(SuiteDefaults.Create("Example Cloud · Remote IP round trip", "https://api.example.test"), selectFirst: true);
+        LoadPackage(PackageJson.Import(stream.ReadToEnd()), selectFirst: true);
         ShowAdvanced = false;
         Message = "Start with Swagger sign-in, then validate the remote IP. Nothing has been sent.";
     }
@@ -278,6 +278,12 @@ public sealed partial class MainViewModel : Observable, IDisposable
     }
 
     /// <summary>
+    /// Answers the permission confirmation instead of the message box, as RunAnywayConfirmation
+    /// does for Run anyway; the self-exercises set it.
+    /// </summary>
+    internal Func<bool>? PermissionConfirmation { get; set; }
+
+    /// <summary>
     /// Every referenced identity must exist before the user is asked anything. Sessions are
     /// prepared before Busy is set, because sign-in may open interactive windows.
     /// </summary>
@@ -292,7 +298,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         {
             if (Identities.All(i => i.Alias != reference)) throw new InvalidOperationException("Create and sign in the '" + reference + "' identity before applying this action.");
         }
-        if (MessageBox.Show(PreparationOwner(), "Permanently change the configured application permissions using the listed existing identities? The direction tests remain unchanged and must pass afterwards.", "Apply optional permissions", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        if (!(PermissionConfirmation?.Invoke() ?? MessageBox.Show(PreparationOwner(), "Permanently change the configured application permissions using the listed existing identities? The direction tests remain unchanged and must pass afterwards.", "Apply optional permissions", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)) return;
         foreach (var reference in referenced)
         {
             var candidate = Identities.First(i => i.Alias == reference);
