@@ -98,7 +98,7 @@ public sealed partial class MainViewModel : Observable,IDisposable
     /// at "1.6" that gains a database check stays at "1.6", because that branch is tested before
     /// the "1.5" one.
     /// </summary>
-    private TestPackage CurrentPackage(){var clone=package with{ };clone.SchemaVersion=package.SchemaVersion=="1.8"||Cases.Select(c=>c.Baseline).Concat(package.GuidedActions??[]).Any(c=>c.Preparation is {} plan&&PermissionIdentity.IsPermissionPlan(plan))?"1.8":package.SchemaVersion=="1.7"||Cases.Any(c=>c.Baseline.Preparation!=null)?"1.7":package.SchemaVersion=="1.6"||package.GuidedActions!=null?"1.6":Cases.Any(c=>c.Baseline.DatabaseChecks.Count>0)?"1.5":"1.4";clone.BaseUrl=BaseUrl;clone.Cases=Cases.Select(c=>c.Baseline).ToList();clone.Queries=PackageJson.Clone(Database.Queries.ToList());return clone;}
+    private TestPackage CurrentPackage(){var clone=package with{ };clone.SchemaVersion=package.SchemaVersion=="1.8"||Cases.Select(c=>c.Baseline).Concat(package.GuidedActions??[]).Any(c=>c.Preparation is {} plan&&PermissionIdentity.IsPermissionPlan(plan))?"1.8":package.SchemaVersion=="1.7"||Cases.Any(c=>c.Baseline.Preparation!=null)?"1.7":package.SchemaVersion=="1.6"||package.GuidedActions!=null?"1.6":Cases.Any(c=>c.Baseline.DatabaseChecks.Count>0)?"1.5":"1.4";clone.BaseUrl=BaseUrl;clone.Cases=Cases.Select(c=>c.Definition()).ToList();clone.Queries=PackageJson.Clone(Database.Queries.ToList());return clone;}
     private void NotifyRun()
     {
         OpenGuidedActions?.Refresh();

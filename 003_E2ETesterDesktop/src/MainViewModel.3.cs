@@ -254,7 +254,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             // and from cases or guided actions that have a fixture query. First throws when a
             // FixtureQueryId names no query, and that exception ends up in the catch below.
             var needed = this.package.Queries.Select(q => (q.ConnectionRef, q.Provider))
-                .Concat(this.package.Cases.Concat(this.package.GuidedActions ?? []).Where(c => c.FixtureQueryId is not null)
+                .Concat(this.package.Cases.Concat(this.package.GuidedActions ?? []).Where(c => c.FixtureQueryId.Length > 0)
                     .Select(c => (ConnectionRef: this.package.Queries.First(q => q.Id == c.FixtureQueryId).ConnectionRef,
                         Provider: this.package.Queries.First(q => q.Id == c.FixtureQueryId).Provider)))
                 .ToHashSet();

@@ -120,7 +120,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                 if (ready is null || !ready.IsConfigurable) NewIdentity.Execute(null);
                 if (SelectedIdentity is null) return;
                 await SaveDraftAsync();
-                await ImportSwaggerTokenAsync();
+                await ImportSwaggerTokenAndContinueAsync();
                 await SaveDraftAsync();
                 if (!string.IsNullOrWhiteSpace(SelectedIdentity.Alias) && !string.IsNullOrWhiteSpace(SelectedIdentity.BrowserProfileKey))
                     rememberedSessions?.RememberSharedBrowser(RememberedSessions.Origin(SwaggerUrl), SelectedIdentity.Alias, SelectedIdentity.BrowserProfileKey);
@@ -409,6 +409,11 @@ public sealed partial class MainViewModel : Observable, IDisposable
                     var saved = sessions.FindIndex(s => s.Origin == origin && s.Alias == old);
                     if (saved >= 0) sessions[saved] = sessions[saved] with { Alias = rename };
                 }
+                else if (clearToken)
+                {
+                    var saved = sessions.FindIndex(s => s.Origin == origin && s.Alias == old);
+                    if (saved >= 0) sessions[saved] = sessions[saved] with { Secret = "" };
+                }
                 else sessions.RemoveAll(s => s.Origin == origin && s.Alias == old);
             });
         }
@@ -433,7 +438,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         // A cleared token keeps the same alias, so bindings are rewritten only on rename or delete
         // with a replacement.
         if (replacementAlias is not null && !clearToken)
-            foreach (var c in Cases.Select(c => c.Definition()).Concat(package!.GuidedActions ?? []))
+            foreach (var c in Cases.Select(c => c.Baseline).Concat(package!.GuidedActions ?? []))
                 IdentityBindings.Rename(c, old, replacementAlias);
         Changed(nameof(SelectedIdentity));
         await SaveDraftAsync();

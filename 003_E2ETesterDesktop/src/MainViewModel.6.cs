@@ -204,7 +204,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             {
                 // Takes the most recent preparation that is still in effect. Preparations that
                 // have been fully restored do not count as applied.
-                var active = preparations.LastOrDefault(p => p.Status is "pending" or "restoring" or "restore-failed");
+                var active = preparations.LastOrDefault(p => p.Status == "applied" && p.CaseId == editor.Baseline.Id);
                 if (active is null)
                 {
                     Block("Needs: Prepare before sending this case", "Prepare…", PrepareCase);
@@ -498,10 +498,9 @@ public sealed partial class MainViewModel : Observable, IDisposable
             return;
         }
         var origin = api.GetLeftPart(UriPartial.Authority);
-        // Clears secrets first that were loaded for this origin or that belong to browser
-        // profiles. This keeps a session from another address from being reused once BaseUrl
-        // changes.
-        foreach (var stale in Identities.Where(i => i.RememberedOrigin == origin || (i.RememberedOrigin is null && i.BrowserProfileKey is not null)))
+        // Clears secrets first that were not loaded for this origin. This keeps a session from
+        // another address from being reused once BaseUrl changes.
+        foreach (var stale in Identities.Where(i => i.RememberedOrigin != origin))
         {
             stale.Secret = "";
             stale.RememberedOrigin = null;

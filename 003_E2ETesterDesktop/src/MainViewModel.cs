@@ -253,7 +253,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     public bool CanEdit => !Busy;
     public bool AllCasesCompleted => run is not null
         && Cases.Count > 0
-        && Cases.All(c => c.Outcome is not null);
+        && Cases.All(c => c.Outcome != "NotRun");
 
     public string Progress => run is null
         ? $"{Cases.Count} cases · ready to start"
