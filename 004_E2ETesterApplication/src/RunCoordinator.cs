@@ -300,7 +300,7 @@ public sealed class RunCoordinator(IRunStore store, IHttpTransport transport)
             var connection = connections.SingleOrDefault(c => c.Alias == plan.Query.ConnectionRef) ?? throw new InvalidOperationException("The required database connection profile is not configured.");
             // The response body is offered for binding only when it was read in full and the send
             // reported no error.
-            evidence = await queries.ExecuteAsync(plan.Query, connection, poll.Token, attempt.Fixture, attempt.Response is { Truncated: false, ErrorCode: null } ? attempt.Response.Body : null);
+            evidence = await queries.ExecuteAsync(plan.Query, connection, cancellationToken, attempt.Fixture, attempt.Response is { Truncated: false, ErrorCode: null } ? attempt.Response.Body : null);
             } catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or System.Text.Json.JsonException) {
                 evidence = new QueryEvidence { Query = plan.Query, Result = new QueryResult { ErrorCode = "prerequisite_unavailable", Error = "Configure the required connection and ensure response/fixture bindings are available." } };
             }

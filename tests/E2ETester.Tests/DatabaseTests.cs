@@ -130,7 +130,14 @@ public class DatabaseTests
         Assert.True(attempt.DatabaseEvidence.Count > 1);
         Assert.Equal(Verdict.Pass, attempt.Checks.Single(c => c.Id == "db:done").Verdict);
 
-        // Without polling a mismatch fails at once; a missing connection leaves it inconclusive.
+        // A polled mismatch still fails when the poll limit runs out (never a cancelled query);
+        // without polling it fails at once; a missing connection leaves it inconclusive.
+        attempt.DatabasePlans[0] = attempt.DatabasePlans[0] with { Check = attempt.DatabasePlans[0].Check with { ExpectedJson = "\"shipped\"", PollTimeoutSeconds = 1, PollIntervalMilliseconds = 300 } };
+        for (var i = 0; i < 3; i++)
+        {
+            await coordinator.VerifyDatabaseAsync(run, attempt, new DatabaseQueries(new DatabaseExecutor()), [profile], default);
+            Assert.Equal((null, Verdict.Fail), (attempt.DatabaseEvidence[^1].Result.ErrorCode, attempt.Verdict));
+        }
         attempt.DatabasePlans[0] = attempt.DatabasePlans[0] with { Check = attempt.DatabasePlans[0].Check with { ExpectedJson = "\"shipped\"", PollTimeoutSeconds = 0 } };
         await coordinator.VerifyDatabaseAsync(run, attempt, new DatabaseQueries(new DatabaseExecutor()), [profile], default);
         Assert.Equal(Verdict.Fail, attempt.Verdict);
