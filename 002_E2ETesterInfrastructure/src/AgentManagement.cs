@@ -49,6 +49,6 @@ public sealed record PreparedExecution(
     string CaseId,
     string Revision,
     TestCase Case,
-    FixtureSelection? Fixture,
+    FixtureSelection Fixture,
     string State = "prepared"
 );

@@ -1,3 +1,10 @@
+global using System;
+global using System.Collections.Generic;
+global using System.Windows;
+global using System.Windows.Controls;
+global using System.Threading.Tasks;
+global using System.Linq;
+
 namespace E2ETester.Desktop;
 
 public sealed class IdentityManagerWindow : Window

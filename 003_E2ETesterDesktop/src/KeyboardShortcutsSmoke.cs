@@ -1,3 +1,10 @@
+global using System;
+global using System.Windows;
+global using System.Windows.Controls;
+global using System.Windows.Media.Imaging;
+global using System.Windows.Threading;
+global using System.Windows.Data;
+global using System.Windows.Input;
 using System.IO;
 
 namespace E2ETester.Desktop;

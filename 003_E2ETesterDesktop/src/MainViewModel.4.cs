@@ -123,7 +123,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                 await ImportSwaggerTokenAndContinueAsync();
                 await SaveDraftAsync();
                 if (!string.IsNullOrWhiteSpace(SelectedIdentity.Alias) && !string.IsNullOrWhiteSpace(SelectedIdentity.BrowserProfileKey))
-                    rememberedSessions?.RememberSharedBrowser(RememberedSessions.Origin(SwaggerUrl), SelectedIdentity.Alias, SelectedIdentity.BrowserProfileKey);
+                    rememberedSessions.RememberSharedBrowser(RememberedSessions.Origin(SwaggerUrl), SelectedIdentity.Alias, SelectedIdentity.BrowserProfileKey);
             }
             catch (Exception ex) { Message = ex is OperationCanceledException ? "Swagger login was cancelled." : SwaggerTokenCapture.SafeError(ex); }
         });

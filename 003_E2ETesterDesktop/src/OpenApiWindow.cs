@@ -7,8 +7,7 @@ namespace E2ETester.Desktop;
 
 /// <summary>
 /// Imports into the API workspace: one operation of an OpenAPI 3 or Swagger 2 document (JSON or
-/// YAML, with the local files it references), all of its operations as a package, or a Postman
-/// v2.1 collection as a package. Nothing is sent.
+/// YAML, with the local files it references), or a Postman v2.1 collection as a package. Nothing is sent.
 /// </summary>
 public sealed class OpenApiWindow : Window
 {
@@ -45,7 +44,7 @@ public sealed class OpenApiWindow : Window
                     status.Text = $"{operations.Count} operations. Review every value before sending.";
                 }
                 list.ItemsSource = operations;
-                addAll.IsEnabled = collection is not null || operations.Count > 0;
+                addAll.IsEnabled = collection is not null;
             }
             catch (Exception ex) when (ex is InvalidDataException or JsonException or InvalidOperationException or KeyNotFoundException or IOException or YamlDotNet.Core.YamlException)
             {
@@ -80,12 +79,7 @@ public sealed class OpenApiWindow : Window
         {
             try
             {
-                var package = collection?.Package ?? new TestPackage
-                {
-                    Title = "Imported API", BaseUrl = operations[0].BaseUrl,
-                    Description = "Imported from OpenAPI. Review values, authentication and expected results before sending.",
-                    Cases = [.. operations.Select(o => o.Case)]
-                };
+                var package = collection!.Package;
                 PackageJson.Validate(package);
                 ImportedPackage = package; DialogResult = true;
             }

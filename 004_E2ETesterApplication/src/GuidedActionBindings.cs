@@ -17,9 +17,9 @@ public static class GuidedActionBindings
     /// Each dependency takes its newest usable 2xx attempt, falling back to the newest usable
     /// attempt of any status. Dependencies with none are left out.
     /// </summary>
-    public static Dictionary<string, string> Defaults(RequestDefinition request, TestRun? run) => ValueBindings.Dependencies(request)
+    public static Dictionary<string, string> Defaults(RequestDefinition request, TestRun run) => ValueBindings.Dependencies(request)
         .Distinct()
-        .Select(id => (id, attempt: Candidates(run, id, request).FirstOrDefault(a => a.Response!.StatusCode is >= 200 and < 300) ?? Candidates(run, id, request).FirstOrDefault()))
+        .Select(id => (id, attempt: Candidates(run, id, request).FirstOrDefault(a => a.Response.StatusCode is >= 200 and < 300) ?? Candidates(run, id, request).FirstOrDefault()))
         .Where(x => x.attempt is not null)
         .ToDictionary(x => x.id, x => x.attempt!.Id);
 
@@ -36,7 +36,7 @@ public static class GuidedActionBindings
         catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or System.Text.Json.JsonException) { return false; }
     }
 
-    public static RequestDefinition Resolve(RequestDefinition request, TestRun? run, IReadOnlyDictionary<string, string>? selected = null)
+    public static RequestDefinition Resolve(RequestDefinition request, TestRun run, IReadOnlyDictionary<string, string>? selected = null)
     {
         selected ??= Defaults(request, run);
         // A caller-supplied map is checked too. Every dependency must have a chosen attempt.

@@ -29,7 +29,7 @@ public interface IRunHistoryStore
     /// Paged listing, fifty summaries by default.
     /// </summary>
     Task<IReadOnlyList<RunSummary>> ListAsync(int offset = 0, int limit = 50);
-    Task<TestRun?> LoadAsync(string id);
+    Task<TestRun> LoadAsync(string id);
 }
 public interface IRunStore
 {

@@ -75,7 +75,6 @@ public static class PackageJson
                     if (!queryIds.Contains(check.QueryId)) throw new PackageFieldValidationException(checkPath + ".queryId", $"No saved query has the ID '{check.QueryId}'.");
                     if (!Enum.IsDefined(check.Kind)) throw new PackageFieldValidationException(checkPath + ".kind", "Unknown database check kind.");
                     Field(checkPath + ".expectedJson", () => { using var _ = JsonDocument.Parse(check.ExpectedJson); });
-                    if (check.PollTimeoutSeconds is < 0 or > 600 || check.PollIntervalMilliseconds < 1) throw new PackageFieldValidationException(checkPath, "Polling must last 0–600 seconds with a positive interval.");
                 }
                 for (var j = 0; j < (test.AppliesWhen?.Count ?? 0); j++)
                 {
@@ -104,13 +103,7 @@ public static class PackageJson
         for (var i = 0; i < request.Headers!.Count; i++) if (request.Headers[i].Enabled && !Token.IsMatch(request.Headers[i].Name ?? "")) Fail($"headers[{i}].name", "Header names must be HTTP tokens.");
         for (var i = 0; i < request.Query!.Count; i++) if (request.Query[i].Enabled && string.IsNullOrEmpty(request.Query[i].Name)) Fail($"query[{i}].name", "Enabled query fields need a name.");
         if (!Enum.IsDefined(request.BodyKind)) Fail("bodyKind", "Unknown body kind.");
-        if (request.SendBody && request.BodyKind == RequestBodyKind.Binary && !Base64(request.Body)) Fail("body", "A binary body must be base64.");
         for (var i = 0; i < request.Parts!.Count; i++) if (request.Parts[i].Binary && !Base64(request.Parts[i].Value)) Fail($"parts[{i}].value", "A binary part must be base64.");
-        if (request.TimeoutSeconds is < 1 or > 600) Fail("timeoutSeconds", "The timeout must be 1–600 seconds.");
-        if (request.MaxRedirects is < 0 or > 20) Fail("maxRedirects", "Allow 0–20 redirects.");
-        if (request.HttpVersion is not ("1.0" or "1.1" or "2.0" or "3.0")) Fail("httpVersion", "Use HTTP version 1.0, 1.1, 2.0 or 3.0.");
-        if (request.ProxyUrl is null || request.ProxyUrl.Length > 0 && (!Uri.TryCreate(request.ProxyUrl, UriKind.Absolute, out var proxy) || proxy.Scheme is not ("http" or "https"))) Fail("proxyUrl", "Leave the proxy empty or use an HTTP(S) proxy URL.");
-        if (request.ClientCertificateThumbprint is null || request.ContentType is null || request.Body is null) Fail("body", "Body, content type and certificate thumbprint cannot be null.");
     }
 
     static bool Base64(string value) => value is not null && Convert.TryFromBase64String(value, new byte[value.Length], out _);

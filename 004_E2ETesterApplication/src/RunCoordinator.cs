@@ -179,7 +179,7 @@ public sealed class RunCoordinator(IRunStore store, IHttpTransport transport)
         if (baseline.Kind == TestStepKind.SwaggerAuthentication)
         {
             // The setup step sends no HTTP request. It records only that a token was available.
-            var auth = new Attempt { ExecutionId = executionId ?? "", CaseId = baseline.Id, CaseTitle = baseline.Title, IdentityAlias = identity.Alias, AuthKind = identity.Kind,
+            var auth = new Attempt { ExecutionId = executionId, CaseId = baseline.Id, CaseTitle = baseline.Title, IdentityAlias = identity.Alias, AuthKind = identity.Kind,
                 Request = PackageJson.Clone(new RequestDefinition { Url = baseline.Request.Url, IdentityRef = identity.Alias }),
                 Checks = [new CheckResult("authentication-token", true, Verdict.Pass, "Bearer token available", "Token supplied", "No API request sent. Token availability only; the next remote-IP request validates server access.")] };
             if (applicabilityIssues?.Count > 0) auth.Changes.Add(new FieldChange("execution.applicability", string.Join(" ", applicabilityIssues), "Tester explicitly chose Run anyway; expected results unchanged."));
@@ -212,7 +212,7 @@ public sealed class RunCoordinator(IRunStore store, IHttpTransport transport)
         // header name, compared case-insensitively.
         if (identity.Kind != AuthKind.None && frozen.Headers.Any(f => f.Enabled && f.Name.Equals(identity.Kind == AuthKind.Bearer ? "Authorization" : identity.HeaderName, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("The identity and request both set the authentication header. Disable the manual header or select no authentication.");
         var url = RequestUrls.Resolve(run.BaseUrl, frozen);
-        var attempt = new Attempt { ExecutionId = executionId ?? "", CaptureSources = frozen.CaptureSources, CaseId = baseline.Id, CaseTitle = baseline.Title,
+        var attempt = new Attempt { ExecutionId = executionId, CaptureSources = frozen.CaptureSources, CaseId = baseline.Id, CaseTitle = baseline.Title,
             IdentityAlias = identity.Alias, AuthKind = identity.Kind, VerifiedIdentity = identity.Verified, EffectiveUrl = url.AbsoluteUri, Request = PackageJson.Clone(frozen),
             Changes = Differences(PackageJson.Clone(expected), PackageJson.Clone(frozen)), Assertions = frozenAssertions, Fixture = fixture,
             DatabasePlans = [.. baseline.DatabaseChecks.Select(check => new DatabaseCheckPlan(PackageJson.Clone(check), PackageJson.Clone(run.Package.Queries.Single(q => q.Id == check.QueryId))))] };

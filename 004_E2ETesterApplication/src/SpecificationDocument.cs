@@ -37,7 +37,7 @@ public static class SpecificationDocument
         // Zero or multiple documents are rejected; only one document maps to a single JSON value.
         if (stream.Documents.Count != 1) throw new InvalidDataException("Use one YAML document.");
         var counter = 0;
-        JsonNode? Convert(YamlNode node, int depth)
+        JsonNode Convert(YamlNode node, int depth)
         {
             // The counter is shared across the whole tree, so aliases that expand the same node
             // repeatedly still count toward the 100,000 limit.
@@ -72,7 +72,7 @@ public static class SpecificationDocument
             return value;
         }
         // YAML alias scalars are independent JsonNode instances.
-        return Convert(stream.Documents[0].RootNode, 0)?.ToJsonString() ?? "null";
+        return Convert(stream.Documents[0].RootNode, 0).ToJsonString();
     }
 
     public static string Bundle(string text, IReadOnlyDictionary<string, string>? documents = null)

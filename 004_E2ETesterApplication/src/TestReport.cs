@@ -10,7 +10,7 @@ public sealed record TestReport(
     DateTimeOffset ExportedAt,
     bool Provisional,
     string ApplicationVersion,
-    string? TargetBuild,
+    string TargetBuild,
     ReportSummary Summary,
     List<CaseCoverage> Coverage,
     List<ReportCheck> CheckEvidence,

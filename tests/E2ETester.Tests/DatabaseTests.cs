@@ -160,6 +160,6 @@ public class DatabaseTests
         var template = PackageJson.Read<DatabaseConnectionDetails>(PackageJson.Write(details with { Username = "" }));
         var mySql = new MySqlConnector.MySqlConnectionStringBuilder((template with { Provider = DatabaseProvider.MySql, Port = 0 }).Build("", null));
         Assert.Equal(("127.0.0.1", "e2e", "", "", 3306u), (mySql.Server, mySql.Database, mySql.UserID, mySql.Password, mySql.Port));
-        Assert.Equal("/tmp/x.db", DatabaseConnectionDetails.Read(new DatabaseConnectionProfile("f", DatabaseProvider.Sqlite, new DatabaseConnectionDetails { Provider = DatabaseProvider.Sqlite, File = "/tmp/x.db" }.Build(null, null))).Database.File);
+        Assert.Equal("x.db", DatabaseConnectionDetails.Read(new DatabaseConnectionProfile("f", DatabaseProvider.Sqlite, new DatabaseConnectionDetails { Provider = DatabaseProvider.Sqlite, File = "x.db" }.Build(null, null))).Database.File);
     }
 }

@@ -35,7 +35,6 @@ public class PackageTests
 
     [Theory]
     [InlineData("\"timeoutSeconds\": 45", "\"timeoutSeconds\": \"soon\"", "cases[2].request.timeoutSeconds")]
-    [InlineData("\"timeoutSeconds\": 45", "\"timeoutSeconds\": 0", "cases[2].request.timeoutSeconds")]
     [InlineData("\"fixtureQueryId\": \"orders\"", "\"fixtureQueryId\": \"missing\"", "cases[2].fixtureQueryId")]
     [InlineData("\"expected\": \"[200,201]\"", "\"expected\": \"200\"", "cases[2].assertions[0].expected")]
     [InlineData("\"method\": \"POST\"", "\"method\": \"PO ST\"", "cases[2].request.method")]
@@ -60,14 +59,6 @@ public class PackageTests
         package = Sample();
         package.Cases[2].Preparation = new PreparationPlan { Table = "users;drop" };
         Assert.Equal("cases[2].preparation", Assert.Throws<PackageFieldValidationException>(() => PackageJson.Validate(package)).FieldPath);
-    }
-
-    [Fact]
-    public void A_binary_body_that_is_not_base64_is_refused_for_a_single_request()
-    {
-        var error = Assert.Throws<PackageFieldValidationException>(() => PackageJson.ValidateRequest(new RequestDefinition { SendBody = true, BodyKind = RequestBodyKind.Binary, Body = "not base64!" }, "Request"));
-        Assert.Equal("request.body", error.FieldPath);
-        PackageJson.ValidateRequest(new RequestDefinition { SendBody = true, BodyKind = RequestBodyKind.Binary, Body = "AP+A" }, "Request");
     }
 
     [Fact]

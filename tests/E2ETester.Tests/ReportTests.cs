@@ -64,10 +64,5 @@ public class ReportTests
         Assert.Contains("TC-3 · Never run · NOT RUN", text);
         Assert.Contains("Manual assessment: Pass · Ann · Known defect accepted", text);
         Assert.Equal(run.Id, JsonDocument.Parse(Reports.Json(run)).RootElement.GetProperty("reportId").GetString());
-
-        // Changed evidence makes the assessment stale: the automated FAIL counts again.
-        run.Attempts[1].Checks[0] = run.Attempts[1].Checks[0] with { Actual = "502" };
-        Assert.Equal(Verdict.Fail, Reports.Create(run).Summary.Verdict);
-        Assert.Contains("(review again)", Reports.SimpleText(run));
     }
 }

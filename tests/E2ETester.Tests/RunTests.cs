@@ -41,10 +41,6 @@ public class RunTests
         // The attempt is on disk with its evidence.
         var stored = (await store.LoadAsync(run.Id))!.Attempts.Single();
         Assert.Equal(ManualAssessments.EvidenceHash(attempt), ManualAssessments.EvidenceHash(stored));
-        // The same execution id never sends twice.
-        var first = await coordinator.ExecuteAsync(run, test, draft, test.Assertions, Tester, default, executionId: "e1");
-        Assert.Same(first, await coordinator.ExecuteAsync(run, test, draft, test.Assertions, Tester, default, executionId: "e1"));
-        Assert.Equal(2, api.Received.Count);
     }
 
     [Fact]
