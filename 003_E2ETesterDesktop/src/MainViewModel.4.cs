@@ -404,15 +404,10 @@ public sealed partial class MainViewModel : Observable, IDisposable
             // Only sessions for the current BaseUrl origin are touched. Sessions remembered for
             // the same alias on other origins keep the old name.
             rememberedSessions.Update(sessions => {
-                if (rename is not null)
+                if (rename is not null || clearToken)
                 {
                     var saved = sessions.FindIndex(s => s.Origin == origin && s.Alias == old);
-                    if (saved >= 0) sessions[saved] = sessions[saved] with { Alias = rename };
-                }
-                else if (clearToken)
-                {
-                    var saved = sessions.FindIndex(s => s.Origin == origin && s.Alias == old);
-                    if (saved >= 0) sessions[saved] = sessions[saved] with { Secret = "" };
+                    if (saved >= 0) sessions[saved] = rename is not null ? sessions[saved] with { Alias = rename } : sessions[saved] with { Secret = "" };
                 }
                 else sessions.RemoveAll(s => s.Origin == origin && s.Alias == old);
             });
