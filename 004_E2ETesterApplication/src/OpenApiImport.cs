@@ -80,9 +80,9 @@ public static class OpenApiImport
                         // Sorting on a bool puts "application/json" first when present; otherwise
                         // the first media type in document order is kept.
                         var media = content.EnumerateObject().OrderByDescending(m => m.Name=="application/json").FirstOrDefault();
-                        // An empty content object yields a default JsonProperty whose Name is
-                        // null, which means no body is set.
-                        if (media.Name is not null)
+                        // An empty content object yields a default JsonProperty, whose value is
+                        // Undefined; then no body is set.
+                        if (media.Value.ValueKind != JsonValueKind.Undefined)
                         {
                             req.ContentType = media.Name; req.SendBody = true;
                             var mediaNode = media.Value; var schema = mediaNode.TryGetProperty("schema", out var s) ? Resolve(s) : media.Value;

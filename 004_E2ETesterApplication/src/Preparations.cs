@@ -12,9 +12,12 @@ public static class Preparations
         // The audit records the update body with the value filled in, and this works on a clone so
         // the stored plan keeps its placeholder.
         plan.UpdateRequest.Body=plan.UpdateRequest.Body.Replace("{{valueJson}}",plan.ValueJson);
-        plan.CaptureRequest=PackageJson.Clone(plan.CaptureRequest); plan.UpdateRequest=PackageJson.Clone(plan.UpdateRequest);
+        // The given secrets and the requests' own sensitive values are masked in the plan and in
+        // the HTTP evidence.
+        var redaction=new Redaction((secrets??[]).Concat(Redaction.Secrets(plan.CaptureRequest)).Concat(Redaction.Secrets(plan.UpdateRequest)));
+        plan.CaptureRequest=redaction.Request(plan.CaptureRequest); plan.UpdateRequest=redaction.Request(plan.UpdateRequest);
         return new(DateTimeOffset.UtcNow,entry.CaseId,plan.Title,entry.Status){BaseUrl=entry.BaseUrl,OperationId=entry.Id,RunId=entry.RunId,IdentityRef=entry.IdentityRef,
-            ExecutionJson=PackageJson.Write(plan),HttpEvidenceJson=PackageJson.Write(entry.HttpEvidence)};
+            ExecutionJson=redaction.Text(PackageJson.Write(plan)),HttpEvidenceJson=redaction.Text(PackageJson.Write(entry.HttpEvidence.Select(h=>h with{Url=redaction.Url(h.Url)})))};
     }
     public static void Validate(PreparationPlan plan)
     {

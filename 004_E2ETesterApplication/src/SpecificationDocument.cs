@@ -72,7 +72,7 @@ public static class SpecificationDocument
             return value;
         }
         // YAML alias scalars are independent JsonNode instances.
-        return Convert(stream.Documents[0].RootNode, 0).ToJsonString();
+        return (Convert(stream.Documents[0].RootNode, 0) ?? throw new InvalidDataException("The YAML document is empty.")).ToJsonString();
     }
 
     public static string Bundle(string text, IReadOnlyDictionary<string, string>? documents = null)
@@ -99,7 +99,7 @@ public static class SpecificationDocument
                     {
                         // Relative targets resolve against the referring document, so
                         // "schemas/a.yaml" from "api/root.yaml" gives "api/schemas/a.yaml".
-                        var key = source.Length == 0 ? target : new Uri(new Uri("https://bundle.invalid/" + source), target).AbsolutePath.TrimStart('/');
+                        var key = source.Length == 0 ? target : Uri.UnescapeDataString(new Uri(new Uri("https://bundle.invalid/" + source), target).AbsolutePath.TrimStart('/'));
                         // A supplied key may be a deliberate opaque/non-path identifier.
                         // This API intentionally provides no HTTP, filesystem, or URI resolution.
                         if (Uri.TryCreate(target, UriKind.Absolute, out _) || key.Contains("..") || documents is null ||

@@ -57,6 +57,9 @@ public class ImportTests
         var check = Assert.Single(operation.Case.Assertions);
         Assert.Equal((CheckKind.Status, "204"), (check.Kind, check.Expected));
         Assert.Equal("replaceOrder", operation.Case.Title);
+        // An empty content object sets no body.
+        var empty = """{ "openapi": "3.0.0", "paths": { "/a": { "post": { "requestBody": { "content": {} } } } } }""";
+        Assert.False(Assert.Single(OpenApiImport.Parse(empty, "https://api.example.test")).Case.Request.SendBody);
     }
 
     [Fact]

@@ -56,7 +56,7 @@ public class PreparationTests
         {
             Kind = PreparationKind.ApiValue, ValuePointer = "/user/permissions", ValueJson = "4",
             CaptureRequest = new() { Url = "/users/1", IdentityRef = "admin" },
-            UpdateRequest = new() { Method = "PATCH", Url = "/users/1", IdentityRef = "admin", SendBody = true, Body = "{\"permissions\":{{valueJson}}}", Headers = [new() { Name = "If-Match", Value = "stale" }] }
+            UpdateRequest = new() { Method = "PATCH", Url = "/users/1", IdentityRef = "admin", SendBody = true, Body = "{\"permissions\":{{valueJson}}}", Headers = [new() { Name = "If-Match", Value = "stale" }, new() { Name = "X-Api-Key", Value = "key-123" }] }
         };
         var audit = new List<PreparationHttpAudit>();
         var identities = new List<string>();
@@ -68,6 +68,7 @@ public class PreparationTests
         Assert.Equal(["\"v1\""], api.Received.Where(r => r.Method == "PATCH").Select(r => r.Headers["If-Match"]));
         Assert.All(identities, alias => Assert.Equal("admin", alias));
         Assert.Contains(audit, a => a.Method == "PATCH" && a.StatusCode == 200 && a.Outcome == "succeeded");
+        Assert.DoesNotContain("key-123", Preparations.Audit(entry, ["admin-token"]).ExecutionJson);
         await Preparations.RestoreAsync(entry, target, () => Task.CompletedTask, default);
         Assert.Equal("15", permissions);
 
