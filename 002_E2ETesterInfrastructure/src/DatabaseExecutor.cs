@@ -162,7 +162,7 @@ public sealed class DatabaseExecutor : IDatabaseExecutor
         catch (DbException) { return Failure("database_error", "The database rejected the query. Check its SQL syntax and permissions.", started, clock); }
         catch (Exception) when (timeout?.IsCancellationRequested == true) { return Failure(callerToken.IsCancellationRequested ? "cancelled" : "timeout", callerToken.IsCancellationRequested ? "The query was cancelled." : "The query exceeded the configured execution timeout.", started, clock); }
         catch (ArgumentException) { return Failure("configuration_error", "The connection profile, query metadata or a parameter is invalid.", started, clock); }
-        catch (FormatException) { return Failure("configuration_error", "A parameter value could not be converted to its declared type.", started, clock); }
+        catch (Exception ex) when (ex is FormatException or OverflowException) { return Failure("configuration_error", "A parameter value could not be converted to its declared type.", started, clock); }
         catch (InvalidDataException) { return Failure("unsupported_provider", "This database provider is not supported.", started, clock); }
         catch (IOException) { return Failure("context_error", "The query context is missing or unreadable.", started, clock); }
         catch (NotSupportedException) { return Failure("unsupported_provider", "This database provider is not installed in the worker.", started, clock); }

@@ -87,6 +87,8 @@ public class DatabaseTests
         Assert.Equal(3, (await executor.ExecuteAsync(new QueryDefinition { Sql = $"SELECT COUNT(*) AS n FROM {table}" }, profile, default)).Rows[0]["n"].GetInt32());
         var badParameter = await executor.ExecuteAsync(new QueryDefinition { Sql = "SELECT @id", Parameters = [new() { Name = "id", Type = ParameterType.Guid, Value = "nope" }] }, profile, default);
         Assert.Equal("configuration_error", badParameter.ErrorCode);
+        var tooLarge = await executor.ExecuteAsync(new QueryDefinition { Sql = "SELECT @id", Parameters = [new() { Name = "id", Type = ParameterType.Int64, Value = "99999999999999999999" }] }, profile, default);
+        Assert.Equal("configuration_error", tooLarge.ErrorCode);
         var unreachable = await executor.TestConnectionAsync(new DatabaseConnectionProfile("db", DatabaseProvider.PostgreSql, "Host=127.0.0.1;Port=9;Username=x;Password=y;Timeout=2"), default);
         Assert.Equal("connection_failed", unreachable.ErrorCode);
     }
