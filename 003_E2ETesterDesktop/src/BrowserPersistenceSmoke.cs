@@ -259,10 +259,10 @@ public sealed class ConnectionSetupWindow : Window
             };
             button.Click += (_, _) =>
             {
-                // Only file, argument, JSON and state errors are shown in the window; anything
-                // else still propagates.
+                // Only file, data, argument, JSON and state errors are shown in the window;
+                // anything else still propagates.
                 try { action(); }
-                catch (Exception ex) when (ex is IOException or ArgumentException
+                catch (Exception ex) when (ex is IOException or InvalidDataException or ArgumentException
                     or System.Text.Json.JsonException or InvalidOperationException)
                 {
                     message.Text = "Check the connection fields or template. " +

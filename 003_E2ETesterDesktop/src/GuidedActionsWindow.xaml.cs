@@ -258,7 +258,10 @@ public sealed class GuidedActionsWindow : Window
         active = value;
         // Disabling the header also locks the action, identity, source and attempt pickers. The
         // Cancel waiting button is not in this list, so it stays usable while busy.
-        header.IsEnabled = editor.IsEnabled = preview.IsEnabled = execute.IsEnabled = restore.IsEnabled = !value;
+        header.IsEnabled = editor.IsEnabled = restore.IsEnabled = !value;
+        // Resolve and run come back only as Changed allows them for the selected action.
+        execute.IsEnabled = !value && selection.SelectedItem is TestCase;
+        preview.IsEnabled = !value && selection.SelectedItem is TestCase { Preparation: null };
     }
 
     void Changed()

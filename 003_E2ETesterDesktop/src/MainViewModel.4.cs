@@ -123,7 +123,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                 await ImportSwaggerTokenAndContinueAsync();
                 await SaveDraftAsync();
                 if (!string.IsNullOrWhiteSpace(SelectedIdentity.Alias) && !string.IsNullOrWhiteSpace(SelectedIdentity.BrowserProfileKey))
-                    rememberedSessions.RememberSharedBrowser(RememberedSessions.Origin(SwaggerUrl), SelectedIdentity.Alias, SelectedIdentity.BrowserProfileKey);
+                    rememberedSessions?.RememberSharedBrowser(RememberedSessions.Origin(SwaggerUrl), SelectedIdentity.Alias, SelectedIdentity.BrowserProfileKey);
             }
             catch (Exception ex) { Message = ex is OperationCanceledException ? "Swagger login was cancelled." : SwaggerTokenCapture.SafeError(ex); }
         });
@@ -383,7 +383,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         var savedBefore = await profiles!.LoadAsync<List<SavedEnvironment>>() ?? [];
         // Checked against saved environments, not just live identities. Otherwise a rename could
         // give one saved environment two identities with the same alias.
-        if (rename is not null && savedBefore.Any(e => e.Identities.Any(i => i.Alias.Equals(rename, StringComparison.OrdinalIgnoreCase))))
+        if (rename is not null && savedBefore.Any(e => e.Identities.Any(i => i.Alias != old && i.Alias.Equals(rename, StringComparison.OrdinalIgnoreCase))))
             throw new InvalidOperationException("A saved environment already uses that name. Choose another name.");
         // Each changed environment gets a new identity list, so the list loaded in savedBefore is
         // never mutated. Environments that don't contain the old alias pass through unchanged.

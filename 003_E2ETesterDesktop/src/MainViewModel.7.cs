@@ -37,7 +37,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                     if (IdentityBindings.KeyBinding(original) is null) text.AppendLine("Static target: verify this key belongs to the tester. It is not linked to the current login.");
                     // Only direct database preparations name a row and column that can be read
                     // here; API preparations skip the remaining checks for this case.
-                    if (plan.Kind is not PreparationKind.DatabaseValue) { text.AppendLine("API preparation: review capture and restoration in Prepare."); continue; }
+                    if (plan.Kind is not PreparationKind.DatabaseValue) { text.AppendLine("API preparation: review capture and restoration in Prepare."); text.AppendLine(); continue; }
                     var target = $"{plan.ConnectionRef}: {plan.Table}.{plan.KeyColumn} = {plan.KeyJson}; column {plan.ValueColumn}";
                     text.AppendLine(target);
                     // A target shared by several cases is read and listed with its original value

@@ -75,7 +75,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         {
             // Taken before the preparation runs so the recovery record holds a hash of the token
             // that was in use beforehand, or of an empty string when none is set.
-            string previousToken = SelectedIdentity?.Secret ?? "";
+            string previousToken = Identities.FirstOrDefault(i => i.Alias == selectedCase.IdentityRef)?.Secret ?? "";
             // Earlier pending preparations are restored first, so this one starts from unmodified
             // permissions.
             await RestorePreparationsAsync();

@@ -288,13 +288,14 @@ public partial class MainWindow : Window
 
   private void UiPreferenceChanged(object sender, RoutedEventArgs e)
   {
-    // Ignores expander changes made during restore or by SetExpanded.
+    // Ignores expander changes made during restore or by SetExpanded, and records only the
+    // expander the operator toggled, so a state forced on another one is not saved.
     if (applyingPreferences) return;
     preferences = preferences with
     {
-      EditPackageExpanded = EditPackage.IsExpanded,
-      InstructionsCollapsed = !InstructionsExpander.IsExpanded,
-      AttemptHistoryExpanded = AttemptHistory.IsExpanded
+      EditPackageExpanded = sender == EditPackage ? EditPackage.IsExpanded : preferences.EditPackageExpanded,
+      InstructionsCollapsed = sender == InstructionsExpander ? !InstructionsExpander.IsExpanded : preferences.InstructionsCollapsed,
+      AttemptHistoryExpanded = sender == AttemptHistory ? AttemptHistory.IsExpanded : preferences.AttemptHistoryExpanded
     };
     PersistPreferences();
   }

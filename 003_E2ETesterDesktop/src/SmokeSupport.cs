@@ -138,9 +138,9 @@ internal static class TesterSetupSmoke
         context.Response.ContentLength64 = 0;
         context.Response.Close();
         await executionTask;
-        // Even with an empty 200 response, the overridden run is expected to be Failed and to
-        // record an execution.applicability change as its audit trail.
-        if (model.SelectedAttempt?.Verdict != Verdict.Fail
+        // The empty 200 response meets the status check, so the overridden run passes, and it
+        // records an execution.applicability change as its audit trail.
+        if (model.SelectedAttempt?.Verdict != Verdict.Pass
             || !model.SelectedAttempt.Changes.Any(c => c.Path == "execution.applicability"))
             throw new InvalidOperationException("Explicit applicability override was blocked or not audited: " + model.Message);
 

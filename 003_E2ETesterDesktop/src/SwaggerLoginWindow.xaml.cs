@@ -25,7 +25,8 @@ public partial class SwaggerLoginWindow
     private bool ready, closed, reading;
     /// <summary>
     /// Continuations run asynchronously, so code awaiting Ready does not run inside
-    /// InitializeAsync. The task faults if the browser cannot start.
+    /// InitializeAsync. The task faults if the browser cannot start, and is cancelled if the
+    /// window closes before the browser is ready.
     /// </summary>
     public TaskCompletionSource Ready { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     internal int PopupCount => popups.Count;
@@ -59,6 +60,7 @@ public partial class SwaggerLoginWindow
         {
             closed = true;
             candidate = null;
+            Ready.TrySetCanceled();
             // The list is copied first because each popup's Closed handler removes itself from it
             // during the loop.
             foreach (var popup in popups.ToArray()) popup.Close();
