@@ -1,8 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace E2ETester.Core;
 
 public sealed record CheckResult(

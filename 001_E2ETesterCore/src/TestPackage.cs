@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace E2ETester.Core;
 
 public sealed record TestPackage
@@ -5,7 +7,7 @@ public sealed record TestPackage
     /// <summary>
     /// Left out of the JSON when null, so packages without guided actions carry no such key.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public List<TestCase>? GuidedActions { get; set; }
     public string SchemaVersion { get; set; } = "1.4";
     /// <summary>
