@@ -63,7 +63,7 @@ public sealed class DatabaseQueries
         {
             // Scalar kinds need exactly one row. Zero or several rows fail and report the count.
             if (r.Rows.Count != 1) return Result(Verdict.Fail, r.Rows.Count.ToString(CultureInfo.InvariantCulture), "Scalar check requires exactly one row.");
-            if (!r.Rows[0].TryGetValue(check.Column, out value!)) return Result(Verdict.Inconclusive, "Missing column", $"Query did not return '{check.Column}'.");
+            if (!r.Rows[0].TryGetValue(check.Column, out value)) return Result(Verdict.Inconclusive, "Missing column", $"Query did not return '{check.Column}'.");
         }
         // Parsing first makes invalid ExpectedJson throw before any verdict is produced.
         using var expected = JsonDocument.Parse(check.ExpectedJson);

@@ -85,7 +85,7 @@ public static class OpenApiImport
                         if (media.Value.ValueKind != JsonValueKind.Undefined)
                         {
                             req.ContentType = media.Name; req.SendBody = true;
-                            var mediaNode = media.Value; var schema = mediaNode.TryGetProperty("schema", out var s) ? Resolve(s) : media.Value;
+                            var schema = media.Value.TryGetProperty("schema", out var s) ? Resolve(s) : media.Value;
                             req.Body = JsonExample(media.Value, schema);
                             notes.Add("Body examples are a starting point; complex schemas and serialization styles need manual review.");
                         }

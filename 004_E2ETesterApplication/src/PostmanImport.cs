@@ -22,7 +22,7 @@ public static class PostmanImport
         PackageJson.Validate(package);
         return new CollectionImport(package,warnings.Distinct().ToList());
 
-        string Unknown(string value)=>Regex.Replace(value,@"\{\{([^{}]+)\}\}",m=>
+        string Substitute(string value)=>Regex.Replace(value,@"\{\{([^{}]+)\}\}",m=>
         {
             // A resolved value that still contains "{{" is treated as unresolved, since
             // replacement is single-pass and would otherwise leave a nested placeholder in the
@@ -51,35 +51,35 @@ public static class PostmanImport
                 // and nothing is returned.
                 if (cases.Count>=1000) throw new InvalidDataException("Collection exceeds 1,000 requests.");
                 var definition=new RequestDefinition();
-                if (request.ValueKind==JsonValueKind.String) definition.Url=Unknown(request.GetString()!);
+                if (request.ValueKind==JsonValueKind.String) definition.Url=Substitute(request.GetString()!);
                 else
                 {
                     definition.Method=String(request,"method");
-                    var url=request.GetProperty("url"); definition.Url=Unknown(url.ValueKind==JsonValueKind.String?url.GetString()!:String(url,"raw"));
+                    var url=request.GetProperty("url"); definition.Url=Substitute(url.ValueKind==JsonValueKind.String?url.GetString()!:String(url,"raw"));
                     // Request-level auth overrides the inherited value only for this request,
                     // because auth is a by-value parameter of this call.
                     if (request.TryGetProperty("auth",out var requestAuth)) auth=requestAuth;
                     if (request.TryGetProperty("header",out var headers)) foreach (var h in headers.EnumerateArray())
-                        definition.Headers.Add(new Field{Name=String(h,"key"),Value=Unknown(String(h,"value")),Enabled=!Disabled(h)});
+                        definition.Headers.Add(new Field{Name=String(h,"key"),Value=Substitute(String(h,"value")),Enabled=!Disabled(h)});
                     if (url.ValueKind==JsonValueKind.Object)
                     {
                         if (url.TryGetProperty("variable",out var pathVariables)) foreach (var v in pathVariables.EnumerateArray())
-                            definition.Url=definition.Url.Replace(":"+String(v,"key"),Uri.EscapeDataString(Unknown(String(v,"value"))),StringComparison.Ordinal);
+                            definition.Url=definition.Url.Replace(":"+String(v,"key"),Uri.EscapeDataString(Substitute(String(v,"value"))),StringComparison.Ordinal);
                         // Structured query entries replace any query text in the raw URL, which is
                         // cut at the first '?' to avoid sending parameters twice.
-                        if (url.TryGetProperty("query",out var query)) { definition.Url=definition.Url.Split('?')[0]; foreach (var q in query.EnumerateArray()) definition.Query.Add(new Field{Name=Unknown(String(q,"key")),Value=Unknown(String(q,"value")),Enabled=!Disabled(q)}); }
+                        if (url.TryGetProperty("query",out var query)) { definition.Url=definition.Url.Split('?')[0]; foreach (var q in query.EnumerateArray()) definition.Query.Add(new Field{Name=Substitute(String(q,"key")),Value=Substitute(String(q,"value")),Enabled=!Disabled(q)}); }
                     }
                     if (request.TryGetProperty("body",out var body) && !Disabled(body))
                     {
                         var mode=String(body,"mode"); definition.SendBody=true;
                         if (mode=="raw") {
-                            definition.Body=Unknown(String(body,"raw"));
+                            definition.Body=Substitute(String(body,"raw"));
                             var language=body.TryGetProperty("options",out var options)&&options.TryGetProperty("raw",out var raw)&&String(raw,"language")=="json";
                             // An enabled explicit Content-Type header wins over the raw language
                             // hint; otherwise only the language "json" gives application/json.
                             definition.ContentType=definition.Headers.FirstOrDefault(h=>h.Enabled&&h.Name.Equals("Content-Type",StringComparison.OrdinalIgnoreCase))?.Value??(language?"application/json":"text/plain");
-                        } else if (mode=="urlencoded"){definition.BodyKind=RequestBodyKind.FormUrlEncoded;foreach(var v in body.GetProperty(mode).EnumerateArray())definition.Parts.Add(new BodyPart{Name=String(v,"key"),Value=Unknown(String(v,"value")),Enabled=!Disabled(v)});} 
-                        else if (mode=="formdata"){definition.BodyKind=RequestBodyKind.Multipart;foreach(var v in body.GetProperty(mode).EnumerateArray()){if(String(v,"type")=="file"){warnings.Add($"{prefix}: attach multipart file '{String(v,"key")}' manually.");continue;}definition.Parts.Add(new BodyPart{Name=String(v,"key"),Value=Unknown(String(v,"value")),Enabled=!Disabled(v)});}} 
+                        } else if (mode=="urlencoded"){definition.BodyKind=RequestBodyKind.FormUrlEncoded;foreach(var v in body.GetProperty(mode).EnumerateArray())definition.Parts.Add(new BodyPart{Name=String(v,"key"),Value=Substitute(String(v,"value")),Enabled=!Disabled(v)});} 
+                        else if (mode=="formdata"){definition.BodyKind=RequestBodyKind.Multipart;foreach(var v in body.GetProperty(mode).EnumerateArray()){if(String(v,"type")=="file"){warnings.Add($"{prefix}: attach multipart file '{String(v,"key")}' manually.");continue;}definition.Parts.Add(new BodyPart{Name=String(v,"key"),Value=Substitute(String(v,"value")),Enabled=!Disabled(v)});}} 
                         else {definition.SendBody=false;warnings.Add($"{prefix}: unsupported body mode '{mode}'; configure the body before sending.");}
                     }
                 }
@@ -88,9 +88,9 @@ public static class PostmanImport
                 if (auth.ValueKind==JsonValueKind.Object) {
                     var type=String(auth,"type");
                     if (type!="noauth") {
-                        if (type=="bearer"){var token=auth.GetProperty(type).EnumerateArray().FirstOrDefault(v=>String(v,"key")=="token"); definition.Headers.Add(new Field{Name="Authorization",Value="Bearer "+Unknown(String(token,"value"))});}
-                        else if (type=="apikey"){var settings=auth.GetProperty(type).EnumerateArray().ToDictionary(v=>String(v,"key"),v=>Unknown(String(v,"value"))); (settings.GetValueOrDefault("in")=="query"?definition.Query:definition.Headers).Add(new Field{Name=settings.GetValueOrDefault("key","REPLACE_API_KEY_HEADER")!,Value=settings.GetValueOrDefault("value","")!});}
-                        else if (type=="basic"){var settings=auth.GetProperty(type).EnumerateArray().ToDictionary(v=>String(v,"key"),v=>Unknown(String(v,"value")));definition.Headers.Add(new Field{Name="Authorization",Value="Basic "+Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(settings.GetValueOrDefault("username","")+":"+settings.GetValueOrDefault("password","")))});}
+                        if (type=="bearer"){var token=auth.GetProperty(type).EnumerateArray().FirstOrDefault(v=>String(v,"key")=="token"); definition.Headers.Add(new Field{Name="Authorization",Value="Bearer "+Substitute(String(token,"value"))});}
+                        else if (type=="apikey"){var settings=auth.GetProperty(type).EnumerateArray().ToDictionary(v=>String(v,"key"),v=>Substitute(String(v,"value"))); (settings.GetValueOrDefault("in")=="query"?definition.Query:definition.Headers).Add(new Field{Name=settings.GetValueOrDefault("key","REPLACE_API_KEY_HEADER")!,Value=settings.GetValueOrDefault("value","")!});}
+                        else if (type=="basic"){var settings=auth.GetProperty(type).EnumerateArray().ToDictionary(v=>String(v,"key"),v=>Substitute(String(v,"value")));definition.Headers.Add(new Field{Name="Authorization",Value="Basic "+Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(settings.GetValueOrDefault("username","")+":"+settings.GetValueOrDefault("password","")))});}
                         else warnings.Add($"{prefix}: configure inherited/request authentication '{type}' manually.");
                     }
                 }

@@ -45,9 +45,9 @@ public sealed class Redaction
     }
     void Scrub(JsonNode? node)
     {
-        if (node is JsonObject object_)
-            foreach (var pair in object_.ToArray())
-                if (IsSensitive(pair.Key)) object_[pair.Key] = Mask;
+        if (node is JsonObject obj)
+            foreach (var pair in obj.ToArray())
+                if (IsSensitive(pair.Key)) obj[pair.Key] = Mask;
                 else Scrub(pair.Value);
         if (node is JsonArray array) foreach (JsonNode? item in array) Scrub(item);
     }
@@ -88,7 +88,7 @@ public sealed class Redaction
             test.Instructions = Text(test.Instructions);
             // Snapshot expectations hold JSON, so the marker is written as a JSON string to keep
             // them parseable.
-            test.Assertions = [.. test.Assertions.Select(a => a with { Expected = IsSensitive(a.Selector) ? a.Kind == CheckKind.JsonEquals ? PackageJson.Write("[REDACTED]") : Mask : Body(a.Expected) })];
+            test.Assertions = [.. test.Assertions.Select(a => a with { Expected = IsSensitive(a.Selector) ? a.Kind == CheckKind.JsonEquals ? PackageJson.Write(Mask) : Mask : Body(a.Expected) })];
             foreach (DatabaseCheck check in test.DatabaseChecks)
             {
                 // A check is masked when its column name looks sensitive or its query lists the
@@ -96,7 +96,7 @@ public sealed class Redaction
                 if (!IsSensitive(check.Column) &&
                     clone.Queries.FirstOrDefault(q => q.Id == check.QueryId)?
                       .SensitiveColumns.Contains(check.Column, StringComparer.OrdinalIgnoreCase) != true) continue;
-                check.ExpectedJson = PackageJson.Write("[REDACTED]");
+                check.ExpectedJson = PackageJson.Write(Mask);
             }
         }
         clone.Queries = [.. clone.Queries.Select(q => DatabaseQueries.SafeEvidence(q, new QueryResult(), "").Query)];

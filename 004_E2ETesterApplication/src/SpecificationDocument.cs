@@ -61,7 +61,7 @@ public static class SpecificationDocument
             var value = scalar.Value ?? "";
             // Only plain, untagged scalars are coerced; quoted values or explicit !!str stay
             // strings, so "true" in quotes remains text.
-            if (scalar.Style == YamlDotNet.Core.ScalarStyle.Plain && scalar.Tag.ToString() != "tag:yaml.org,2002:str")
+            if (scalar.Style == ScalarStyle.Plain && scalar.Tag.ToString() != "tag:yaml.org,2002:str")
             {
                 if (value is "" or "~" or "null" or "Null" or "NULL") return null;
                 if (bool.TryParse(value, out var flag)) return flag;

@@ -28,9 +28,9 @@ public static class SuiteDefaults
                 return suite;
             // The IP-check case is taken from a fresh default suite and uses the existing setup's
             // identity.
-            var orphanChecklist = Create().Cases[1];
-            orphanChecklist.Request.IdentityRef = primarySetup.Request.IdentityRef;
-            suite.Cases.Insert(1, orphanChecklist);
+            var ipCheck = Create().Cases[1];
+            ipCheck.Request.IdentityRef = primarySetup.Request.IdentityRef;
+            suite.Cases.Insert(1, ipCheck);
             return suite;
         }
         // Always create a collision-resistant identifier.

@@ -1,3 +1,5 @@
+using E2ETester.Core;
+
 namespace E2ETester.Application;
 
 /// <summary>
@@ -15,4 +17,4 @@ public sealed record TestReport(
     List<CaseCoverage> Coverage,
     List<ReportCheck> CheckEvidence,
     string Redactions,
-    E2ETester.Core.TestRun Run);
+    TestRun Run);
