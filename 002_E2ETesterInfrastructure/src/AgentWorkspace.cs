@@ -267,8 +267,8 @@ public sealed class AgentWorkspace : IAsyncDisposable
             var target = EnvironmentTarget(recovery);
             // Original state is read before anything is written, so restore has a value to return
             // to.
-            var updated = recovery with { OriginalJson = await target.ReadAsync(plan, token) };
-            recovery = updated; entries.Add(new(runId, recovery));
+            recovery = recovery with { OriginalJson = await target.ReadAsync(plan, token) };
+            entries.Add(new(runId, recovery));
             (run.PreparationLog ??= []).Add(Preparations.Audit(recovery));
             await coordinator.SaveAsync(run);
             // The entry list is persisted by the callback during apply, keeping recovery data on

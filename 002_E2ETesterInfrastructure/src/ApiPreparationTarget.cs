@@ -9,26 +9,21 @@ public sealed class ApiPreparationTarget(string baseUrl, IHttpTransport transpor
     Func<string, CancellationToken, Task<IdentitySession>> identity,
     Action<PreparationHttpAudit>? audit = null) : IPreparationTarget
 {
-    private string _baseUrl = baseUrl;
-    private IHttpTransport _transport = transport;
-    private Func<string, CancellationToken, Task<IdentitySession>> _identity = identity;
-    private Action<PreparationHttpAudit>? _audit = audit;
-
     private async Task<ResponseSnapshot> Send(RequestDefinition request, CancellationToken token)
     {
-        var session = await _identity(request.IdentityRef, token);
-        var uri = RequestUrls.Resolve(_baseUrl, request);
+        var session = await identity(request.IdentityRef, token);
+        var uri = RequestUrls.Resolve(baseUrl, request);
         ResponseSnapshot response;
         // If the transport throws, the outcome is logged as delivery_unknown and the exception is
         // rethrown, because the server may or may not have applied the request.
-        try { response = await _transport.SendAsync(request, uri, session, token); }
+        try { response = await transport.SendAsync(request, uri, session, token); }
         catch
         {
-            _audit?.Invoke(new PreparationHttpAudit(DateTimeOffset.UtcNow, request.Method, uri.AbsoluteUri,
+            audit?.Invoke(new PreparationHttpAudit(DateTimeOffset.UtcNow, request.Method, uri.AbsoluteUri,
                 null, "delivery_unknown"));
             throw;
         }
-        _audit?.Invoke(new PreparationHttpAudit(DateTimeOffset.UtcNow, request.Method, uri.AbsoluteUri, response.StatusCode,
+        audit?.Invoke(new PreparationHttpAudit(DateTimeOffset.UtcNow, request.Method, uri.AbsoluteUri, response.StatusCode,
             response.Error is null && !response.Truncated && response.StatusCode is >= 200 and < 300 ? "succeeded" : "failed"));
         // A truncated body or a transport error fails the request even when the status is 2xx, and
         // failed requests are never retried.

@@ -19,7 +19,7 @@ public sealed class DatabaseExecutor : IDatabaseExecutor
     {
         var started = DateTimeOffset.UtcNow;
         var clock = Stopwatch.StartNew();
-        static QueryResult Failure(string code, string error, ref DateTimeOffset started, ref Stopwatch clock) => new() { StartedAt = started, DurationMs = clock.ElapsedMilliseconds, ErrorCode = code, Error = error };
+        static QueryResult Failure(string code, string error, DateTimeOffset started, Stopwatch clock) => new() { StartedAt = started, DurationMs = clock.ElapsedMilliseconds, ErrorCode = code, Error = error };
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(callerToken);
         // The connection test has a fixed 15 second limit, independent of any query timeout.
         timeout.CancelAfter(TimeSpan.FromSeconds(15));
@@ -33,9 +33,9 @@ public sealed class DatabaseExecutor : IDatabaseExecutor
             await command.ExecuteScalarAsync(timeout.Token);
             return new QueryResult { StartedAt = started, DurationMs = clock.ElapsedMilliseconds };
         }
-        catch (OperationCanceledException) { return Failure(callerToken.IsCancellationRequested ? "cancelled" : "timeout", "Connection test stopped. Check the server address, port, VPN and firewall if it timed out.", ref started, ref clock); }
-        catch (DbException) when (timeout.IsCancellationRequested) { return Failure(callerToken.IsCancellationRequested ? "cancelled" : "timeout", "Connection test stopped. Check the server address, port, VPN and firewall if it timed out.", ref started, ref clock); }
-        catch (Exception ex) when (ex is DbException or ArgumentException or FormatException or InvalidOperationException or IOException or System.Security.Authentication.AuthenticationException) { return Failure("connection_failed", "Could not connect. Check server/port, database, credentials and TLS settings. " + DiagnosticCode(ex), ref started, ref clock); }
+        catch (OperationCanceledException) { return Failure(callerToken.IsCancellationRequested ? "cancelled" : "timeout", "Connection test stopped. Check the server address, port, VPN and firewall if it timed out.", started, clock); }
+        catch (DbException) when (timeout.IsCancellationRequested) { return Failure(callerToken.IsCancellationRequested ? "cancelled" : "timeout", "Connection test stopped. Check the server address, port, VPN and firewall if it timed out.", started, clock); }
+        catch (Exception ex) when (ex is DbException or ArgumentException or FormatException or InvalidOperationException or IOException or System.Security.Authentication.AuthenticationException) { return Failure("connection_failed", "Could not connect. Check server/port, database, credentials and TLS settings. " + DiagnosticCode(ex), started, clock); }
     });
 
     private static string DiagnosticCode(Exception ex)
@@ -108,14 +108,14 @@ public sealed class DatabaseExecutor : IDatabaseExecutor
             if (connection is Microsoft.Data.Sqlite.SqliteConnection sqlite)
             {
                 // The authorizer admits only the action codes listed below; every other action
-                // returns 1, which SQLite treats as a denial of the whole statement at prepare
+                // gets SQLITE_DENY, which SQLite treats as a denial of the whole statement at prepare
                 // time.
                 SQLitePCL.raw.sqlite3_set_authorizer(sqlite.Handle, (object userData, int action, string pragma, string function, string database, string trigger) =>
                 {
-                    var allowed = action is 20 or 21 or 22 or 33
-                        || (action == 19 && (pragma == "table_info" || pragma == "table_xinfo"))
-                        || (action == 31 && function is not ("load_extension" or "writefile" or "readfile"));
-                    return allowed ? 0 : 1;
+                    var allowed = action is SQLitePCL.raw.SQLITE_READ or SQLitePCL.raw.SQLITE_SELECT or SQLitePCL.raw.SQLITE_TRANSACTION or SQLitePCL.raw.SQLITE_RECURSIVE
+                        || (action == SQLitePCL.raw.SQLITE_PRAGMA && (pragma == "table_info" || pragma == "table_xinfo"))
+                        || (action == SQLitePCL.raw.SQLITE_FUNCTION && function is not ("load_extension" or "writefile" or "readfile"));
+                    return allowed ? SQLitePCL.raw.SQLITE_OK : SQLitePCL.raw.SQLITE_DENY;
                 }, null);
             }
             command = connection.CreateCommand();
@@ -153,7 +153,7 @@ public sealed class DatabaseExecutor : IDatabaseExecutor
                 }
                 // With MaxResponseBytes of 1,048,576 each row gets a budget of 917,504 bytes,
                 // leaving 131,072 bytes of headroom for the rest of the response.
-                rows.Add(StructuredValues.RowToJson(reader, columns, Math.Min(MaxResponseBytes, MaxResponseBytes - 128 * 1024), MaxCellCharacters, MaxStringBytes, BlobMaxBytes, MaxItems, MaxDepth));
+                rows.Add(StructuredValues.RowToJson(reader, columns, MaxResponseBytes - 128 * 1024, MaxCellCharacters, MaxStringBytes, BlobMaxBytes, MaxItems, MaxDepth));
             }
             return new QueryResult { StartedAt = started, DurationMs = clock.ElapsedMilliseconds, Columns = columns, Rows = rows, Truncated = false };
         }
