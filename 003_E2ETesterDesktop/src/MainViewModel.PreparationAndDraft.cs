@@ -24,7 +24,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             PreparationPlan resolved = await ResolvePreparation(plan);
             BrowserTokenSession browserSession = identity.BrowserSession;
             // A browser session's own expiry takes precedence over the editor's stored expiry.
-            return PermissionIdentity.Matches(resolved, session, (browserSession == null) ? identity.ExpiresAt : new DateTimeOffset?(browserSession.Identity.ExpiresAt));
+            return PermissionIdentity.Matches(resolved, session, browserSession == null ? identity.ExpiresAt : browserSession.Identity.ExpiresAt);
         }
         catch (InvalidOperationException)
         {
@@ -130,7 +130,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
         finally
         {
             Busy = false;
-            Changed("PreparationStatus");
+            Changed(nameof(PreparationStatus));
             RefreshCommands();
         }
     }
@@ -158,7 +158,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
 
             // Every edited case must match a baseline case by id, with equal counts, so the Single
             // lookup in the loop below finds exactly one draft per case.
-            if (draft.Baseline.Cases.Count != draft.Edited.Cases.Count || draft.Edited.Cases.Any((TestCase c) => !draft.Baseline.Cases.Any((TestCase b) => b.Id == c.Id)))
+            if (draft.Baseline.Cases.Count != draft.Edited.Cases.Count || draft.Edited.Cases.Any(c => !draft.Baseline.Cases.Any(b => b.Id == c.Id)))
             {
                 throw new InvalidDataException("Draft case references are inconsistent.");
             }
@@ -169,7 +169,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                 run = await coordinator.ResumeAsync(draft.RunId) ?? throw new InvalidDataException("The draft's recorded run is missing.");
                 // The run's cases must be in the same order with the same ids as the draft, or
                 // attempts would be matched to the wrong cases.
-                if (!run.Package.Cases.Select((TestCase c) => c.Id).SequenceEqual(draft.Edited.Cases.Select((TestCase c) => c.Id)))
+                if (!run.Package.Cases.Select(c => c.Id).SequenceEqual(draft.Edited.Cases.Select(c => c.Id)))
                 {
                     throw new InvalidDataException("The run has changed since this draft was saved. Open it from Saved runs instead.");
                 }
@@ -189,17 +189,17 @@ public sealed partial class MainViewModel : Observable, IDisposable
                 Database.RestoreQueryDraft(draft.QueryDraft);
             }
 
-            foreach (CaseEditor @case in Cases)
+            foreach (CaseEditor editor in Cases)
             {
-                @case.RestoreDraft(draft.Edited.Cases.Single((TestCase d) => d.Id == @case.Baseline.Id));
-                @case.Status = CaseStatus(run?.Attempts.LastOrDefault((Attempt a) => a.CaseId == @case.Baseline.Id));
+                editor.RestoreDraft(draft.Edited.Cases.Single(d => d.Id == editor.Baseline.Id));
+                editor.Status = CaseStatus(run?.Attempts.LastOrDefault(a => a.CaseId == editor.Baseline.Id));
             }
 
             IncludeReferencedIdentities();
             // Cleared first so selection-change handling runs even when the same case is selected
             // again.
             SelectedCase = null;
-            SelectedCase = Cases.FirstOrDefault((CaseEditor c) => c.Baseline.Id == draft.SelectedCaseId) ?? Cases.FirstOrDefault();
+            SelectedCase = Cases.FirstOrDefault(c => c.Baseline.Id == draft.SelectedCaseId) ?? Cases.FirstOrDefault();
             UpdateSwaggerUrlFromPackage();
             // The restored state becomes the saved baseline so it is not immediately treated as
             // unsaved work.
@@ -207,7 +207,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
             MarkWorkSaved();
             NotifyRun();
             LoadAttempts();
-            Message = (Cases.Any((CaseEditor c) => c.FixtureRequired) ? "Draft restored. Re-enter credentials and select required database fixtures before sending. Optional fixtures can be skipped when using manual values. No requests were replayed." : "Draft restored. Sign in or load saved credentials before sending authenticated requests. No requests were replayed.");
+            Message = Cases.Any(c => c.FixtureRequired) ? "Draft restored. Re-enter credentials and select required database fixtures before sending. Optional fixtures can be skipped when using manual values. No requests were replayed." : "Draft restored. Sign in or load saved credentials before sending authenticated requests. No requests were replayed.";
         }
         finally
         {

@@ -130,7 +130,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                 editor.Fixture, Database.Queries.ToList(), preparationConfirmed: true, RunAnyway);
             foreach (var blocker in blockers)
             {
-                var label2 = blocker.Code switch
+                var blockingTitle = blocker.Code switch
                 {
                     "sign-in-step" or "remote-ip-step" => Cases.FirstOrDefault(c => c.Baseline.Id == blocker.CaseId)?.Title ?? blocker.CaseId ?? "an earlier case",
                     "fixture-required" or "fixture-stale" => null,
@@ -150,7 +150,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
                 }
                 else if (blocker.Code is "sign-in-step" or "remote-ip-step")
                 {
-                    Block($"Needs: '{label2}' to pass first", "Go to that case", SelectBlockingCase, blocker.CaseId);
+                    Block($"Needs: '{blockingTitle}' to pass first", "Go to that case", SelectBlockingCase, blocker.CaseId);
                 }
                 else
                 {

@@ -247,9 +247,9 @@ public sealed partial class MainViewModel : Observable, IDisposable
     /// A case counts as succeeded when its most recent attempt succeeded; earlier successes do not
     /// count.
     /// </summary>
-    private bool IsAttemptSelectedCase(CaseEditor c)
+    private bool HasCompletedLatestAttempt(CaseEditor c)
         => run.Attempts.LastOrDefault(a => a.CaseId == c.Baseline.Id)?.State == AttemptState.Completed;
-    private bool IsConnectionSelectedCase(ConnectionEditor c) => c.Alias == Database.Draft.ConnectionRef;
+    private bool IsDraftConnection(ConnectionEditor c) => c.Alias == Database.Draft.ConnectionRef;
     private void CopyCurlForSelectedAttempt()
     {
         var request = SelectedAttempt?.Response?.Requests.FirstOrDefault(); if (request is null) return;

@@ -9,9 +9,9 @@ using E2ETester.Core;
 namespace E2ETester.Desktop;
 
 /// <summary>
-/// End-to-end smoke for the two v0.5 guarantees a UI flow review could not settle: snapshot
+/// End-to-end smoke for the two guarantees a UI flow review could not settle: snapshot
 /// bearer tokens survive a restart (and stay bounded), and "Run anyway" reaches the API with
-/// the edited request rather than re-preparing the same values (v0.5.2).
+/// the edited request rather than re-preparing the same values.
 /// </summary>
 internal static class SessionAndOverrideSmoke {
     internal static async Task RunAsync() {
@@ -59,7 +59,7 @@ internal static class SessionAndOverrideSmoke {
                 throw new InvalidOperationException("JWT expiry was not retained.");
         }
 
-        // v0.6.5: bearer-token snapshots are opaque, so retention is BOUNDED from capture
+        // Bearer-token snapshots are opaque, so retention is BOUNDED from capture
         // instead of extended by every read (24 hours). Exercise the store directly.
         RememberedSessions store = new(sessions);
         RememberedIdentity fallback = store.Read()
