@@ -161,10 +161,10 @@ public sealed class CaseEditor(TestCase definition) : Observable
             if (request.Url == resolvedOriginal.Url) request.Url = Baseline.Request.Url;
             if (request.Body == resolvedOriginal.Body) request.Body = Baseline.Request.Body;
             foreach (var selected in new[] {
-                (Request: request.Query, resolvedOriginal.Query, Baseline.Request.Query),
-                (Request: request.Headers, resolvedOriginal.Headers, Baseline.Request.Headers) })
+                (Request: request.Query, Resolved: resolvedOriginal.Query, Template: Baseline.Request.Query),
+                (Request: request.Headers, Resolved: resolvedOriginal.Headers, Template: Baseline.Request.Headers) })
             foreach (var field in selected.Request)
-                if (selected.Item2.FirstOrDefault(f => f.Id == field.Id)?.Value == field.Value && selected.Item3.FirstOrDefault(f => f.Id == field.Id) is { } original)
+                if (selected.Resolved.FirstOrDefault(f => f.Id == field.Id)?.Value == field.Value && selected.Template.FirstOrDefault(f => f.Id == field.Id) is { } original)
                     field.Value = original.Value;
         }
         return Baseline with

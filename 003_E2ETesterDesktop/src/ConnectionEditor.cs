@@ -1,5 +1,3 @@
-using Microsoft.Web.WebView2.Core;
-
 namespace E2ETester.Desktop;
 
 /// <summary>Observable non-secret database connection metadata.</summary>

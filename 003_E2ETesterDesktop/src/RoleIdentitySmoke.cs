@@ -26,8 +26,8 @@ internal static class RoleIdentitySmoke {
         var package = SuiteDefaults.Create("New API test suite", "https://api.example.test"); package.BaseUrl = baseUrl;
         // Both admin cases share one alias and permissions value 4, so admin-two must reuse the
         // role admin-one already set up; viewer needs 8.
-        foreach (var test in new[] { ("admin-one", "cloud-clientadmin", "4"), ("viewer", "cloud-viewonly", "8"), ("admin-two", "cloud-clientadmin", "4") }) {
-            package.Cases.Add(new() { Id = test.Item1, Request = new() { Url = "/" + test.Item1, IdentityRef = test.Item2 }, Assertions = [new()], Preparation = Prep(test.Item3) });
+        foreach (var (id, identity, permissions) in new[] { ("admin-one", "cloud-clientadmin", "4"), ("viewer", "cloud-viewonly", "8"), ("admin-two", "cloud-clientadmin", "4") }) {
+            package.Cases.Add(new() { Id = id, Request = new() { Url = "/" + id, IdentityRef = identity }, Assertions = [new()], Preparation = Prep(permissions) });
         }
         string file = Path.Combine(root, "roles.jsee"); File.WriteAllText(file, PackageJson.Write(package));
         string userJwt = Jwt(15), adminJwt = Jwt(4), viewerJwt = Jwt(8);

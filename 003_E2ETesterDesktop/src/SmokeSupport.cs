@@ -150,7 +150,7 @@ internal static class TesterSetupSmoke
         // point at the new alias.
         await model.ChangeIdentityAsync(source, "tester-source");
         var renamed = model.Cases.Single(c => c.Baseline.Id == "role").Baseline;
-        if (IdentityBindings.KeyBinding(renamed.Preparation)?.Item1 != "tester-source"
+        if (IdentityBindings.KeyBinding(renamed.Preparation)?.Alias != "tester-source"
             || renamed.AppliesWhen[0].IdentityRef != "tester-source")
             throw new InvalidOperationException("Renaming source identity left stale tester setup references.");
     }
