@@ -363,14 +363,14 @@ public sealed partial class MainViewModel : Observable, IDisposable
             await command.ExecuteNonQueryAsync();
         }
         this.LoadPackage(DatabaseDemoPackage(), true);
-        var connection0 = this.Database.Connections.FirstOrDefault(c => c.Alias == "demo-sqlite") ;
+        var demoConnection = this.Database.Connections.FirstOrDefault(c => c.Alias == "demo-sqlite") ;
         // An existing "demo-sqlite" connection is reused and repointed, not duplicated.
-        if (connection0 is null) { connection0 = new() { Alias = "demo-sqlite" }; this.Database.Connections.Add(connection0); }
-        connection0.Provider = DatabaseProvider.Sqlite;
-        connection0.ConnectionString = connectionString;
+        if (demoConnection is null) { demoConnection = new() { Alias = "demo-sqlite" }; this.Database.Connections.Add(demoConnection); }
+        demoConnection.Provider = DatabaseProvider.Sqlite;
+        demoConnection.ConnectionString = connectionString;
         // This relies on the demo package providing at least one query.
         this.Database.SelectedQuery = this.Database.Queries[0];
-        this.Database.SelectedConnection = connection0;
+        this.Database.SelectedConnection = demoConnection;
         this.Message = "Database demo ready. Open Query Studio, run the fixture query, select the first row, and use it. Then send the API call and verify the database.";
     }
 }

@@ -45,14 +45,14 @@ internal static class PreparationSmoke
             JwtClaim = "permissions",
             Flags = [new("Read", 4), new("Edit", 8)]
         };
-        string package_path = Path.Combine(temporaryDirectory, "test.jsee");
-        File.WriteAllText(package_path, PackageJson.Write(package));
+        string packagePath = Path.Combine(temporaryDirectory, "test.jsee");
+        File.WriteAllText(packagePath, PackageJson.Write(package));
 
         MainViewModel model = new(Path.Combine(temporaryDirectory, "workspace"), Path.Combine(temporaryDirectory, "sessions"));
         var window = new MainWindow(model,
             false, true) { Owner = owner };
         window.Show();
-        model.OpenPackageFile(package_path);
+        model.OpenPackageFile(packagePath);
         model.Database.Connections.Add(new()
         {
             Alias = "admin-db",
@@ -179,7 +179,7 @@ internal static class PreparationSmoke
         window.Close();
 
         using MainViewModel reopened = new(Path.Combine(temporaryDirectory, "workspace"), Path.Combine(temporaryDirectory, "sessions"));
-        reopened.OpenPackageFile(package_path);
+        reopened.OpenPackageFile(packagePath);
         await reopened.Send.RunAsync();
         if (reopened.SelectedAttempt is null || reopened.SelectedAttempt.Verdict != Verdict.Pass)
             throw new InvalidOperationException("A reopened package did not reuse its matching saved permission identity: " + reopened.Message);

@@ -6,10 +6,10 @@ using E2ETester.Core;
 
 namespace E2ETester.Desktop;
 
-/// @file RoleIdentitySmoke.cs
-/// Business: user, admin, and query-only tokens remain separate, proven roles.
-/// Contents: restart smoke and JWT fixtures.
-/// Structure: accounts.permissions=4 vs 8; 2h JWT claims.
+/// <summary>
+/// User, admin, and query-only tokens remain separate, proven roles: a restart smoke with JWT
+/// fixtures (accounts.permissions=4 vs 8; 2h JWT claims).
+/// </summary>
 internal static class RoleIdentitySmoke {
     /// <summary>
     /// Binding port 0 makes the OS pick a free loopback port; it is released at once so

@@ -5,15 +5,14 @@ using E2ETester.Infrastructure;
 
 namespace E2ETester.Desktop;
 
-/// @file RunHistoryWindow.xaml.cs
-/// Contents: WPF session browser and selective finished-session removal.
-/// Structure: 50-row pages, exact-id deletion only.
+/// <summary>
+/// WPF session browser and selective finished-session removal: 50-row pages, exact-id deletion only.
+/// </summary>
 public partial class RunHistoryWindow : Window {
     public RunHistoryWindow(RunHistoryViewModel model) { InitializeComponent(); DataContext = model; }
 }
 
-/// @file RunHistoryWindow.xaml.cs
-/// Contents: bounded paging commands for sessions beyond the newest 50.
+/// <summary>Bounded paging commands for sessions beyond the newest 50.</summary>
 public sealed class RunHistoryViewModel : Observable {
     readonly IRunHistoryStore store;
     readonly AsyncCommand newer, older;

@@ -21,11 +21,11 @@ internal static class TesterSetupSmoke
         Directory.CreateDirectory(directory);
         // Pooling is off so that each connection truly closes its file once disposed, rather than
         // being kept open by the pool.
-        var connection = new SqliteConnectionStringBuilder { DataSource = Path.Combine(directory, "setup.db"), Pooling = false }.ToString();
-        using (var connection0 = new SqliteConnection(connection))
+        var connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(directory, "setup.db"), Pooling = false }.ToString();
+        using (var connection = new SqliteConnection(connectionString))
         {
-            connection0.Open();
-            using var command = connection0.CreateCommand();
+            connection.Open();
+            using var command = connection.CreateCommand();
             // The account row starts with permissions 31; the preview must report 31 as the
             // original value for restoration.
             command.CommandText = "CREATE TABLE accounts(ID TEXT PRIMARY KEY, permissions INTEGER); INSERT INTO accounts VALUES('tester-b',31)";
@@ -82,7 +82,7 @@ internal static class TesterSetupSmoke
         {
             Alias = "admin",
             Provider = DatabaseProvider.Sqlite,
-            ConnectionString = connection
+            ConnectionString = connectionString
         });
         // Both tokens name tester-b; they differ only in permissions, 31 against 4.
         model.Identities.Single(i => i.Alias == "cloud-user").Secret = Jwt(31);
