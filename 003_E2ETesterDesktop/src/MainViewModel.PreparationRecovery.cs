@@ -7,7 +7,7 @@ public string PreparationStatus=>preparationRecoveryUnreadable?"Preparation reco
 /// treating the list as empty.
 /// </summary>
 void InitializePreparation(string workspace) { preparationStore=new(Path.Combine(workspace,"Preparation")); try{preparations=Task.Run(()=>preparationStore.LoadAsync<List<PreparationRecovery>>()).GetAwaiter().GetResult()??new();}catch{preparationRecoveryUnreadable=true;} ReviewTesterSetup=Command(ReviewTesterSetupAsync,()=>!Database.Busy); ConfigurePreparation=new(()=>{if(SelectedCase==null)return;PreparationWindow window=new(SelectedCase.Baseline.Preparation,false){Owner=PreparationOwner()};if(window.ShowDialog()==true){SelectedCase.Baseline.Preparation=window.Plan;Changed(nameof(PreparationStatus));RefreshCommands();}},()=>!Busy&&run==null&&SelectedCase!=null&&!HasPendingPreparation); PrepareCase=Command(PrepareSelectedCaseAsync,()=>SelectedCase?.Baseline.Preparation!=null&&run?.FinishedAt==null); RestorePreparation=Command(RestorePreparationsAsync,()=>preparations.Any(p=>p.Status!="restored")); }
-System.Windows.Window? PreparationOwner()=>System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(w=>((System.Windows.FrameworkElement)w).DataContext==this);
+System.Windows.Window? PreparationOwner()=>System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(w=>w.DataContext==this);
 Task PersistPreparations()=>preparationStore!.SaveAsync(preparations);
 /// <summary>
 /// Produces 64 uppercase hex characters. Only hashes of tokens and connection strings are

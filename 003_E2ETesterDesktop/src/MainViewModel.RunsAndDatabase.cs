@@ -103,12 +103,12 @@ public sealed partial class MainViewModel : Observable, IDisposable
     private async Task ExportReportAsync()
     {
         if (this.run is null) return;
-        var (markdown, package) = await this.SaveLocalReportsAsync();
-        this.Message = $"Reports saved locally: {markdown} and {Path.GetFileName(package)}";
+        var (simple, full) = await this.SaveLocalReportsAsync();
+        this.Message = $"Reports saved locally: {simple} and {Path.GetFileName(full)}";
         var dialog = new OpenFolderDialog { Title = "Optional: copy both reports to another folder" };
         if (dialog.ShowDialog() == true)
         {
-            foreach (var source in new[] { markdown, package })
+            foreach (var source in new[] { simple, full })
             {
                 var destination = Path.Combine(dialog.FolderName, Path.GetFileName(source));
                 // A copy is skipped when the destination resolves to the source file itself. The
@@ -349,8 +349,7 @@ public sealed partial class MainViewModel : Observable, IDisposable
     private async Task LoadDatabaseDemoAsync(string workspace)
     {
         var path = Path.Combine(workspace, "demo-fixtures.db");
-        var builder = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder { DataSource = path };
-        var connectionString = builder.ToString();
+        var connectionString = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder { DataSource = path }.ToString();
         // The connection is disposed before the package loads, so the demo file is not held open
         // by this method afterwards.
         using (var connection = new Microsoft.Data.Sqlite.SqliteConnection(connectionString))
